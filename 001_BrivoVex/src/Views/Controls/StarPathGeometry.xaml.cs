@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace BrivoVex.Views.Controls
+{
+    public partial class StarPathGeometry:
+        UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML; the control has no code behind.
+        /// </summary>
+        public StarPathGeometry()
+            => InitializeComponent();
+    }
+}
