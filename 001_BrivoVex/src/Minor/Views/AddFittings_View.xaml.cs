@@ -3,7 +3,7 @@ using System.Windows.Input;
 
 namespace BrivoVex.Minor.Views;
 
-public sealed partial class AddFittings_View
+public sealed partial class AddFittings_View : CommonAppWindow
 {
     public AddFittings_View(ViewModels.AddFittings_ViewModel viewModel)
     {

@@ -48,7 +48,7 @@ namespace BrivoVex.Views.Managers
                 {
                     // Selection is read on every call, so the list follows whatever trays are
                     // selected now.
-                    var selectedTrays = trayCollector.Collect();
+                    var selectedTrays = trayCollector.Collect(string.Empty, false, false);
 
                     var foundInfo = trayInfoService.Collect(selectedTrays);
                     var list_namesEqiupemnt = foundInfo.Articles.ToList();
@@ -81,7 +81,7 @@ namespace BrivoVex.Views.Managers
                 );
 
             // A new window starts with the articles of the trays selected right now.
-            var selectedTrays_2 = trayCollector.Collect();
+            var selectedTrays_2 = trayCollector.Collect(string.Empty, false, false);
             var foundInfo_2 = trayInfoService.Collect(selectedTrays_2);
             var list_namesEqiupemnt_2 = foundInfo_2.Articles.ToList();
 
