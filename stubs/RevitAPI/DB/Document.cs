@@ -1,0 +1,156 @@
+// Stands in for the host's API (Autodesk.Revit.DB.Document): an in-memory model with an undo journal.
+using Autodesk.Revit.ApplicationServices;
+using Autodesk.Revit.DB.Events;
+
+namespace Autodesk.Revit.DB;
+
+public partial class Document : IDisposable
+{
+    internal enum ChangeKind { Added, Modified, Deleted }
+    internal sealed record Change(ElementId Id, ChangeKind Kind, Action Undo);
+
+    internal readonly SortedDictionary<long, Element> Elements = new();
+    internal readonly List<Change> Journal = new();
+    internal readonly List<object> OpenScopes = new(); // Transaction / SubTransaction / TransactionGroup, innermost last
+    private long _nextId = 100000;
+    internal int SetupDepth;
+
+    internal Document(Application application, string title, string pathName, bool isFamilyDocument = false)
+    {
+        Application = application;
+        Title = title;
+        PathName = pathName;
+        IsFamilyDocument = isFamilyDocument;
+        Create = new Creation.Document(this);
+        application.Documents.Insert(this);
+    }
+
+    public Application Application { get; }
+    public string Title { get; internal set; }
+    public string PathName { get; internal set; }
+    public bool IsFamilyDocument { get; }
+    public bool IsValidObject { get; private set; } = true;
+    public bool IsModifiable => OpenScopes.OfType<Transaction>().Any();
+    public bool IsReadOnly => false;
+    public Creation.Document Create { get; }
+    public View? ActiveView { get; internal set; }
+
+    // What the user interface keeps per document: the selection and the queued answers to picks.
+    internal readonly List<ElementId> SelectedIds = new();
+    internal readonly Queue<object> PickQueue = new();
+
+    public Element? GetElement(ElementId id) => id is not null && Elements.TryGetValue(id.Value, out var e) ? e : null;
+    public Element? GetElement(string uniqueId) => Elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
+
+    public ICollection<ElementId> Delete(ElementId elementId)
+    {
+        var element = GetElement(elementId)
+            ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.");
+        var ids = new List<ElementId>();
+        CollectDeletion(element, ids);
+        foreach (var id in ids)
+            Remove(Elements[id.Value]);
+        return ids;
+    }
+
+    public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
+    {
+        var deleted = new List<ElementId>();
+        foreach (var id in elementIds.ToList())
+            if (Elements.ContainsKey(id.Value))
+                deleted.AddRange(Delete(id));
+        return deleted;
+    }
+
+    public void Regenerate() { }
+
+    public bool Close() => Close(true);
+
+    public bool Close(bool saveModified)
+    {
+        if (OpenScopes.Count > 0)
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has an open transaction.");
+        IsValidObject = false;
+        Application.Documents.Erase(this);
+        return true;
+    }
+
+    public void Dispose() { }
+
+    public override string ToString() => Title;
+
+    // ---- the model's own bookkeeping ----
+
+    internal ElementId NewId() => new(_nextId++);
+
+    internal void CheckModifiable()
+    {
+        if (SetupDepth == 0 && !IsModifiable)
+            throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException(
+                "Attempt to modify the model outside of transaction.");
+    }
+
+    internal void Record(ElementId id, ChangeKind kind, Action undo)
+    {
+        CheckModifiable();
+        if (OpenScopes.Count > 0 && SetupDepth == 0)
+            Journal.Add(new Change(id, kind, undo));
+    }
+
+    internal T Add<T>(T element) where T : Element
+    {
+        CheckModifiable();
+        element.Attach(this, NewId());
+        Elements[element.Id.Value] = element;
+        Record(element.Id, ChangeKind.Added, () => { Elements.Remove(element.Id.Value); element.IsDeleted = true; });
+        return element;
+    }
+
+    private void CollectDeletion(Element element, List<ElementId> ids)
+    {
+        if (ids.Contains(element.Id))
+            return;
+        ids.Add(element.Id);
+        foreach (var dependent in Elements.Values.Where(e => e.DependsOn(element)).ToList())
+            CollectDeletion(dependent, ids);
+    }
+
+    private void Remove(Element element)
+    {
+        CheckModifiable();
+        element.OnDeleting();
+        Elements.Remove(element.Id.Value);
+        element.IsDeleted = true;
+        Record(element.Id, ChangeKind.Deleted, () => { Elements[element.Id.Value] = element; element.IsDeleted = false; });
+    }
+
+    internal void Undo(int fromIndex)
+    {
+        for (var i = Journal.Count - 1; i >= fromIndex; i--)
+            Journal[i].Undo();
+        Journal.RemoveRange(fromIndex, Journal.Count - fromIndex);
+    }
+
+    internal void RaiseChanged(List<Change> changes, string transactionName)
+    {
+        var added = changes.Where(c => c.Kind == ChangeKind.Added).Select(c => c.Id).Distinct().ToList();
+        var deleted = changes.Where(c => c.Kind == ChangeKind.Deleted).Select(c => c.Id).Distinct().ToList();
+        // An element added then deleted inside one transaction is neither.
+        var both = added.Intersect(deleted).ToList();
+        added.RemoveAll(both.Contains);
+        deleted.RemoveAll(both.Contains);
+        var modified = changes.Where(c => c.Kind == ChangeKind.Modified).Select(c => c.Id)
+            .Where(id => !added.Contains(id) && !deleted.Contains(id) && !both.Contains(id)).Distinct().ToList();
+        if (added.Count + deleted.Count + modified.Count == 0)
+            return;
+        Application.RaiseDocumentChanged(new DocumentChangedEventArgs(this, added, modified, deleted, transactionName));
+    }
+
+    /// <summary>Stand-in setup API: runs model-building code without a transaction and outside the undo journal.</summary>
+    public void StandInSetup(Action build)
+    {
+        SetupDepth++;
+        try { build(); }
+        finally { SetupDepth--; }
+    }
+}

@@ -1,0 +1,69 @@
+// Stands in for the host's API (Autodesk.Revit.UI command interfaces, ExternalCommandData, TaskDialog).
+using Autodesk.Revit.DB;
+
+namespace Autodesk.Revit.UI;
+
+public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+public interface IExternalApplication
+{
+    Result OnStartup(UIControlledApplication application);
+    Result OnShutdown(UIControlledApplication application);
+}
+
+public interface IExternalCommand
+{
+    Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+}
+
+public interface IExternalCommandAvailability
+{
+    bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+}
+
+public partial class ExternalCommandData
+{
+    /// <summary>Stand-in setup API: the data the host hands a command it runs.</summary>
+    public ExternalCommandData(UIApplication application) { Application = application; }
+
+    public UIApplication Application { get; set; }
+    public View? View => Application.ActiveUIDocument?.ActiveView;
+    public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
+}
+
+public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
+
+[Flags]
+public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+
+public partial class TaskDialog
+{
+    private static readonly List<(string Title, string Text)> Shown = new();
+
+    /// <summary>Stand-in record: every dialog shown so far as (title, text), oldest first.</summary>
+    public static IReadOnlyList<(string Title, string Text)> StandInShown { get { lock (Shown) return Shown.ToList(); } }
+
+    /// <summary>Stand-in setup API: forgets the dialogs recorded so far.</summary>
+    public static void StandInClear() { lock (Shown) Shown.Clear(); }
+
+    public static TaskDialogResult Show(string title, string mainInstruction)
+    {
+        Record(title, mainInstruction);
+        return TaskDialogResult.Close;
+    }
+
+    public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
+    {
+        Record(title, mainInstruction);
+        // The first offered button of Ok / Yes / Close answers, as a user confirming would.
+        if (buttons.HasFlag(TaskDialogCommonButtons.Ok)) return TaskDialogResult.Ok;
+        if (buttons.HasFlag(TaskDialogCommonButtons.Yes)) return TaskDialogResult.Yes;
+        return TaskDialogResult.Close;
+    }
+
+    private static void Record(string title, string text)
+    {
+        lock (Shown) Shown.Add((title, text));
+        Console.WriteLine($"[TaskDialog] {title}: {text}");
+    }
+}
