@@ -21,7 +21,9 @@ public static class NotificationManager
     {
         { NotificationType.Info, 5 },
         { NotificationType.Success, 5 },
-        { NotificationType.Error, 10 }
+        { NotificationType.Error, 10 },
+        { NotificationType.Warning, 7 },
+        { NotificationType.None, 5 }
     };
 
     /// <summary>
@@ -31,7 +33,7 @@ public static class NotificationManager
     /// <param name="message">Текст сообщения.</param>
     /// <param name="type">Тип уведомления (Info, Success, Error). Определяет внешний вид.</param>
     /// <param name="durationSeconds">Необязательная длительность показа в секундах. Если не указана, используется длительность по умолчанию для данного типа.</param>
-    public static void Show(string title, string message, NotificationType type, int? durationSeconds = null)
+    public static void Show(string title, string message, NotificationType type = NotificationType.Info, int? durationSeconds = null)
     {
         // Any failure while building or showing the window falls back to a Revit dialog that still
         // carries the message text.

@@ -18,5 +18,22 @@ public enum NotificationType
     /// <summary>
     /// Уведомление об ошибке.
     /// </summary>
-    Error
+    Error,
+
+    /// <summary>
+    /// Предупреждение.
+    /// </summary>
+    Warning,
+
+    /// <summary>
+    /// Уведомление без типа: общий заголовок и серая рамка.
+    /// </summary>
+    None,
+
+    // Другие имена тех же типов, которыми пользуются вызывающие.
+    WARNING = Warning,
+    ERROR = Error,
+    MESSAGE = Info,
+    Information = Info,
+    DarkRed = Error
 }

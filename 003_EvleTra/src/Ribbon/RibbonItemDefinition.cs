@@ -1,0 +1,6 @@
+namespace EvleTra.Ribbon;
+
+/// <summary>
+/// Base of every item a ribbon panel can hold: push buttons, stacked items, separators, slide-outs.
+/// </summary>
+public abstract record RibbonItemDefinition;
