@@ -37,10 +37,29 @@ public partial class Application
         lock (FileContents) FileContents[System.IO.Path.GetFileName(fileName)] = contents;
     }
 
+    internal sealed record FamilyContents(BuiltInCategory Category, FamilyPlacementType PlacementType, Action<Family> Build);
+    private static readonly Dictionary<string, FamilyContents> FamilyFiles = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Stand-in setup API: what the .rfa file of that name carries: the family's category and the types the
+    /// action adds to the loaded family (Family.StandInAddSymbol).</summary>
+    public static void StandInRegisterFamilyFile(string fileName, BuiltInCategory category, Action<Family> build,
+        FamilyPlacementType placementType = FamilyPlacementType.OneLevelBased)
+    {
+        lock (FamilyFiles) FamilyFiles[System.IO.Path.GetFileName(fileName)] = new FamilyContents(category, placementType, build);
+    }
+
+    internal static FamilyContents? FamilyContentsOf(string path)
+    {
+        lock (FamilyFiles) return FamilyFiles.TryGetValue(System.IO.Path.GetFileName(path), out var c) ? c : null;
+    }
+
     internal static Action<Document>? ContentsOf(string path)
     {
         lock (FileContents) return FileContents.TryGetValue(System.IO.Path.GetFileName(path), out var a) ? a : null;
     }
+
+    public Document OpenDocumentFile(ModelPath modelPath, OpenOptions openOptions) =>
+        OpenDocumentFile(ModelPathUtils.ConvertModelPathToUserVisiblePath(modelPath));
 
     public Document OpenDocumentFile(string fileName)
     {

@@ -23,6 +23,13 @@ public partial class Document : IDisposable
         IsFamilyDocument = isFamilyDocument;
         Create = new Creation.Document(this);
         application.Documents.Insert(this);
+        // What every project carries from the start.
+        StandInSetup(() =>
+        {
+            Add(new Autodesk.Revit.DB.Electrical.CableTraySizes());
+            if (!isFamilyDocument)
+                ProjectInformation = Add(new ProjectInfo());
+        });
     }
 
     public Application Application { get; }
@@ -34,12 +41,33 @@ public partial class Document : IDisposable
     public bool IsReadOnly => false;
     public Creation.Document Create { get; }
     public View? ActiveView { get; internal set; }
+    public ProjectInfo? ProjectInformation { get; private set; }
+
+    /// <summary>Loads the family a .rfa file carries (see Application.StandInRegisterFamilyFile); false, with no family,
+    /// when a family of that name is already loaded.</summary>
+    public bool LoadFamily(string filename, out Family family)
+    {
+        family = null!;
+        if (!System.IO.File.Exists(filename))
+            throw new Autodesk.Revit.Exceptions.FileNotFoundException($"The file '{filename}' does not exist.");
+        CheckModifiable();
+        var name = System.IO.Path.GetFileNameWithoutExtension(filename);
+        if (Elements.Values.OfType<Family>().Any(f => f.Name == name))
+            return false;
+        var contents = Application.FamilyContentsOf(filename);
+        family = StandInAddFamily(name, contents?.Category ?? BuiltInCategory.OST_GenericModel, contents?.PlacementType ?? FamilyPlacementType.OneLevelBased);
+        contents?.Build(family);
+        return true;
+    }
+
+    public bool LoadFamily(string filename) => LoadFamily(filename, out _);
 
     // What the user interface keeps per document: the selection and the queued answers to picks.
     internal readonly List<ElementId> SelectedIds = new();
     internal readonly Queue<object> PickQueue = new();
 
     public Element? GetElement(ElementId id) => id is not null && Elements.TryGetValue(id.Value, out var e) ? e : null;
+    public Element? GetElement(Reference reference) => reference is null ? null : GetElement(reference.ElementId);
     public Element? GetElement(string uniqueId) => Elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
 
     public ICollection<ElementId> Delete(ElementId elementId)
@@ -144,6 +172,64 @@ public partial class Document : IDisposable
         if (added.Count + deleted.Count + modified.Count == 0)
             return;
         Application.RaiseDocumentChanged(new DocumentChangedEventArgs(this, added, modified, deleted, transactionName));
+    }
+
+    /// <summary>Stand-in setup API: a level at that elevation (feet).</summary>
+    public Level StandInAddLevel(string name, double elevation)
+    {
+        Level level = null!;
+        StandInSetup(() =>
+        {
+            level = Add(new Level { BuiltInCategory = BuiltInCategory.OST_Levels });
+            level.Elevation = elevation;
+            level.Name = name;
+        });
+        return level;
+    }
+
+    /// <summary>Stand-in setup API: a plan view of the level, made the active view.</summary>
+    public View StandInAddActiveView(string name, Level level)
+    {
+        View view = null!;
+        StandInSetup(() =>
+        {
+            view = Add(new View { ViewType = ViewType.FloorPlan, LevelId = level.Id });
+            view.Name = name;
+        });
+        ActiveView = view;
+        return view;
+    }
+
+    /// <summary>Stand-in setup API: a cable tray type (family "Cable Tray with Fittings") whose new trays get these sizes (feet).</summary>
+    public Autodesk.Revit.DB.Electrical.CableTrayType StandInAddCableTrayType(string name, double defaultWidth = 0.5, double defaultHeight = 0.25)
+    {
+        Autodesk.Revit.DB.Electrical.CableTrayType type = null!;
+        StandInSetup(() =>
+        {
+            type = Add(new Autodesk.Revit.DB.Electrical.CableTrayType
+            {
+                BuiltInCategory = BuiltInCategory.OST_CableTray,
+                StandInDefaultWidth = defaultWidth,
+                StandInDefaultHeight = defaultHeight
+            });
+            type.Name = name;
+            type.AddParameter("Family Name", StorageType.String, "Cable Tray with Fittings", true, BuiltInParameter.ALL_MODEL_FAMILY_NAME);
+        });
+        return type;
+    }
+
+    /// <summary>Stand-in setup API: a loaded family of that category; add its types with Family.StandInAddSymbol.</summary>
+    public Family StandInAddFamily(string name, BuiltInCategory category, FamilyPlacementType placementType = FamilyPlacementType.OneLevelBased,
+        PartType partType = PartType.Normal)
+    {
+        Family family = null!;
+        void Build()
+        {
+            family = Add(new Family { BuiltInCategory = category, FamilyPlacementType = placementType, PartType = partType });
+            family.Name = name;
+        }
+        if (IsModifiable) Build(); else StandInSetup(Build);
+        return family;
     }
 
     /// <summary>Stand-in setup API: runs model-building code without a transaction and outside the undo journal.</summary>

@@ -51,6 +51,8 @@ public partial class Element : IDisposable
     public ParameterSet Parameters => new(OwnParameters);
     public IList<Parameter> GetOrderedParameters() => OwnParameters.ToList();
 
+    public bool CanBeHidden(View view) => this is not ElementType && this is not View && view is not null && view.Document == Document;
+
     public void Dispose() { }
 
     public override string ToString() => GetType().FullName ?? base.ToString()!;

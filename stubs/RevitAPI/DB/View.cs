@@ -13,6 +13,28 @@ public partial class View : Element
     public XYZ RightDirection => ViewType == ViewType.ThreeD ? new XYZ(1, 1, 0).Normalize() : XYZ.BasisX;
     public XYZ Origin => XYZ.Zero;
     public SketchPlane? SketchPlane { get; set; }
+
+    internal HashSet<ElementId> HiddenIds { get; private set; } = new();
+
+    public void HideElements(ICollection<ElementId> elementIds)
+    {
+        var ids = elementIds.ToList();
+        foreach (var id in ids)
+            if (!(Document.GetElement(id)?.CanBeHidden(this) ?? false))
+                throw new Autodesk.Revit.Exceptions.ArgumentException("An element cannot be hidden in this view.");
+        var old = HiddenIds.ToHashSet();
+        Modify(() => HiddenIds = old);
+        HiddenIds.UnionWith(ids);
+    }
+
+    public void UnhideElements(ICollection<ElementId> elementIds)
+    {
+        var old = HiddenIds.ToHashSet();
+        Modify(() => HiddenIds = old);
+        HiddenIds.ExceptWith(elementIds);
+    }
+
+    internal override void AfterClone(Element source) => HiddenIds = ((View)source).HiddenIds.ToHashSet();
 }
 
 public partial class Level : Element

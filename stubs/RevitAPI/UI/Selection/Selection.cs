@@ -14,13 +14,16 @@ public interface ISelectionFilter
     bool AllowReference(Reference reference, XYZ position);
 }
 
-public partial class Selection
+public partial class Selection : IDisposable
 {
     private readonly Document _document;
 
     internal Selection(Document document) { _document = document; }
 
     private Queue<object> Queue => _document.PickQueue;
+
+    public bool IsValidObject => _document.IsValidObject;
+    public void Dispose() { }
 
     public ICollection<ElementId> GetElementIds() =>
         _document.SelectedIds.Where(id => _document.GetElement(id) is not null).ToList();
