@@ -7,8 +7,13 @@ public abstract partial class Location
 
     public virtual bool Move(XYZ translation) => Apply(Transform.CreateTranslation(translation));
 
-    public virtual bool Rotate(Line axis, double angle) =>
-        Apply(Transform.CreateRotationAtPoint(axis.Direction, angle, axis.IsBound ? axis.GetEndPoint(0) : axis.Origin));
+    public virtual bool Rotate(Line axis, double angle)
+    {
+        var transform = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.IsBound ? axis.GetEndPoint(0) : axis.Origin);
+        Apply(transform);
+        Owner?.OnRotated(transform);
+        return true;
+    }
 
     internal abstract bool Apply(Transform transform);
     internal abstract Location Copy();

@@ -11,15 +11,21 @@ public abstract partial class RibbonItemData
     public string Name { get; }
     public string? ToolTip { get; set; }
     public string? LongDescription { get; set; }
-    public ImageSource? ToolTipImage { get; set; }
+    // Images are kept in untyped fields so that a type holding none does not need the UI framework loaded.
+    private object? _toolTipImage;
+    public ImageSource? ToolTipImage { get => (ImageSource?)_toolTipImage; set => _toolTipImage = value; }
+    internal object? ToolTipImageRaw => _toolTipImage;
 }
 
 public abstract partial class ButtonData : RibbonItemData
 {
     protected ButtonData(string name, string text) : base(name) { Text = text; }
     public string Text { get; set; }
-    public ImageSource? Image { get; set; }
-    public ImageSource? LargeImage { get; set; }
+    private object? _image, _largeImage;
+    public ImageSource? Image { get => (ImageSource?)_image; set => _image = value; }
+    public ImageSource? LargeImage { get => (ImageSource?)_largeImage; set => _largeImage = value; }
+    internal object? ImageRaw => _image;
+    internal object? LargeImageRaw => _largeImage;
 }
 
 public partial class PushButtonData : ButtonData
@@ -44,7 +50,7 @@ public abstract partial class RibbonItem
         Name = data.Name;
         ToolTip = data.ToolTip;
         LongDescription = data.LongDescription;
-        ToolTipImage = data.ToolTipImage;
+        _toolTipImage = data.ToolTipImageRaw;
         Panel = panel;
         _adWindowsItem = new Autodesk.Windows.RibbonButton { Id = data.Name, Text = (data as ButtonData)?.Text };
     }
@@ -53,7 +59,8 @@ public abstract partial class RibbonItem
     public abstract RibbonItemType ItemType { get; }
     public string? ToolTip { get; set; }
     public string? LongDescription { get; set; }
-    public ImageSource? ToolTipImage { get; set; }
+    private object? _toolTipImage;
+    public ImageSource? ToolTipImage { get => (ImageSource?)_toolTipImage; set => _toolTipImage = value; }
     public bool Enabled { get; set; } = true;
     public bool Visible { get; set; } = true;
 
@@ -69,13 +76,14 @@ public abstract partial class RibbonButton : RibbonItem
     private protected RibbonButton(ButtonData data, RibbonPanel panel) : base(data, panel)
     {
         ItemText = data.Text;
-        Image = data.Image;
-        LargeImage = data.LargeImage;
+        _image = data.ImageRaw;
+        _largeImage = data.LargeImageRaw;
     }
 
     public string ItemText { get; set; }
-    public ImageSource? Image { get; set; }
-    public ImageSource? LargeImage { get; set; }
+    private object? _image, _largeImage;
+    public ImageSource? Image { get => (ImageSource?)_image; set => _image = value; }
+    public ImageSource? LargeImage { get => (ImageSource?)_largeImage; set => _largeImage = value; }
 }
 
 public partial class PushButton : RibbonButton

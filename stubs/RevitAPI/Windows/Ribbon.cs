@@ -22,5 +22,6 @@ public partial class RibbonToolTip
     public object? Content { get; set; }
     public object? ExpandedContent { get; set; }
     public Uri? ExpandedVideo { get; set; }
-    public System.Windows.Media.ImageSource? ExpandedImage { get; set; }
+    private object? _expandedImage; // untyped so the type loads without the UI framework
+    public System.Windows.Media.ImageSource? ExpandedImage { get => (System.Windows.Media.ImageSource?)_expandedImage; set => _expandedImage = value; }
 }
