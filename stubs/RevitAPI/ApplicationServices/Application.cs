@@ -70,7 +70,7 @@ public partial class Application
             if (string.Equals(open.PathName, full, StringComparison.OrdinalIgnoreCase))
                 return open;
         var isFamily = string.Equals(System.IO.Path.GetExtension(full), ".rfa", StringComparison.OrdinalIgnoreCase);
-        var document = new Document(this, System.IO.Path.GetFileName(full), full, isFamily);
+        var document = new Document(this, System.IO.Path.GetFileNameWithoutExtension(full), full, isFamily);
         if (ContentsOf(full) is { } contents)
             document.StandInSetup(() => contents(document));
         return document;

@@ -130,6 +130,8 @@ public partial class Document : IDisposable
         CheckModifiable();
         element.Attach(this, NewId());
         Elements[element.Id.Value] = element;
+        foreach (var binding in Bindings)
+            binding.ApplyTo(element);
         Record(element.Id, ChangeKind.Added, () => { Elements.Remove(element.Id.Value); element.IsDeleted = true; });
         return element;
     }
@@ -230,6 +232,31 @@ public partial class Document : IDisposable
         }
         if (IsModifiable) Build(); else StandInSetup(Build);
         return family;
+    }
+
+    internal sealed record Binding(string Name, StorageType StorageType, HashSet<BuiltInCategory> Categories, bool IsInstance, ForgeTypeId? DataType)
+    {
+        public void ApplyTo(Element element)
+        {
+            if (element.LookupParameter(Name) is not null || !Categories.Contains(element.BuiltInCategory))
+                return;
+            // Instance bindings go on the model elements of the categories, type bindings on their types.
+            if (IsInstance == element is ElementType)
+                return;
+            element.AddParameter(Name, StorageType, null, false, BuiltInParameter.INVALID, DataType);
+        }
+    }
+
+    internal readonly List<Binding> Bindings = new();
+
+    /// <summary>Stand-in setup API: a project (or shared) parameter bound to those categories, on their elements
+    /// (<paramref name="isInstance"/>) or on their types; existing and future elements get it, without a value.</summary>
+    public void StandInBindParameter(string name, StorageType storageType, bool isInstance, ForgeTypeId? dataType, params BuiltInCategory[] categories)
+    {
+        var binding = new Binding(name, storageType, categories.ToHashSet(), isInstance, dataType);
+        Bindings.Add(binding);
+        foreach (var element in Elements.Values.ToList())
+            binding.ApplyTo(element);
     }
 
     /// <summary>Stand-in setup API: runs model-building code without a transaction and outside the undo journal.</summary>

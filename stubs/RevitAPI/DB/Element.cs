@@ -17,9 +17,10 @@ public partial class Element : IDisposable
     internal BuiltInCategory BuiltInCategory { get; set; } = BuiltInCategory.INVALID;
     public Category? Category => BuiltInCategory == BuiltInCategory.INVALID ? null : Category.Of(BuiltInCategory);
 
+    /// <summary>An instance without a name of its own (trays, family instances) is called by its type's name, as in the host.</summary>
     public virtual string Name
     {
-        get => _name;
+        get => _name.Length == 0 && this is not ElementType && Document?.GetElement(_typeId) is ElementType type ? type.Name : _name;
         set { var old = _name; Modify(() => _name = old); _name = value; }
     }
 

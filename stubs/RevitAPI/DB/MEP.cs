@@ -244,6 +244,8 @@ public abstract partial class MEPCurve : Element
             (e, v) => ((MEPCurve)e).ChangeLevelKeepingHeight((ElementId)v!));
         AddComputed("Middle Elevation", BuiltInParameter.RBS_OFFSET_PARAM, StorageType.Double, e => ((MEPCurve)e).LevelOffset,
             (e, v) => ((MEPCurve)e).LevelOffset = (double)v!, SpecTypeId.Length);
+        foreach (var binding in Document.Bindings)
+            binding.ApplyTo(this);
     }
 
     private void ChangeLevelKeepingHeight(ElementId levelId) => LevelId = levelId;
@@ -373,6 +375,8 @@ public partial class FamilyInstance : Element
         AddComputed("Elevation from Level", BuiltInParameter.INSTANCE_ELEVATION_PARAM, StorageType.Double,
             e => ((FamilyInstance)e).ElevationFromLevel,
             (e, v) => ((FamilyInstance)e).ElevationFromLevel = (double)v!, SpecTypeId.Length);
+        foreach (var binding in Document.Bindings)
+            binding.ApplyTo(this);
     }
 
     private double LevelElevation => (Document.GetElement(LevelId) as Level)?.Elevation ?? 0;
