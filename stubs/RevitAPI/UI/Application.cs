@@ -103,17 +103,51 @@ public partial class UIApplication
     /// <summary>Stand-in record: commands posted and not yet run.</summary>
     public IReadOnlyList<RevitCommandId> StandInPostedCommands => Application.PostedCommands.ToList();
 
-    /// <summary>Stand-in host loop: runs the posted commands (their handlers, see StandInSetPostableCommandAction),
-    /// then raises Idling once. Returns the commands run.</summary>
+    /// <summary>Stand-in host loop: runs the posted commands (the action set by StandInSetPostableCommandAction; without one,
+    /// Create Similar draws trays like the selected one from queued PickPoint answers), then raises Idling once.
+    /// Returns the commands run.</summary>
     public IReadOnlyList<RevitCommandId> StandInRunPostedCommands()
     {
         var run = Application.PostedCommands.ToList();
         Application.PostedCommands.Clear();
         foreach (var command in run)
+        {
             if (command.Postable is { } postable && Application.PostableActions.TryGetValue(postable, out var action))
                 action(this);
+            else if (command.Postable == PostableCommand.CreateSimilar)
+                CreateSimilar();
+        }
         StandInRaiseIdling();
         return run;
+    }
+
+    /// <summary>The host's Create Similar: the user draws trays like the selected one, two picked points each
+    /// (PickPoint answers), until a pick is cancelled.</summary>
+    private void CreateSimilar()
+    {
+        if (Application.ActiveDocument is not { } document
+            || document.SelectedIds.Select(document.GetElement).OfType<Autodesk.Revit.DB.Electrical.CableTray>().FirstOrDefault() is not { } source)
+            return;
+        var selection = new Autodesk.Revit.UI.Selection.Selection(document);
+        while (true)
+        {
+            XYZ start, end;
+            try
+            {
+                start = selection.PickPoint();
+                end = selection.PickPoint();
+            }
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
+            {
+                return;
+            }
+            using var transaction = new Transaction(document, "Create Similar");
+            transaction.Start();
+            var tray = Autodesk.Revit.DB.Electrical.CableTray.Create(document, source.GetTypeId(), start, end, source.LevelId);
+            tray.Width = source.Width;
+            tray.Height = source.Height;
+            transaction.Commit();
+        }
     }
 
     /// <summary>Stand-in host loop: raises Idling once for every subscriber.</summary>
