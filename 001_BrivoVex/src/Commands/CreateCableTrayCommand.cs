@@ -2,7 +2,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using BrivoVex.Core;
-using BrivoVex.Enums;
 using BrivoVex.Infrastructure;
 using BrivoVex.ViewModels;
 using BrivoVex.Views.Windows;

@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using CommunityToolkit.Mvvm.Messaging;
+using BrivoVex.Core;
 using BrivoVex.Infrastructure;
 using BrivoVex.Infrastructure.Filters;
 using BrivoVex.Infrastructure.Utilities;

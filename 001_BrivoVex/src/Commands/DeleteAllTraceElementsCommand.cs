@@ -37,7 +37,7 @@ namespace BrivoVex.Commands
                     "Выберите трассу (лотки)"
                 );
             }
-            catch (OperationCanceledException)
+            catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
                 // Pressing Esc while picking throws instead of returning, so this is the normal
                 // cancel path.

@@ -3,7 +3,6 @@ using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using BrivoVex.Commands;
-using BrivoVex.Delegates;
 using BrivoVex.Models;
 using BrivoVex.Settings;
 using EvleTra.Utils.Filters;

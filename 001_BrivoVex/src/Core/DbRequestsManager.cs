@@ -1,5 +1,4 @@
 using BrivoVex.DAL;
-using BrivoVex.LocalDb;
 using BrivoVex.Models;
 using BrivoVex.Settings;
 using System;

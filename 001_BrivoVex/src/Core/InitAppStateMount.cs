@@ -1,5 +1,4 @@
 using Autodesk.Revit.DB;
-using BrivoVex.Delegates;
 using BrivoVex.Models;
 using EvleTra.Utils.Filters;
 using System.Collections.Generic;

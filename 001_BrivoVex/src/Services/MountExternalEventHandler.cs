@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using CableTray = Autodesk.Revit.DB.Electrical.CableTray;
 using Autodesk.Revit.UI;
 using BrivoVex.Infrastructure;
 using BrivoVex.Models;
@@ -207,7 +208,7 @@ internal class MountExternalEventHandler : IExternalEventHandler
         if (selectedTrays == null || selectedTrays.Count == 0) return true;
 
         var info = new TraySelectionInfoService(doc).Collect(selectedTrays);
-        var requiredPairs = info.MarkCoatingPairs.Select(pair => new { Mark = pair.Mark.ToUpperInvariant(), Coating = pair.Coating.ToUpperInvariant() }).ToList();
+        var requiredPairs = info.MarkCoatingPairs.Select(pair => new { Mark = pair.MarkName.ToUpperInvariant(), Coating = pair.CoatingName.ToUpperInvariant() }).ToList();
         if (requiredPairs.Count == 0) return true;
 
         var loadedSymbols = family.GetFamilySymbolIds()

@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using CableTray = Autodesk.Revit.DB.Electrical.CableTray;
 using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
@@ -27,10 +28,10 @@ internal class MountPlacementService : MountCommon
     public Result Execute(Func<MountOnRvtModel> paramsProvider)
     {
         return ExecuteMountFlow(
-            paramsProvider: paramsProvider,
-            familyTypeName: _strategy.MountSearchName,
-            familyFileName: _strategy.FamilyFileName,
-            getPrevStateIds: _strategy.GetPrevStateIds,
+            getMountParams: paramsProvider,
+            mountSearchName: _strategy.MountSearchName,
+            familyOfMountFileName: _strategy.FamilyFileName,
+            prevStateIdsGetter: _strategy.GetPrevStateIds,
             onlyVertical: _strategy.OnlyVertical,
             processGroups: ProcessGroupsWithStrategy
         );
@@ -61,7 +62,7 @@ internal class MountPlacementService : MountCommon
             LastCreatedMountCount += CreateMounts(
                 mountParams,
                 group,
-                stepWithSupport: null,
+                singleTray: null,
                 config);
         }
 

@@ -68,7 +68,7 @@ namespace BrivoVex.Commands.Minor
                 return;
             }
 
-            IList<FittingTypeFamilyInfo> selectedFittings = viewModel.GetSelectedFittings();
+            IReadOnlyList<AddFittingsCatalogItem> selectedFittings = viewModel.GetSelectedFittings();
             AddFittingsLoadResult loadResult = model.LoadFamiliesToProject(selectedFittings);
 
             (string title, string text, NotificationType notificationType) = BuildResultNotification(loadResult);

@@ -30,7 +30,7 @@ internal class DeleteMountCommand : TelemetryExternalCommandBase
         var selection = uidoc.Selection;
 
         var selectionService = new CableTraySelectionService(doc, selection);
-        var selectedCableTrays = selectionService.Collect("Выберите лоток для удаления креплений", multiple: false);
+        var selectedCableTrays = selectionService.Collect("Выберите лоток для удаления креплений");
 
         if (selectedCableTrays == null || selectedCableTrays.Count == 0)
             return Result.Cancelled;

@@ -1,6 +1,7 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
+using System.IO;
 using EvleTra.Telemetry;
 using QuaneDex.Notifications;
 using QuaneDex.Notifications.Enums;

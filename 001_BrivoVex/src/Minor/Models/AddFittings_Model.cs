@@ -157,9 +157,7 @@ public sealed class AddFittings_Model
     {
         var selectionService = new CableTraySelectionService(_document, _uiDocument.Selection);
         IList<CableTray> trays = selectionService.Collect(
-            prompt: "Выберите кабельные лотки для подбора фиттингов",
-            allowPreselection: true,
-            allowPickOnActiveView: true);
+            prompt: "Выберите кабельные лотки для подбора фиттингов");
 
         if (trays.Count == 0)
         {

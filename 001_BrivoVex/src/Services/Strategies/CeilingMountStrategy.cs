@@ -1,5 +1,6 @@
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
+using CableTray = Autodesk.Revit.DB.Electrical.CableTray;
 using BrivoVex.Infrastructure;
 using BrivoVex.Models;
 using BrivoVex.Settings;

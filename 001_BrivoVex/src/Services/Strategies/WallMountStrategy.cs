@@ -1,4 +1,5 @@
 using Autodesk.Revit.DB.Electrical;
+using CableTray = Autodesk.Revit.DB.Electrical.CableTray;
 using BrivoVex.Infrastructure;
 using BrivoVex.Models;
 using Autodesk.Revit.DB;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using BrivoVex.Features.TrayElementPlacement.Management;
 using BrivoVex.Features.TrayElementPlacement.Models;
 using BrivoVex.Features.TrayElementPlacement.Services.Strategies;
 using BrivoVex.Services;

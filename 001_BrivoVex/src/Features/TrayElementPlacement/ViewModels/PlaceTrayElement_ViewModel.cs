@@ -117,7 +117,7 @@ namespace BrivoVex.Features.TrayElementPlacement.ViewModels
 			SelectedCatalogItem?.MountLocation == MountLocation.Ceiling;
 
 		public bool IsLeftRightOptionsVisible =>
-			SelectedCatalogItem?.MountLocation is MountLocation.Right or MountLocation.Left or MountLocation.Wall;
+			SelectedCatalogItem?.MountLocation is MountLocation.Wall;
 
 		public bool IsFrontBackOptionsVisible =>
 			SelectedCatalogItem?.MountLocation == MountLocation.Vertical;
@@ -283,8 +283,8 @@ namespace BrivoVex.Features.TrayElementPlacement.ViewModels
 					IsFrontMountSet = IsFrontMountSet,
 					OffsetFromLevelMm = offsetMm,
 					FittingPlacementMode = InsertFittingIntoSystem
-						? FittingPlacementMode.InsertIntoSegment
-						: FittingPlacementMode.ConnectWithoutInsert,
+						? FittingPlacementMode.IntoSystem
+						: FittingPlacementMode.AtPoint,
 					FittingDirectionPreference = FittingPlacementClassifier.SupportsDirectionSelection(SelectedCatalogItem)
 						? IsSecondaryFittingDirectionSelected
 							? FittingDirectionPreference.Secondary

@@ -129,7 +129,7 @@ internal static class FittingPlacementSupport
                 compatibleFamilyNames = fittingService.GetCompatibleFamilyNamesForMarkCoatingPairs(selectionInfo.MarkCoatingPairs);
                 targetDescription = string.Join(
                     ", ",
-                    selectionInfo.MarkCoatingPairs.Select(pair => $"{pair.Mark}/{pair.Coating}"));
+                    selectionInfo.MarkCoatingPairs.Select(pair => $"{pair.MarkName}/{pair.CoatingName}"));
             }
         }
         else if (selectionInfo.MarkCoatingPairs.Count > 0)
@@ -137,7 +137,7 @@ internal static class FittingPlacementSupport
             compatibleFamilyNames = fittingService.GetCompatibleFamilyNamesForMarkCoatingPairs(selectionInfo.MarkCoatingPairs);
             targetDescription = string.Join(
                 ", ",
-                selectionInfo.MarkCoatingPairs.Select(pair => $"{pair.Mark}/{pair.Coating}"));
+                selectionInfo.MarkCoatingPairs.Select(pair => $"{pair.MarkName}/{pair.CoatingName}"));
         }
         else
         {
