@@ -98,6 +98,8 @@ public partial class Document : IDisposable
     {
         if (OpenScopes.Count > 0)
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has an open transaction.");
+        if (Application.ActiveDocument == this)
+            throw new Autodesk.Revit.Exceptions.InvalidOperationException("The active document cannot be closed by the API.");
         IsValidObject = false;
         Application.Documents.Erase(this);
         return true;
