@@ -2,7 +2,7 @@ using BrivoVex.Views.Windows;
 
 namespace BrivoVex.Minor.Views;
 
-public sealed partial class CopyOffset_View
+public sealed partial class CopyOffset_View : CommonAppWindow
 {
     public CopyOffset_View(ViewModels.CopyOffset_ViewModel viewModel)
     {

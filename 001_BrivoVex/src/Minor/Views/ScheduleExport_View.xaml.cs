@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using BrivoVex.Minor.ViewModels;
 using BrivoVex.Views.Windows;
 
@@ -148,5 +149,23 @@ public sealed partial class ScheduleExport_View : CommonAppWindow
         newOffset = Math.Max(0, Math.Min(newOffset, viewer.ScrollableWidth));
         viewer.ScrollToHorizontalOffset(newOffset);
         e.Handled = true;
+    }
+
+    /// <summary>
+    /// Depth-first search: each child is tested before its own subtree. Returns the first match, or
+    /// null if there is none.
+    /// </summary>
+    private static T? FindDescendant<T>(DependencyObject parent) where T : DependencyObject
+    {
+        for (int index = 0; index < VisualTreeHelper.GetChildrenCount(parent); index++)
+        {
+            DependencyObject child = VisualTreeHelper.GetChild(parent, index);
+            if (child is T found) return found;
+
+            T? nestedFound = FindDescendant<T>(child);
+            if (nestedFound != null) return nestedFound;
+        }
+
+        return null;
     }
 }
