@@ -52,6 +52,9 @@ public partial class Element : IDisposable
     public ParameterSet Parameters => new(OwnParameters);
     public IList<Parameter> GetOrderedParameters() => OwnParameters.ToList();
 
+    /// <summary>Whether the element is hidden in the view (View.HideElements).</summary>
+    public bool IsHidden(View view) => view.HiddenIds.Contains(Id);
+
     public bool CanBeHidden(View view) => this is not ElementType && this is not View && view is not null && view.Document == Document;
 
     public void Dispose() { }
