@@ -15,7 +15,8 @@ public partial class Element : IDisposable
     public bool IsValidObject => !IsDeleted && Document is not null;
 
     internal BuiltInCategory BuiltInCategory { get; set; } = BuiltInCategory.INVALID;
-    public Category? Category => BuiltInCategory == BuiltInCategory.INVALID ? null : Category.Of(BuiltInCategory);
+    /// <summary>A family has no category of its own (its category is FamilyCategory), as in the host.</summary>
+    public Category? Category => BuiltInCategory == BuiltInCategory.INVALID || this is Family ? null : Category.Of(BuiltInCategory);
 
     /// <summary>An instance without a name of its own (trays, family instances) is called by its type's name, as in the host.</summary>
     public virtual string Name

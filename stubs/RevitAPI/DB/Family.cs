@@ -5,7 +5,7 @@ public enum PartType { Undefined = 0, Normal = 1, Elbow = 5, Tee = 6, Transition
 
 public partial class Family : Element
 {
-    public Category? FamilyCategory => Category;
+    public Category? FamilyCategory => BuiltInCategory == BuiltInCategory.INVALID ? null : Category.Of(BuiltInCategory);
     public bool IsEditable => true;
     public bool IsInPlace => false;
     public FamilyPlacementType FamilyPlacementType { get; internal set; } = FamilyPlacementType.OneLevelBased;
