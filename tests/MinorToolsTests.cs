@@ -3,6 +3,7 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.UI;
 using BrivoVex.Minor.Models;
+using BrivoVex.Minor.ViewModels;
 using ClosedXML.Excel;
 using Xunit;
 using RevitApplication = Autodesk.Revit.ApplicationServices.Application;
@@ -192,7 +193,11 @@ public class MinorToolsTests
 
         Assert.True(model.TryPickSupportedElements(out _));
         Assert.Equal(5, model.GetSupportedSelectedElementCount());
-        var result = model.ExecuteCopyOffset(300, CopyOffsetDirection.Down, 2);
+        // The dialog's values, taken as the command takes them after the dialog closes.
+        var dialog = new CopyOffset_ViewModel(model) { OffsetMm = "300,0", IsDirectionDown = true, CopyCount = 2 };
+        dialog.LaunchButtonCommand.Execute(null);
+        Assert.True(dialog.IsApplyRequested);
+        var result = model.ExecuteCopyOffset(dialog.OffsetValueMm, dialog.DirectionValue, dialog.CopyCount);
 
         Assert.True(result.IsSuccess, result.Message);
         var copies = Instances(doc).Where(e => !original.Contains(e.Id)).ToList();
