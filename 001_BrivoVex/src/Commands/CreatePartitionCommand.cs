@@ -163,7 +163,7 @@ namespace BrivoVex.Commands
         {
             // This value is copied unchanged into the partition height parameter, in Revit
             // internal units.
-            var heightParam = cableTray.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM);
+            var heightParam = cableTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM);
             var height = heightParam.AsDouble();
             var trayCurve = cableTray.Location as LocationCurve;
             if (trayCurve is null)
