@@ -17,7 +17,7 @@ namespace BrivoVex.Minor.Models
         /// <summary>
         /// Placeholder support chat address, like the placeholder addresses of the view model.
         /// </summary>
-        private const string TelegramSupportUrl = "https://t.me/cabletrays_support";
+        private const string TelegramSupportUrl = "https://telegram.cabletrays-support.example/";
 
         public FeedBack_Model(Document document, UIDocument uidocument, UIApplication uiapplication)
         {
