@@ -97,7 +97,7 @@ namespace BrivoVex.Core
                     }
                     cableTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).Set(MeasureUnit.MmToFeet(height)); // высота
                     cableTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).Set(MeasureUnit.MmToFeet(width)); // ширина
-                      cableTray.get_Parameter(BuiltInParameter.FAMILY_LEVEL_PARAM).Set(levelId); // уровень
+                    cableTray.get_Parameter(BuiltInParameter.RBS_START_LEVEL_PARAM).Set(levelId); // уровень
                     cableTray.LevelOffset = MeasureUnit.MmToFeet(heightFromLevel);
                     // Committed before the command is posted, so the template already carries its
                     // size, level and offset when Create Similar copies them.
