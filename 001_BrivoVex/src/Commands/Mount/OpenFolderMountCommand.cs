@@ -21,7 +21,7 @@ internal class OpenFolderMountCommand : TelemetryExternalCommandBase
         try
         {
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string folder = Path.Combine(appData, @"Autodesk\Revit\Addins\Common\SYNONIX\Resources\Assets\Projects");
+            string folder = Path.Combine(appData, "Autodesk", "Revit", "Addins", "Common", "SYNONIX", "Resources", "Assets", "Projects");
 
             // A missing folder is reported and fails the command before Explorer is started.
             if (!Directory.Exists(folder))
