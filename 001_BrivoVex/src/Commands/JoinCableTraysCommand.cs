@@ -5,6 +5,7 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 
+using BrivoVex.Features.TrayElementPlacement.Services;
 using BrivoVex.Infrastructure;
 using BrivoVex.Infrastructure.Filters;
 using BrivoVex.Services;
@@ -145,7 +146,7 @@ namespace BrivoVex.Commands
 
                 // The order matters. The neighbours are captured and the parameters read while the
                 // pieces still exist, so they are deleted last.
-                List<BoundaryConnection> boundaries = CaptureBoundaryConnections(run, innerUnions, runGeometry);
+                List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = CaptureBoundaryConnections(run, runGeometry);
                 CableTray joinedCableTray = CreateJoinedCableTray(rDoc, cableTray, run, runGeometry);
                 SetParametersToJoinedTray(rDoc, cableTray, joinedCableTray);
                 ConnectAndDeleteOldCableTrays(rDoc, run, innerUnions, boundaries, joinedCableTray);
@@ -296,37 +297,27 @@ namespace BrivoVex.Commands
 
         /// <summary>
         /// For each of the run's outer ends, the piece connector there and the first non-logical
-        /// connector of another element joined to it (neither a piece nor an inner union). CableTrayFittingInsertionService
-        /// captures its boundaries the same way, but keeps that code private.
+        /// connector of another element joined to it, captured by CableTrayFittingInsertionService
+        /// along the run's line. Ends with no neighbour are left out.
         /// </summary>
-        private List<BoundaryConnection> CaptureBoundaryConnections(List<CableTray> run, List<FamilyInstance> innerUnions, RunGeometry runGeometry)
+        private List<CableTrayFittingInsertionService.BoundaryConnection> CaptureBoundaryConnections(List<CableTray> run, RunGeometry runGeometry)
         {
-            List<BoundaryConnection> boundaries = new List<BoundaryConnection>();
+            List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = new List<CableTrayFittingInsertionService.BoundaryConnection>();
             if (!runGeometry.TryGetRunStartEnd(run, out XYZ start, out XYZ end))
             {
                 return boundaries;
             }
 
-            HashSet<ElementId> ownIds = new HashSet<ElementId>(run.Select(ct => ct.Id).Concat(innerUnions.Select(union => union.Id)));
+            Line runLine = Line.CreateBound(start, end);
             foreach (CableTray piece in run)
             {
-                foreach (Connector conn in piece.ConnectorManager.Connectors)
+                foreach (bool isStartBoundary in new[] { true, false })
                 {
-                    XYZ point = conn.Origin.IsAlmostEqualTo(start) ? start : conn.Origin.IsAlmostEqualTo(end) ? end : null;
-                    if (point == null)
+                    CableTrayFittingInsertionService.BoundaryConnection boundary =
+                        CableTrayFittingInsertionService.CaptureBoundaryConnection(piece, runLine, isStartBoundary);
+                    if (boundary.ExternalConnector != null)
                     {
-                        continue;
-                    }
-
-                    Connector externalConnector = conn.AllRefs
-                        .Cast<Connector>()
-                        .FirstOrDefault(other => other != null &&
-                                                 other.Owner != null &&
-                                                 !ownIds.Contains(other.Owner.Id) &&
-                                                 other.ConnectorType != ConnectorType.Logical);
-                    if (externalConnector != null)
-                    {
-                        boundaries.Add(new BoundaryConnection(point, conn, externalConnector));
+                        boundaries.Add(boundary);
                     }
                 }
             }
@@ -392,20 +383,19 @@ namespace BrivoVex.Commands
         /// then the inner unions and the pieces are deleted.
         /// </summary>
         private void ConnectAndDeleteOldCableTrays(Document rDoc, List<CableTray> run, List<FamilyInstance> innerUnions,
-            List<BoundaryConnection> boundaries, CableTray joinedCableTray)
+            List<CableTrayFittingInsertionService.BoundaryConnection> boundaries, CableTray joinedCableTray)
         {
             using (Transaction subTrans = new Transaction(rDoc, "Удаление объединённых лотков"))
             {
                 subTrans.Start();
 
-                foreach (BoundaryConnection boundary in boundaries)
+                foreach (CableTrayFittingInsertionService.BoundaryConnection boundary in boundaries)
                 {
                     Connector joinedConnector = joinedCableTray.ConnectorManager.Connectors
                         .Cast<Connector>()
-                        .First(conn => conn.Origin.IsAlmostEqualTo(boundary.Point));
+                        .First(conn => conn.Origin.IsAlmostEqualTo(boundary.TrayConnector.Origin));
 
-                    boundary.PieceConnector.DisconnectFrom(boundary.ExternalConnector);
-                    boundary.ExternalConnector.ConnectTo(joinedConnector);
+                    CableTrayFittingInsertionService.ReconnectBoundary(boundary, joinedConnector);
                 }
 
                 foreach (FamilyInstance union in innerUnions)
@@ -469,20 +459,6 @@ namespace BrivoVex.Commands
             internal List<CableTray> CtIsHavePartition { get; } = new List<CableTray>();
             internal List<CableTray> CtOtherTypeOrSize { get; } = new List<CableTray>();
             internal List<CableTray> CtNotCollinear { get; } = new List<CableTray>();
-        }
-
-        private sealed class BoundaryConnection
-        {
-            internal BoundaryConnection(XYZ point, Connector pieceConnector, Connector externalConnector)
-            {
-                Point = point;
-                PieceConnector = pieceConnector;
-                ExternalConnector = externalConnector;
-            }
-
-            internal XYZ Point { get; }
-            internal Connector PieceConnector { get; }
-            internal Connector ExternalConnector { get; }
         }
 
         /// <summary>

@@ -867,7 +867,7 @@ internal sealed class CableTrayFittingInsertionService
     /// Only the first non-logical connector of another element linked at that end is kept. Empty
     /// means the tray has no connector at that point.
     /// </summary>
-    private static BoundaryConnection CaptureBoundaryConnection(CableTray tray, Line trayAxis, bool isStartBoundary)
+    internal static BoundaryConnection CaptureBoundaryConnection(CableTray tray, Line trayAxis, bool isStartBoundary)
     {
         var boundaryConnector = GetTrayConnectorAtPoint(
             tray,
@@ -968,7 +968,7 @@ internal sealed class CableTrayFittingInsertionService
     /// Does nothing when that end had no neighbour. The old link is removed before the new one so
     /// the neighbour connector is free first.
     /// </summary>
-    private static void ReconnectBoundary(BoundaryConnection boundary, Connector newTrayConnector)
+    internal static void ReconnectBoundary(BoundaryConnection boundary, Connector newTrayConnector)
     {
         if (boundary == null || boundary.ExternalConnector == null || newTrayConnector == null)
             return;
@@ -1254,7 +1254,7 @@ internal sealed class CableTrayFittingInsertionService
         }
     }
 
-    private sealed class BoundaryConnection
+    internal sealed class BoundaryConnection
     {
         public BoundaryConnection(Connector trayConnector, Connector externalConnector)
         {
