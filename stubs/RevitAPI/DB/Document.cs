@@ -240,7 +240,7 @@ public partial class Document : IDisposable
     {
         public void ApplyTo(Element element)
         {
-            if (element.LookupParameter(Name) is not null || !Categories.Contains(element.BuiltInCategory))
+            if (element is Family || element.LookupParameter(Name) is not null || !Categories.Contains(element.BuiltInCategory))
                 return;
             // Instance bindings go on the model elements of the categories, type bindings on their types.
             if (IsInstance == element is ElementType)
