@@ -189,7 +189,7 @@ namespace BrivoVex.Commands
         /// </summary>
         /// <param name="cableTray">лоток для проверки</param>
         /// <param name="utilTraceElements">элементы для проверок</param>
-        private bool isCableTrayHaveCap(Document rDoc, CableTray cableTray, List<Element> utilTraceElements)
+        internal static bool isCableTrayHaveCap(Document rDoc, CableTray cableTray, List<Element> utilTraceElements)
         {
             return Models.CableTray.GetConnectedElementsByName(rDoc, cableTray, utilTraceElements, StaticAppSettings.CABLE_TRAY_CAP_NAME).Count > 0;
         }
@@ -199,7 +199,7 @@ namespace BrivoVex.Commands
         /// </summary>
         /// <param name="cableTray">лоток для проверки</param>
         /// <param name="utilTraceElements">элементы для проверок</param>
-        private bool isCableTrayHavePartition(Document rDoc, CableTray cableTray, List<Element> utilTraceElements)
+        internal static bool isCableTrayHavePartition(Document rDoc, CableTray cableTray, List<Element> utilTraceElements)
         {
             return Models.CableTray.GetConnectedElementsByName(rDoc, cableTray, utilTraceElements, StaticAppSettings.CABLE_TRAY_PARTITION_NAME).Count > 0;
         }
@@ -412,7 +412,7 @@ namespace BrivoVex.Commands
         /// <summary>
         /// В методе устанавливаем валидные параметры для всех новых трасс, дабы при вызове Undo команды не потерялась спецификация, если введут слишком много параметров для undo транзакции
         /// </summary>
-        private void SetParametersToNewTrays(Document rDoc, CableTray cableTray, List<CableTray> cableTraysNew)
+        internal static void SetParametersToNewTrays(Document rDoc, CableTray cableTray, List<CableTray> cableTraysNew)
         {
             // The values are read from the original tray, so this must run before it is deleted.
             using (Transaction subTrans = new Transaction(rDoc, "Установка параметров"))

@@ -107,13 +107,13 @@ namespace BrivoVex.Commands
             List<CableTray> candidates = new List<CableTray>();
             foreach (CableTray cableTray in cableTrays)
             {
-                if (isCableTrayHaveCap(rDoc, cableTray, cableTrayUtilityElements))
+                if (DivideCableTraysCommand.isCableTrayHaveCap(rDoc, cableTray, cableTrayUtilityElements))
                 {
                     report.CtIsHaveCap.Add(cableTray);
                     continue;
                 }
 
-                if (isCableTrayHavePartition(rDoc, cableTray, cableTrayUtilityElements))
+                if (DivideCableTraysCommand.isCableTrayHavePartition(rDoc, cableTray, cableTrayUtilityElements))
                 {
                     report.CtIsHavePartition.Add(cableTray);
                     continue;
@@ -148,7 +148,7 @@ namespace BrivoVex.Commands
                 // pieces still exist, so they are deleted last.
                 List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = CaptureBoundaryConnections(run, runGeometry);
                 CableTray joinedCableTray = CreateJoinedCableTray(rDoc, cableTray, run, runGeometry);
-                SetParametersToJoinedTray(rDoc, cableTray, joinedCableTray);
+                DivideCableTraysCommand.SetParametersToNewTrays(rDoc, cableTray, new List<CableTray> { joinedCableTray });
                 ConnectAndDeleteOldCableTrays(rDoc, run, innerUnions, boundaries, joinedCableTray);
 
                 foreach (CableTray piece in run)
@@ -280,22 +280,6 @@ namespace BrivoVex.Commands
         }
 
         /// <summary>
-        /// Есть ли присоединенный к данному лотку элемент "Крышка"
-        /// </summary>
-        private bool isCableTrayHaveCap(Document rDoc, CableTray cableTray, List<Element> utilTraceElements)
-        {
-            return Models.CableTray.GetConnectedElementsByName(rDoc, cableTray, utilTraceElements, StaticAppSettings.CABLE_TRAY_CAP_NAME).Count > 0;
-        }
-
-        /// <summary>
-        /// Есть ли присоединенный к данному лотку элемент "Перегородка"
-        /// </summary>
-        private bool isCableTrayHavePartition(Document rDoc, CableTray cableTray, List<Element> utilTraceElements)
-        {
-            return Models.CableTray.GetConnectedElementsByName(rDoc, cableTray, utilTraceElements, StaticAppSettings.CABLE_TRAY_PARTITION_NAME).Count > 0;
-        }
-
-        /// <summary>
         /// For each of the run's outer ends, the piece connector there and the first non-logical
         /// connector of another element joined to it, captured by CableTrayFittingInsertionService
         /// along the run's line. Ends with no neighbour are left out.
@@ -352,30 +336,6 @@ namespace BrivoVex.Commands
                 subTrans.Commit();
             }
             return joinedCableTray;
-        }
-
-        /// <summary>
-        /// The parameters Divide copies, read from the first piece, so this must run before the
-        /// pieces are deleted.
-        /// </summary>
-        private void SetParametersToJoinedTray(Document rDoc, CableTray cableTray, CableTray joinedCableTray)
-        {
-            using (Transaction subTrans = new Transaction(rDoc, "Установка параметров"))
-            {
-                subTrans.Start();
-
-                ParameterManager paramManager = new ParameterManager();
-                paramManager.CopyParameterValue(cableTray, joinedCableTray, StaticAppSettings.SYNONIX_ARTICLE_PARAM);
-                paramManager.CopyParameterValue(cableTray, joinedCableTray, StaticAppSettings.SYNONIX_NAME_PARAM);
-                paramManager.CopyParameterValue(cableTray, joinedCableTray, StaticAppSettings.SYNONIX_VENDOR_PARAM);
-                paramManager.CopyParameterValue(cableTray, joinedCableTray, StaticAppSettings.SYNONIX_LEVEL_PARAM);
-                paramManager.CopyParameterValue(cableTray, joinedCableTray, StaticAppSettings.SYNONIX_MASS_PARAM);
-                paramManager.CopyParameterValue(cableTray, joinedCableTray, StaticAppSettings.ADSK_NOTE_PARAM);
-                paramManager.CopyParameterValue(cableTray, joinedCableTray, StaticAppSettings.CABLE_TRAY_PARAM_CAP_NAME);
-                paramManager.CopyParameterValue(cableTray, joinedCableTray, StaticAppSettings.CABLE_TRAY_PARAM_PARTITION_NAME);
-
-                subTrans.Commit();
-            }
         }
 
         /// <summary>
