@@ -98,12 +98,13 @@ public class TrayCommandsTests
             .Select(id => ((ReferencePoint)instance.Document.GetElement(id)!).Position).ToList();
 
     [Fact]
-    public void Define_params_writes_the_catalogue_row_on_a_matching_tray_and_the_mismatch_text_on_another()
+    public void Define_params_writes_the_catalogue_row_on_a_matching_tray_and_the_mismatch_text_on_each_other()
     {
         Project p = NewProject();
         CableTray matched = AddTray(p, 0, 3000);
         CableTray wrongSize = AddTray(p, 0, 3000, 1000);
-        p.Doc.StandInSetup(() => wrongSize.Width = 200 / MmPerFoot);
+        CableTray sameWrongSize = AddTray(p, 0, 3000, 2000);
+        p.Doc.StandInSetup(() => wrongSize.Width = sameWrongSize.Width = 200 / MmPerFoot);
 
         RunToNotification(new DefineCableTrayParamsCommand(), p);
 
@@ -115,6 +116,8 @@ public class TrayCommandsTests
         Assert.Equal("Неправильный размер", Text(wrongSize, "SYNONIX_Наименование"));
         Assert.Equal("Неправильный размер", Text(wrongSize, "SYNONIX_Артикул"));
         Assert.Null(Text(wrongSize, "SYNONIX_Производитель"));
+        // Every tray of that size is marked, not only the first of its group.
+        Assert.Equal("Неправильный размер", Text(sameWrongSize, "SYNONIX_Артикул"));
     }
 
     [Fact]

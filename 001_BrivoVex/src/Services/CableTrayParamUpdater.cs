@@ -42,12 +42,12 @@ namespace BrivoVex.Services
                 CableTrayModel mathType = FindMathType(group);
                 CableTray first = group.First();
 
-                // Only the group's first tray is kept. The relevant map is expanded back to all
-                // trays with the same key, while the unmatched list holds one tray per group.
+                // Only the group's first tray is kept in the relevant map, which is expanded back
+                // to all trays with the same key; the unmatched list takes the whole group.
                 if (mathType != null)
                     relevantTrayMap.Add(first, mathType);
                 else
-                    nonRelevant.Add(first);
+                    nonRelevant.AddRange(group);
             }
 
             SetParamsToRelevantTrays(doc, relevantTrayMap, cableTraysRevit);
