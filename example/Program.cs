@@ -248,7 +248,16 @@ internal static class Program
                 types.Add(type);
             }
             foreach (var (start, end, typeIndex) in arguments.Trays)
-                trays.Add(CableTray.Create(document, types[typeIndex].Id, Feet(start), Feet(end), level.Id));
+            {
+                CableTray tray = CableTray.Create(document, types[typeIndex].Id, Feet(start), Feet(end), level.Id);
+                // Drawn on from the free end of an earlier tray of its type: the host joins them with the type's union.
+                Connector? freeEnd = trays.Where(t => t.GetTypeId() == tray.GetTypeId())
+                    .SelectMany(t => t.ConnectorManager.Connectors.Cast<Connector>())
+                    .FirstOrDefault(c => !c.IsConnected && c.Origin.IsAlmostEqualTo(Feet(start)));
+                if (freeEnd is not null)
+                    document.Create.NewUnionFitting(freeEnd, tray.ConnectorManager.Lookup(0));
+                trays.Add(tray);
+            }
         });
 
         var selection = new UIDocument(document).Selection;
@@ -346,7 +355,8 @@ internal sealed class Arguments
           --version 2025                host version (default 2025)
           --level "NAME"[=ELEVATION]    the level, elevation in mm (default "Уровень 1"=0)
           --type "NAME"[=WxH]           a cable tray type, its trays' width x height in mm (default 100x50)
-          --tray x,y,z:x,y,z            a tray of the last --type from start to end (mm); trays are numbered 1, 2, ...
+          --tray x,y,z:x,y,z            a tray of the last --type from start to end (mm); trays are numbered 1, 2, ...;
+                                        one that starts at the free end of an earlier tray of its type is joined to it by the type's union
           --select 1,2                  the preselection (tray numbers)
           --pick 1[,2...]               a queued pick: one tray answers PickObject, PickObjects takes them all
           --point x,y,z                 a queued PickPoint answer (mm)
