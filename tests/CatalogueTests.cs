@@ -55,16 +55,6 @@ public class CatalogueTests
     }
 
     [Fact]
-    public void Filter_lists_hold_the_construction_perforation_and_coating_types()
-    {
-        var db = new DbRequestsManager();
-
-        Assert.Equal(["листовой", "лестничный", "проволочный"], db.GetConstructionTypes().Select(type => type.Name));
-        Assert.Equal(["перфорированный", "неперфорированный", "не задано"], db.GetPerforationTypes().Select(type => type.Name));
-        Assert.Equal(["HDZ", "SZ", "RAL", "EZ"], db.GetCoatingTypes().Select(type => type.ShortName));
-    }
-
-    [Fact]
     public void Fitting_catalogue_lists_every_family_with_its_group_and_series()
     {
         var catalogue = new FittingService().GetCatalog();

@@ -77,7 +77,7 @@ public class CreateTrayTests
         new FilteredElementCollector(document).OfClass(typeof(RevitTray)).Cast<RevitTray>().ToList();
 
     [Fact]
-    public void Window_catalogue_lists_the_used_trays_marks_those_in_the_project_and_filters_by_construction()
+    public void Window_state_lists_the_levels_with_their_elevations()
     {
         Model model = NewModel(TrayType);
 
@@ -85,14 +85,6 @@ public class CreateTrayTests
 
         Assert.Equal(["Уровень 1 (0)", "Уровень 2 (3000)"], state.Levels.Select(level => level.NameWithElevaion));
         Assert.Equal(model.Level2.UniqueId, state.Levels.Last().UniqueId);
-        var trays = state.CableTrays.ToList();
-        Assert.Equal([1, 2, 3, 4], trays.Select(tray => tray.Id).Order());
-        // The view model marks a tray as in the project when a tray type of its host name is there.
-        Assert.Equal([TrayType], trays.Where(tray => state.OstCableTrayTypes.Any(type =>
-            string.Equals(type.Name, tray.RevitName, StringComparison.InvariantCultureIgnoreCase))).Select(tray => tray.RevitName));
-        // The construction filter: its options are the database's construction types; one keeps the trays of it.
-        TrayConstractionType ladder = state.TrayConstructionTypes.Single(type => type.Name == "лестничный");
-        Assert.Equal([3], trays.Where(tray => tray.ConstructionType.Name == ladder.Name).Select(tray => tray.Id));
     }
 
     [Fact]

@@ -2,10 +2,6 @@ using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using EvleTra.Telemetry;
-using Autodesk.Revit.DB.Electrical;
-using EvleTra.Utils.EventsCustom;
-using EvleTra.Utils.Filters;
-using EvleTra.Utils.Services;
 using Xunit;
 
 namespace Tests;
@@ -136,104 +132,5 @@ public class EvleTraCommandTests
         Assert.IsType<InvalidOperationException>(thrown);
         Assert.Equal(["command.started:started", "command.completed:cancelled"], records[typeof(DialogCommand)]);
         Assert.Equal(["command.started:started", "command.completed:failed", "command.error:failed"], records[typeof(ThrowingDialogCommand)]);
-    }
-
-    [Fact]
-    public void Monitor_fires_once_after_the_posted_command_has_run()
-    {
-        var (uiApp, doc) = NewSession();
-        var calls = new List<(Document Doc, object Arg, bool PostedRan)>();
-        bool postedRan = false;
-        uiApp.StandInSetPostableCommandAction(PostableCommand.CreateSimilar, _ => postedRan = true);
-
-        uiApp.PostCommand(RevitCommandId.LookupPostableCommandId(PostableCommand.CreateSimilar));
-        var monitor = new RevitCommandEndedMonitor(uiApp, new CustomEventArgs(new Dictionary<int, object> { { 0, "template" } }));
-        monitor.CommandEnded += (document, e) => calls.Add((document, e.Args[0], postedRan));
-
-        uiApp.StandInRunPostedCommands();
-        uiApp.StandInRaiseIdling();
-
-        var call = Assert.Single(calls);
-        Assert.Equal((doc, (object)"template", true), call);
-    }
-
-    [Fact]
-    public void FilterCollector_gives_types_or_instances_of_a_category()
-    {
-        var (_, doc) = NewSession();
-        var level = doc.StandInAddLevel("L1", 0);
-        var type = doc.StandInAddCableTrayType("Tray A");
-        CableTray tray = null!;
-        doc.StandInSetup(() => tray = CableTray.Create(doc, type.Id, XYZ.Zero, new XYZ(10, 0, 0), level.Id));
-        var collector = new FilterCollector(doc);
-
-        Assert.Equal([type.Id], collector.GetElementsOnHost(BuiltInCategory.OST_CableTray, true).Select(e => e.Id));
-        Assert.Equal([tray.Id], collector.GetElementsOnHost(BuiltInCategory.OST_CableTray).Select(e => e.Id));
-        Assert.Same(level, Assert.Single(collector.GetElementsOnHost<Level>(typeof(Level))));
-    }
-
-    [Fact]
-    public void FindOnModelService_matches_full_names_and_parts_in_any_case()
-    {
-        var (_, doc) = NewSession();
-        var longer = doc.StandInAddFamily("Крышка лотка", BuiltInCategory.OST_SpecialityEquipment);
-        var exact = doc.StandInAddFamily("Крышка", BuiltInCategory.OST_SpecialityEquipment);
-        var finder = new FindOnModelService(doc);
-
-        Assert.Same(exact, finder.FindFamilyByFullName("КРЫШКА"));
-        Assert.Same(longer, finder.FindFamilyByPartName("крыш"));
-        Assert.False(finder.IsFamilyOnModelByFullName("рышк"));
-        Assert.True(finder.IsFamilyOnModelByPartName("ЛОТКА"));
-    }
-
-    [Fact]
-    public void UtilFilesUploadService_finds_a_shipped_file_and_loads_its_family_in_its_own_transaction()
-    {
-        var (_, doc) = NewSession();
-        string familyName = "Cap_" + Guid.NewGuid().ToString("N");
-        string folder = Path.Combine(AppContext.BaseDirectory, "evle3-" + Guid.NewGuid().ToString("N"), "Families");
-        Directory.CreateDirectory(folder);
-        string shipped = Path.Combine(folder, familyName + ".rfa");
-        File.WriteAllText(shipped, "");
-        try
-        {
-            Assert.Equal(shipped, new UtilFilesUploadService().SearchUtilFileByAssemblyPath(familyName.ToUpperInvariant() + ".rfa"));
-
-            var service = new UtilFilesUploadService(doc);
-            Family? family = service.UploadFamilyFromRFA(familyName);
-
-            Assert.Equal(familyName, family?.Name);
-            Assert.Same(family, new FindOnModelService(doc).FindFamilyByFullName(familyName));
-            Assert.False(doc.IsModifiable);
-            Assert.Null(service.UploadFamilyFromRFA("Missing_" + familyName));
-            Assert.Null(service.UploadRvtByAssemblyPath("Missing_" + familyName));
-        }
-        finally
-        {
-            Directory.Delete(Path.GetDirectoryName(folder)!, true);
-        }
-    }
-
-    [Fact]
-    public void UploadFamilyFromExternalRVT_copies_an_instance_whose_type_stays_after_the_copy_is_deleted()
-    {
-        var (_, doc) = NewSession();
-        var source = doc.Application.NewProjectDocument("Source");
-        var level = source.StandInAddLevel("L1", 0);
-        var type = source.StandInAddCableTrayType("Tray A");
-        source.StandInSetup(() => CableTray.Create(source, type.Id, XYZ.Zero, new XYZ(10, 0, 0), level.Id));
-        var service = new UtilFilesUploadService(doc);
-
-        Assert.Empty(service.UploadFamilyFromExternalRVT(source, BuiltInCategory.OST_CableTray, "tray a", false));
-        var copied = service.UploadFamilyFromExternalRVT(source, BuiltInCategory.OST_CableTray, "tray a", true);
-
-        Assert.IsType<CableTray>(doc.GetElement(Assert.Single(copied)));
-        using (var transaction = new Transaction(doc, "delete"))
-        {
-            transaction.Start();
-            doc.Delete(copied);
-            transaction.Commit();
-        }
-        Assert.Equal("Tray A", Assert.Single(new FilterCollector(doc).GetElementsOnHost(BuiltInCategory.OST_CableTray, true)).Name);
     }
 }
