@@ -12,13 +12,9 @@ public sealed class GetRevitWindowService
 {
     private readonly UIApplication? _uiApplication;
 
-    public GetRevitWindowService(ExternalCommandData commandData) : this(commandData.Application)
+    public GetRevitWindowService(ExternalCommandData commandData)
     {
-    }
-
-    public GetRevitWindowService(UIApplication? uiApplication)
-    {
-        _uiApplication = uiApplication;
+        _uiApplication = commandData.Application;
     }
 
     /// <summary>
@@ -33,27 +29,5 @@ public sealed class GetRevitWindowService
         }
 
         return HwndSource.FromHwnd(mainWindowHandle)?.RootVisual as Window;
-    }
-
-    /// <summary>
-    /// Makes the host's main window the owner of the view: its WPF window when it has one,
-    /// otherwise its Win32 handle.
-    /// </summary>
-    public void SetOwner(Window view)
-    {
-        if (_uiApplication == null || view == null)
-        {
-            return;
-        }
-
-        Window? parentWindow = Get();
-        if (parentWindow != null)
-        {
-            view.Owner = parentWindow;
-            return;
-        }
-
-        var helper = new WindowInteropHelper(view);
-        helper.Owner = _uiApplication.MainWindowHandle;
     }
 }

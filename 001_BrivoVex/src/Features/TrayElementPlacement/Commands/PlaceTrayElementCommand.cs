@@ -105,6 +105,25 @@ public sealed class PlaceTrayElementCommand : TelemetryExternalCommand
 
     private static void BindToRevitWindow(Autodesk.Revit.UI.UIApplication uiApplication, Window view)
     {
-        new EvleTra.Utils.Services.GetRevitWindowService(uiApplication).SetOwner(view);
+        if (uiApplication == null || view == null)
+        {
+            return;
+        }
+
+        var mainWindowHandle = uiApplication.MainWindowHandle;
+        if (mainWindowHandle != System.IntPtr.Zero)
+        {
+            // The WPF owner is used when Revit's main window exposes one. Otherwise the Win32
+            // handle is set as owner, so the dialog stays above Revit.
+            var parentWindow = System.Windows.Interop.HwndSource.FromHwnd(mainWindowHandle)?.RootVisual as Window;
+            if (parentWindow != null)
+            {
+                view.Owner = parentWindow;
+                return;
+            }
+        }
+
+        var helper = new System.Windows.Interop.WindowInteropHelper(view);
+        helper.Owner = mainWindowHandle;
     }
 }
