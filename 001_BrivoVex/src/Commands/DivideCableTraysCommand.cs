@@ -412,7 +412,7 @@ namespace BrivoVex.Commands
         /// <summary>
         /// В методе устанавливаем валидные параметры для всех новых трасс, дабы при вызове Undo команды не потерялась спецификация, если введут слишком много параметров для undo транзакции
         /// </summary>
-        internal static void SetParametersToNewTrays(Document rDoc, CableTray cableTray, List<CableTray> cableTraysNew)
+        private void SetParametersToNewTrays(Document rDoc, CableTray cableTray, List<CableTray> cableTraysNew)
         {
             // The values are read from the original tray, so this must run before it is deleted.
             using (Transaction subTrans = new Transaction(rDoc, "Установка параметров"))

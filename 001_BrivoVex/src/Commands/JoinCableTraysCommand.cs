@@ -5,14 +5,13 @@ using Autodesk.Revit.Exceptions;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 
+using BrivoVex.Core;
 using BrivoVex.Features.TrayElementPlacement.Services;
 using BrivoVex.Infrastructure;
 using BrivoVex.Infrastructure.Filters;
 using BrivoVex.Services;
-using BrivoVex.Settings;
 
 using EvleTra.Utils.Filters;
-using EvleTra.ParametrUtils;
 using EvleTra.Telemetry;
 
 using QuaneDex.Notifications;
@@ -28,9 +27,9 @@ namespace BrivoVex.Commands
     /// <summary>
     /// The inverse of DivideCableTraysCommand. Picked trays that are pieces of one run (joined end
     /// to end through union fittings, of one type and size, on one line, without a cap or a
-    /// partition) become one tray from the run's outer start to its outer end. The parameters are
-    /// copied, the outer neighbours are joined to the new tray, and the pieces and the unions
-    /// between them are deleted.
+    /// partition) become one tray from the run's outer start to its outer end: a copy of the first
+    /// piece, so its type, size and parameters stay. The outer neighbours are joined to the new
+    /// tray, and the pieces and the unions between them are deleted.
     /// </summary>
     [Transaction(TransactionMode.Manual)]
     [Regeneration(RegenerationOption.Manual)]
@@ -122,7 +121,6 @@ namespace BrivoVex.Commands
                 candidates.Add(cableTray);
             }
 
-            RunGeometry runGeometry = new RunGeometry(rDoc);
             HashSet<ElementId> handledIds = new HashSet<ElementId>();
             HashSet<ElementId> joinedIds = new HashSet<ElementId>();
             List<CableTray> refusedByType = new List<CableTray>();
@@ -135,7 +133,7 @@ namespace BrivoVex.Commands
                     continue;
                 }
 
-                List<CableTray> run = CollectRun(rDoc, cableTray, candidates, handledIds, runGeometry,
+                List<CableTray> run = CollectRun(rDoc, cableTray, candidates, handledIds,
                     refusedByType, refusedByLine, out List<FamilyInstance> innerUnions);
 
                 // A piece with nothing to join stays as it is.
@@ -144,12 +142,13 @@ namespace BrivoVex.Commands
                     continue;
                 }
 
-                // The order matters. The neighbours are captured and the parameters read while the
+                // The order matters. The neighbours are captured and the first piece copied while the
                 // pieces still exist, so they are deleted last.
-                List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = CaptureBoundaryConnections(run, runGeometry);
-                CableTray joinedCableTray = CreateJoinedCableTray(rDoc, cableTray, run, runGeometry);
-                DivideCableTraysCommand.SetParametersToNewTrays(rDoc, cableTray, new List<CableTray> { joinedCableTray });
-                ConnectAndDeleteOldCableTrays(rDoc, run, innerUnions, boundaries, joinedCableTray);
+                List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = CaptureBoundaryConnections(run);
+                CableTray joinedCableTray = CreateJoinedCableTray(rDoc, cableTray, run, boundaries);
+                new TrsManager(rDoc).RemoveElementsTrs(
+                    innerUnions.Select(union => union.Id).Concat(run.Select(piece => piece.Id)).ToList(),
+                    "Удаление объединённых лотков");
 
                 foreach (CableTray piece in run)
                 {
@@ -171,7 +170,7 @@ namespace BrivoVex.Commands
         /// on its line end to end. The unions that join two pieces of the run are returned as inner.
         /// </summary>
         private List<CableTray> CollectRun(Document rDoc, CableTray firstCableTray, List<CableTray> candidates,
-            HashSet<ElementId> handledIds, RunGeometry runGeometry,
+            HashSet<ElementId> handledIds,
             List<CableTray> refusedByType, List<CableTray> refusedByLine, out List<FamilyInstance> innerUnions)
         {
             ConfectionState confectionState = new ConfectionState(firstCableTray);
@@ -212,7 +211,9 @@ namespace BrivoVex.Commands
                             continue;
                         }
 
-                        if (!runGeometry.IsColinearAndConnected(current, other))
+                        Line currentLine = (current.Location as LocationCurve)?.Curve as Line;
+                        Line otherLine = (other.Location as LocationCurve)?.Curve as Line;
+                        if (currentLine == null || otherLine == null || !MountCommon.IsColinearAndConnected(currentLine, otherLine))
                         {
                             AddRefused(other, refusedByLine, refusedByType);
                             continue;
@@ -284,10 +285,10 @@ namespace BrivoVex.Commands
         /// connector of another element joined to it, captured by CableTrayFittingInsertionService
         /// along the run's line. Ends with no neighbour are left out.
         /// </summary>
-        private List<CableTrayFittingInsertionService.BoundaryConnection> CaptureBoundaryConnections(List<CableTray> run, RunGeometry runGeometry)
+        private List<CableTrayFittingInsertionService.BoundaryConnection> CaptureBoundaryConnections(List<CableTray> run)
         {
             List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = new List<CableTrayFittingInsertionService.BoundaryConnection>();
-            if (!runGeometry.TryGetRunStartEnd(run, out XYZ start, out XYZ end))
+            if (!MountCommon.TryGetGroupStartEnd(run, out XYZ start, out XYZ end, out _))
             {
                 return boundaries;
             }
@@ -310,12 +311,14 @@ namespace BrivoVex.Commands
         }
 
         /// <summary>
-        /// Copies the first piece, so the type and size stay, and lays it from the run's outer start
-        /// to its outer end in the first piece's direction.
+        /// Copies the first piece as CableTrayFittingInsertionService makes a tray segment, laid from
+        /// the run's outer start to its outer end in the first piece's direction; each outer
+        /// neighbour leaves its piece and joins the new tray's connector at the same end.
         /// </summary>
-        private CableTray CreateJoinedCableTray(Document rDoc, CableTray cableTray, List<CableTray> run, RunGeometry runGeometry)
+        private CableTray CreateJoinedCableTray(Document rDoc, CableTray cableTray, List<CableTray> run,
+            List<CableTrayFittingInsertionService.BoundaryConnection> boundaries)
         {
-            runGeometry.TryGetRunStartEnd(run, out XYZ start, out XYZ end);
+            MountCommon.TryGetGroupStartEnd(run, out XYZ start, out XYZ end, out _);
 
             Line firstLine = (cableTray.Location as LocationCurve).Curve as Line;
             if ((end - start).DotProduct(firstLine.Direction) < 0)
@@ -328,26 +331,7 @@ namespace BrivoVex.Commands
             {
                 subTrans.Start();
 
-                //копируем, чтобы учитывать его размер
-                ElementId ctId = ElementTransformUtils.CopyElement(rDoc, cableTray.Id, XYZ.Zero).First();
-                joinedCableTray = (CableTray)rDoc.GetElement(ctId);
-                (joinedCableTray.Location as LocationCurve).Curve = Line.CreateBound(start, end);
-
-                subTrans.Commit();
-            }
-            return joinedCableTray;
-        }
-
-        /// <summary>
-        /// Each outer neighbour leaves its piece and joins the new tray's connector at the same end;
-        /// then the inner unions and the pieces are deleted.
-        /// </summary>
-        private void ConnectAndDeleteOldCableTrays(Document rDoc, List<CableTray> run, List<FamilyInstance> innerUnions,
-            List<CableTrayFittingInsertionService.BoundaryConnection> boundaries, CableTray joinedCableTray)
-        {
-            using (Transaction subTrans = new Transaction(rDoc, "Удаление объединённых лотков"))
-            {
-                subTrans.Start();
+                joinedCableTray = new CableTrayFittingInsertionService(rDoc).CreateTraySegment(cableTray, start, end);
 
                 foreach (CableTrayFittingInsertionService.BoundaryConnection boundary in boundaries)
                 {
@@ -358,18 +342,9 @@ namespace BrivoVex.Commands
                     CableTrayFittingInsertionService.ReconnectBoundary(boundary, joinedConnector);
                 }
 
-                foreach (FamilyInstance union in innerUnions)
-                {
-                    rDoc.Delete(union.Id);
-                }
-
-                foreach (CableTray piece in run)
-                {
-                    rDoc.Delete(piece.Id);
-                }
-
                 subTrans.Commit();
             }
+            return joinedCableTray;
         }
 
         private void ShowReportInfo(JoinReport report)
@@ -419,28 +394,6 @@ namespace BrivoVex.Commands
             internal List<CableTray> CtIsHavePartition { get; } = new List<CableTray>();
             internal List<CableTray> CtOtherTypeOrSize { get; } = new List<CableTray>();
             internal List<CableTray> CtNotCollinear { get; } = new List<CableTray>();
-        }
-
-        /// <summary>
-        /// MountCommon keeps its collinearity helpers protected; this gives the command their answers.
-        /// </summary>
-        private sealed class RunGeometry : MountCommon
-        {
-            internal RunGeometry(Document rDoc) : base(rDoc, null)
-            {
-            }
-
-            internal bool IsColinearAndConnected(CableTray cableTray, CableTray other)
-            {
-                Line line1 = (cableTray.Location as LocationCurve)?.Curve as Line;
-                Line line2 = (other.Location as LocationCurve)?.Curve as Line;
-                return line1 != null && line2 != null && IsColinearAndConnected(line1, line2);
-            }
-
-            internal bool TryGetRunStartEnd(List<CableTray> run, out XYZ start, out XYZ end)
-            {
-                return TryGetGroupStartEnd(run, out start, out end, out _);
-            }
         }
     }
 }

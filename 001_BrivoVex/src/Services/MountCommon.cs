@@ -175,7 +175,7 @@ namespace BrivoVex.Services
             }
         }
 
-        protected bool IsColinearAndConnected(Line a, Line b)
+        internal static bool IsColinearAndConnected(Line a, Line b)
         {
             XYZ dirA = a.Direction.Normalize();
             XYZ dirB = b.Direction.Normalize();
@@ -199,7 +199,7 @@ namespace BrivoVex.Services
         /// collinear run these are its two outer ends. Returns false when no tray has a line
         /// location or when all points coincide.
         /// </summary>
-        protected bool TryGetGroupStartEnd(List<CableTray> group, out XYZ start, out XYZ end, out XYZ direction)
+        internal static bool TryGetGroupStartEnd(List<CableTray> group, out XYZ start, out XYZ end, out XYZ direction)
         {
             var points = new List<XYZ>();
             foreach (var tray in group)

@@ -821,7 +821,7 @@ internal sealed class CableTrayFittingInsertionService
         return new SplitTraySegments(startSegment, endSegment, outerStart, innerStart, innerEnd, outerEnd);
     }
 
-    private CableTray CreateTraySegment(CableTray sourceTray, XYZ startPoint, XYZ endPoint)
+    internal CableTray CreateTraySegment(CableTray sourceTray, XYZ startPoint, XYZ endPoint)
     {
         if (sourceTray == null || startPoint == null || endPoint == null)
             return null;
