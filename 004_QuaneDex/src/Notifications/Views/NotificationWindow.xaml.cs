@@ -32,13 +32,12 @@ public partial class NotificationWindow
             NotificationType.Info => "NotificationIcon_Info",
             NotificationType.Success => "NotificationIcon_Success",
             NotificationType.Error => "NotificationIcon_Error",
-            NotificationType.Warning => "NotificationIcon_Warning",
             _ => "NotificationIcon_Info"
         };
 
         this.TitleText.Text = string.IsNullOrWhiteSpace(title) ? type switch
         {
-            NotificationType.Info or NotificationType.Warning => "Внимание",
+            NotificationType.Info => "Внимание",
             NotificationType.Success => "Успешно",
             NotificationType.Error => "Ошибка",
             _ => "Уведомление"
@@ -53,7 +52,6 @@ public partial class NotificationWindow
             NotificationType.Info => new SolidColorBrush(Color.FromArgb(25, 0, 120, 215)),
             NotificationType.Success => new SolidColorBrush(Color.FromArgb(25, 0, 150, 0)),
             NotificationType.Error => new SolidColorBrush(Color.FromArgb(25, 200, 50, 50)),
-            NotificationType.Warning => new SolidColorBrush(Color.FromArgb(25, 230, 160, 0)),
             _ => new SolidColorBrush(Color.FromArgb(25, 150, 150, 150))
         };
 
