@@ -1,14 +1,14 @@
 namespace BrivoVex.Minor.Models
 {
     /// <summary>
-    /// Outcome of one copy-with-offset run. Message is never null.
+    /// Outcome of one copy-with-offset run.
     /// </summary>
     public sealed class CopyOffsetResult
     {
         private CopyOffsetResult(bool isSuccess, string message)
         {
             IsSuccess = isSuccess;
-            Message = message ?? string.Empty;
+            Message = message;
         }
 
         public bool IsSuccess { get; }

@@ -8,14 +8,13 @@ using System.Text;
 namespace BrivoVex.Minor.Models
 {
     /// <summary>
-    /// Обратная связь: текст письма и его передача почтовой программе или веб-почте.
-    /// No mail server is configured anywhere, so the letter is never sent from here: the user's
-    /// mail program or webmail opens with it filled in, and the user sends it.
+    /// Feedback: the letter's text, opened filled in in the user's mail program or webmail, and
+    /// the support chat.
     /// </summary>
     public class FeedBack_Model
     {
         /// <summary>
-        /// Placeholder support chat address, like the placeholder addresses of the view model.
+        /// Support chat address.
         /// </summary>
         private const string TelegramSupportUrl = "https://telegram.cabletrays-support.example/";
 

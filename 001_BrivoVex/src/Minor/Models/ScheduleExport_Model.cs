@@ -91,7 +91,7 @@ namespace BrivoVex.Minor.Models
         }
 
         /// <summary>
-        /// Project number and the number of the latest revision (0 without revisions).
+        /// Project number and the count of the project's revisions (0 without revisions).
         /// </summary>
         public (string Code, int Revision) GetProjectInfo()
         {
@@ -209,8 +209,8 @@ namespace BrivoVex.Minor.Models
     {
         public ScheduleExportData(DataTable table, IReadOnlyList<string> columnOrder)
         {
-            Table = table ?? throw new ArgumentNullException(nameof(table));
-            ColumnOrder = columnOrder ?? Array.Empty<string>();
+            Table = table;
+            ColumnOrder = columnOrder;
         }
 
         public DataTable Table { get; }
