@@ -28,12 +28,6 @@ public partial class UIControlledApplication
     /// <summary>Stand-in record: every panel created, in order (RibbonPanel.TabName names its tab).</summary>
     public IReadOnlyList<RibbonPanel> StandInPanels => _panels;
 
-    public event EventHandler<IdlingEventArgs> Idling
-    {
-        add => Application.IdlingHandlers.Add(value);
-        remove => Application.IdlingHandlers.Remove(value);
-    }
-
     public void CreateRibbonTab(string tabName)
     {
         if (string.IsNullOrWhiteSpace(tabName))
@@ -42,8 +36,6 @@ public partial class UIControlledApplication
             throw new Autodesk.Revit.Exceptions.ArgumentException($"Tab '{tabName}' already exists.");
         _tabs.Add(tabName);
     }
-
-    public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
 
     public RibbonPanel CreateRibbonPanel(string tabName, string panelName)
     {
@@ -55,8 +47,6 @@ public partial class UIControlledApplication
         _panels.Add(panel);
         return panel;
     }
-
-    public List<RibbonPanel> GetRibbonPanels() => GetRibbonPanels("Add-Ins");
 
     public List<RibbonPanel> GetRibbonPanels(string tabName)
     {
@@ -90,8 +80,6 @@ public partial class UIApplication
         Application.ActiveDocument = document;
         return new UIDocument(document);
     }
-
-    public bool CanPostCommand(RevitCommandId commandId) => commandId is not null;
 
     public void PostCommand(RevitCommandId commandId)
     {
@@ -168,15 +156,6 @@ public partial class UIDocument
 
     public Document Document { get; }
     public Autodesk.Revit.UI.Selection.Selection Selection => new(Document);
-    public View? ActiveView
-    {
-        get => Document.ActiveView;
-        set => Document.ActiveView = value;
-    }
-
-    public void RefreshActiveView() { }
-    public void ShowElements(ElementId elementId) { }
-    public void ShowElements(ICollection<ElementId> elementIds) { }
 }
 
 public partial class RevitCommandId
@@ -184,15 +163,10 @@ public partial class RevitCommandId
     private RevitCommandId(string name, PostableCommand? postable) { Name = name; Postable = postable; }
 
     public string Name { get; }
-    public int Id => Postable is { } p ? (int)p : -1;
     internal PostableCommand? Postable { get; }
 
     public static RevitCommandId LookupPostableCommandId(PostableCommand postableCommand) =>
         new("ID_" + postableCommand.ToString().ToUpperInvariant(), postableCommand);
-
-    public static RevitCommandId? LookupCommandId(string name) =>
-        Enum.GetValues<PostableCommand>().Where(p => "ID_" + p.ToString().ToUpperInvariant() == name)
-            .Select(p => new RevitCommandId(name, p)).FirstOrDefault();
 
     public override bool Equals(object? obj) => obj is RevitCommandId other && other.Name == Name;
     public override int GetHashCode() => Name.GetHashCode();
@@ -200,6 +174,5 @@ public partial class RevitCommandId
 
 public enum PostableCommand
 {
-    CableTray,
     CreateSimilar,
 }

@@ -16,10 +16,7 @@ public interface IExternalCommand
     Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
 }
 
-public interface IExternalCommandAvailability
-{
-    bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
-}
+public interface IExternalCommandAvailability { }
 
 public partial class ExternalCommandData
 {
@@ -27,14 +24,9 @@ public partial class ExternalCommandData
     public ExternalCommandData(UIApplication application) { Application = application; }
 
     public UIApplication Application { get; set; }
-    public View? View => Application.ActiveUIDocument?.ActiveView;
-    public IDictionary<string, string> JournalData { get; set; } = new Dictionary<string, string>();
 }
 
-public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8, CommandLink1 = 1001, CommandLink2 = 1002, CommandLink3 = 1003, CommandLink4 = 1004 }
-
-[Flags]
-public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+public enum TaskDialogResult { Close = 8 }
 
 public partial class TaskDialog
 {
@@ -49,15 +41,6 @@ public partial class TaskDialog
     public static TaskDialogResult Show(string title, string mainInstruction)
     {
         Record(title, mainInstruction);
-        return TaskDialogResult.Close;
-    }
-
-    public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
-    {
-        Record(title, mainInstruction);
-        // The first offered button of Ok / Yes / Close answers, as a user confirming would.
-        if (buttons.HasFlag(TaskDialogCommonButtons.Ok)) return TaskDialogResult.Ok;
-        if (buttons.HasFlag(TaskDialogCommonButtons.Yes)) return TaskDialogResult.Yes;
         return TaskDialogResult.Close;
     }
 

@@ -1,8 +1,4 @@
 // Stands in for the host's API (Autodesk.Revit.UI.Events): not the host's own code.
 namespace Autodesk.Revit.UI.Events;
 
-public partial class IdlingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs
-{
-    internal bool RaiseWithoutDelay;
-    public void SetRaiseWithoutDelay() => RaiseWithoutDelay = true;
-}
+public partial class IdlingEventArgs : Autodesk.Revit.DB.Events.RevitAPIEventArgs { }

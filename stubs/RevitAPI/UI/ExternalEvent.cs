@@ -1,7 +1,7 @@
 // Stands in for the host's API (ExternalEvent): a raised event waits in a queue until the host stand-in runs it.
 namespace Autodesk.Revit.UI;
 
-public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
+public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2 }
 
 public interface IExternalEventHandler
 {
@@ -19,8 +19,6 @@ public partial class ExternalEvent : IDisposable
 
     public static ExternalEvent Create(IExternalEventHandler handler) =>
         new(handler ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("handler"));
-
-    public bool IsPending { get { lock (Raised) return Raised.Contains(this); } }
 
     public ExternalEventRequest Raise()
     {

@@ -3,8 +3,6 @@ using System.Windows.Media;
 
 namespace Autodesk.Revit.UI;
 
-public enum RibbonItemType { PushButton = 0, PulldownButton = 1, SplitButton = 2, ToggleButton = 3, RadioButtonGroup = 4, ComboBox = 5, TextBox = 6, ComboBoxMember = 7, SplitButtonMember = 8 }
-
 public abstract partial class RibbonItemData
 {
     protected RibbonItemData(string name) { Name = name; }
@@ -14,7 +12,6 @@ public abstract partial class RibbonItemData
     // Images are kept in untyped fields so that a type holding none does not need the UI framework loaded.
     private object? _toolTipImage;
     public ImageSource? ToolTipImage { get => (ImageSource?)_toolTipImage; set => _toolTipImage = value; }
-    internal object? ToolTipImageRaw => _toolTipImage;
 }
 
 public abstract partial class ButtonData : RibbonItemData
@@ -24,8 +21,6 @@ public abstract partial class ButtonData : RibbonItemData
     private object? _image, _largeImage;
     public ImageSource? Image { get => (ImageSource?)_image; set => _image = value; }
     public ImageSource? LargeImage { get => (ImageSource?)_largeImage; set => _largeImage = value; }
-    internal object? ImageRaw => _image;
-    internal object? LargeImageRaw => _largeImage;
 }
 
 public partial class PushButtonData : ButtonData
@@ -50,19 +45,13 @@ public abstract partial class RibbonItem
         Name = data.Name;
         ToolTip = data.ToolTip;
         LongDescription = data.LongDescription;
-        _toolTipImage = data.ToolTipImageRaw;
         Panel = panel;
         _adWindowsItem = new Autodesk.Windows.RibbonButton { Id = data.Name, Text = (data as ButtonData)?.Text };
     }
 
     public string Name { get; }
-    public abstract RibbonItemType ItemType { get; }
     public string? ToolTip { get; set; }
     public string? LongDescription { get; set; }
-    private object? _toolTipImage;
-    public ImageSource? ToolTipImage { get => (ImageSource?)_toolTipImage; set => _toolTipImage = value; }
-    public bool Enabled { get; set; } = true;
-    public bool Visible { get; set; } = true;
 
     /// <summary>Stand-in record: the panel the item was added to.</summary>
     public RibbonPanel Panel { get; }
@@ -76,14 +65,9 @@ public abstract partial class RibbonButton : RibbonItem
     private protected RibbonButton(ButtonData data, RibbonPanel panel) : base(data, panel)
     {
         ItemText = data.Text;
-        _image = data.ImageRaw;
-        _largeImage = data.LargeImageRaw;
     }
 
     public string ItemText { get; set; }
-    private object? _image, _largeImage;
-    public ImageSource? Image { get => (ImageSource?)_image; set => _image = value; }
-    public ImageSource? LargeImage { get => (ImageSource?)_largeImage; set => _largeImage = value; }
 }
 
 public partial class PushButton : RibbonButton
@@ -95,7 +79,6 @@ public partial class PushButton : RibbonButton
         AvailabilityClassName = data.AvailabilityClassName;
     }
 
-    public override RibbonItemType ItemType => RibbonItemType.PushButton;
     public string AssemblyName { get; }
     public string ClassName { get; }
     public string? AvailabilityClassName { get; set; }
@@ -116,8 +99,6 @@ public partial class RibbonPanel
 
     public string Name { get; }
     public string Title { get; set; }
-    public bool Enabled { get; set; } = true;
-    public bool Visible { get; set; } = true;
 
     /// <summary>Stand-in record: the tab that holds the panel.</summary>
     public string TabName { get; }

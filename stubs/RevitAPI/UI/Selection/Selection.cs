@@ -3,10 +3,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI.Selection;
 
-public enum ObjectType { Nothing = 0, Element = 1, PointOnElement = 2, Edge = 3, Face = 4, LinkedElement = 5, Subelement = 6 }
-
-[Flags]
-public enum ObjectSnapTypes { None = 0, Endpoints = 1, Midpoints = 2, Nearest = 4, WorkPlaneGrid = 8, Intersections = 16, Centers = 32, Perpendicular = 64, Tangents = 128, Quadrants = 256, Points = 512, CentersOfGravity = 1024 }
+public enum ObjectType { Element = 1, PointOnElement = 2 }
 
 public interface ISelectionFilter
 {
@@ -22,7 +19,6 @@ public partial class Selection : IDisposable
 
     private Queue<object> Queue => _document.PickQueue;
 
-    public bool IsValidObject => _document.IsValidObject;
     public void Dispose() { }
 
     public ICollection<ElementId> GetElementIds() =>
@@ -33,12 +29,6 @@ public partial class Selection : IDisposable
         _document.SelectedIds.Clear();
         _document.SelectedIds.AddRange(elementIds);
     }
-
-    public IList<Reference> GetReferences() => GetElementIds().Select(id => new Reference(_document.GetElement(id)!)).ToList();
-
-    public Reference PickObject(ObjectType objectType) => PickObject(objectType, null, "");
-    public Reference PickObject(ObjectType objectType, string statusPrompt) => PickObject(objectType, null, statusPrompt);
-    public Reference PickObject(ObjectType objectType, ISelectionFilter selectionFilter) => PickObject(objectType, selectionFilter, "");
 
     public Reference PickObject(ObjectType objectType, ISelectionFilter? selectionFilter, string statusPrompt)
     {
@@ -58,10 +48,6 @@ public partial class Selection : IDisposable
         }
     }
 
-    public IList<Reference> PickObjects(ObjectType objectType) => PickObjects(objectType, null, "");
-    public IList<Reference> PickObjects(ObjectType objectType, string statusPrompt) => PickObjects(objectType, null, statusPrompt);
-    public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter selectionFilter) => PickObjects(objectType, selectionFilter, "");
-
     public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter? selectionFilter, string statusPrompt)
     {
         var answer = Next<StandInPick>();
@@ -71,16 +57,8 @@ public partial class Selection : IDisposable
             .ToList();
     }
 
-    public IList<Reference> PickObjects(ObjectType objectType, ISelectionFilter? selectionFilter, string statusPrompt, IList<Reference> pPreSelected) =>
-        PickObjects(objectType, selectionFilter, statusPrompt);
-
-    public IList<Element> PickElementsByRectangle(ISelectionFilter? selectionFilter, string statusPrompt) =>
-        PickObjects(ObjectType.Element, selectionFilter, statusPrompt).Select(r => _document.GetElement(r.ElementId)!).ToList();
-
     public XYZ PickPoint() => PickPoint("");
     public XYZ PickPoint(string statusPrompt) => Next<XYZ>();
-    public XYZ PickPoint(ObjectSnapTypes snapSettings) => Next<XYZ>();
-    public XYZ PickPoint(ObjectSnapTypes snapSettings, string statusPrompt) => Next<XYZ>();
 
     // ---- stand-in setup API (fills the pick queue shared by every Selection of the document) ----
 
@@ -95,9 +73,6 @@ public partial class Selection : IDisposable
 
     /// <summary>Stand-in setup API: the next pick of any kind is cancelled, as the user pressing Esc.</summary>
     public void StandInQueueCancel() => Queue.Enqueue(Cancel.Instance);
-
-    /// <summary>Stand-in record: the answers not consumed yet.</summary>
-    public int StandInQueuedCount => Queue.Count;
 
     private T Next<T>() where T : class
     {
