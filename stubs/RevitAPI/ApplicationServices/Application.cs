@@ -10,10 +10,6 @@ public partial class Application
     public Application(string versionNumber = "2025") { VersionNumber = versionNumber; }
 
     public string VersionNumber { get; }
-    public string VersionName => "Autodesk Revit " + VersionNumber;
-    public string Language => "English_USA";
-    public string Username { get; set; } = Environment.UserName;
-    public double ShortCurveTolerance => Line.ShortCurveTolerance;
     public DocumentSet Documents { get; } = new();
 
     public event EventHandler<DocumentChangedEventArgs>? DocumentChanged;
@@ -86,8 +82,6 @@ public partial class ControlledApplication
 
     internal Application Application { get; }
     public string VersionNumber => Application.VersionNumber;
-    public string VersionName => Application.VersionName;
-    public string Language => Application.Language;
 
     public event EventHandler<DocumentChangedEventArgs>? DocumentChanged
     {

@@ -34,11 +34,6 @@ public partial class InvalidOperationException : ApplicationException
     public InvalidOperationException(string message) : base(message) { }
 }
 
-public partial class InvalidObjectException : InvalidOperationException
-{
-    public InvalidObjectException(string message) : base(message) { }
-}
-
 public partial class ModificationOutsideTransactionException : InvalidOperationException
 {
     public ModificationOutsideTransactionException(string message) : base(message) { }
