@@ -17,11 +17,6 @@ public abstract partial class TriggerBase : DependencyObject
 [AttributeUsage(AttributeTargets.Class | AttributeTargets.Property, AllowMultiple = true)]
 public sealed partial class DefaultTriggerAttribute : Attribute
 {
-    public DefaultTriggerAttribute(Type targetType, Type triggerType, object parameter)
-        : this(targetType, triggerType, new[] { parameter })
-    {
-    }
-
     public DefaultTriggerAttribute(Type targetType, Type triggerType, params object[] parameters)
     {
         if (!typeof(TriggerBase).IsAssignableFrom(triggerType))
