@@ -3,9 +3,8 @@ using System.Collections;
 
 namespace Autodesk.Revit.DB;
 
-public enum ConnectorType { Invalid = 0, End = 1, Curve = 2, Physical = 3, Reference = 4, EndSurface = 17, Logical = 64, MasterSurface = 128, NodeReference = 256, AnyEnd = 129 }
-public enum Domain { Undefined = 0, DomainHvac = 1, DomainElectrical = 2, DomainPiping = 3, DomainCableTrayConduit = 4 }
-public enum ConnectorProfileType { Invalid = -1, Round = 0, Rectangular = 1, Oval = 2 }
+public enum ConnectorType { End = 1, Curve = 2, Reference = 4, Logical = 64 }
+public enum Domain { Undefined = 0, DomainHvac = 1, DomainPiping = 3, DomainCableTrayConduit = 4 }
 
 /// <summary>One connector of an element; where it is comes from its owner (a curve end or the instance's placement).</summary>
 public partial class Connector
@@ -27,13 +26,6 @@ public partial class Connector
     public bool IsValidObject => Owner.IsValidObject;
     public Domain Domain { get; }
     public ConnectorType ConnectorType { get; }
-    public ConnectorProfileType Shape { get; internal set; } = ConnectorProfileType.Rectangular;
-    public ConnectorManager ConnectorManager => Owner switch
-    {
-        MEPCurve curve => curve.ConnectorManager,
-        FamilyInstance instance => instance.MEPModel!.ConnectorManager!,
-        _ => null!
-    };
 
     public Transform CoordinateSystem => _frame();
 
@@ -65,15 +57,11 @@ public partial class Connector
         set => HeightOverride = value;
     }
 
-    public double Radius { get; set; }
     internal double? WidthOverride, HeightOverride;
 
     public bool IsConnected => _refs.Count > 0;
     public ConnectorSet AllRefs => new(_refs);
-    public MEPSystem? MEPSystem => null;
     public bool IsConnectedTo(Connector connector) => _refs.Contains(connector);
-    public double Angle => 0;
-    public string Description { get; internal set; } = "";
 
     public void ConnectTo(Connector connector)
     {
@@ -121,24 +109,9 @@ public partial class Connector
 public partial class ConnectorSet : IEnumerable
 {
     private readonly List<Connector> _items;
-    public ConnectorSet() { _items = new(); }
     internal ConnectorSet(IEnumerable<Connector> items) { _items = items.ToList(); }
     public int Size => _items.Count;
-    public bool IsEmpty => _items.Count == 0;
-    public bool Contains(Connector item) => _items.Contains(item);
-    public bool Insert(Connector item) { if (_items.Contains(item)) return false; _items.Add(item); return true; }
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    public ConnectorSetIterator ForwardIterator() => new(_items);
-}
-
-public partial class ConnectorSetIterator : IEnumerator
-{
-    private readonly List<Connector> _items;
-    private int _index = -1;
-    internal ConnectorSetIterator(List<Connector> items) { _items = items; }
-    public object Current => _items[_index];
-    public bool MoveNext() => ++_index < _items.Count;
-    public void Reset() => _index = -1;
 }
 
 public partial class ConnectorManager
@@ -148,7 +121,6 @@ public partial class ConnectorManager
 
     public Element Owner { get; }
     public ConnectorSet Connectors => new(_connectors());
-    public ConnectorSet UnusedConnectors => new(_connectors().Where(c => !c.IsConnected));
     public Connector Lookup(int index) => _connectors().FirstOrDefault(c => c.Id == index)
         ?? throw new Autodesk.Revit.Exceptions.ArgumentException("No connector with that index.");
 }
@@ -158,7 +130,6 @@ public abstract partial class MEPModel
     private protected MEPModel(FamilyInstance owner) { Owner = owner; }
     internal FamilyInstance Owner { get; }
     public ConnectorManager? ConnectorManager => Owner.Connectors.Count == 0 ? null : new ConnectorManager(Owner, () => Owner.Connectors);
-    public ElementSet? ElectricalSystems => null;
 }
 
 /// <summary>The MEP model of an instance that is not a fitting.</summary>
@@ -297,7 +268,7 @@ public abstract partial class MEPCurve : Element
     }
 }
 
-public enum FamilyPlacementType { Invalid = -1, OneLevelBased = 0, OneLevelBasedHosted = 1, TwoLevelsBased = 2, ViewBased = 3, WorkPlaneBased = 4, CurveBased = 5, CurveBasedDetail = 6, CurveDrivenStructural = 7, Adaptive = 8 }
+public enum FamilyPlacementType { OneLevelBased = 0, OneLevelBasedHosted = 1, WorkPlaneBased = 4, Adaptive = 8 }
 
 public partial class FamilyInstance : Element
 {
@@ -305,7 +276,6 @@ public partial class FamilyInstance : Element
     private Transform _basis = Transform.Identity; // orientation only, origin unused
     private List<Connector> _connectors = new();
     private List<Transform> _connectorFrames = new(); // in the instance's own coordinates
-    private bool _facingFlipped, _handFlipped, _mirrored;
 
     public override Location? Location => _location;
     public FamilySymbol Symbol
@@ -315,9 +285,6 @@ public partial class FamilyInstance : Element
     }
 
     public Element? Host => Document.GetElement(HostId);
-    public FamilyInstance? SuperComponent => Document.GetElement(SuperComponentId) as FamilyInstance;
-    public ICollection<ElementId> GetSubComponentIds() =>
-        Document.Elements.Values.OfType<FamilyInstance>().Where(i => i.SuperComponentId == Id).Select(i => i.Id).ToList();
 
     public Autodesk.Revit.DB.Structure.StructuralType StructuralType { get; internal set; }
 
@@ -325,35 +292,11 @@ public partial class FamilyInstance : Element
         ? new Autodesk.Revit.DB.Mechanical.MechanicalFitting(this)
         : _connectors.Count > 0 ? new GenericMEPModel(this) : null;
 
-    public XYZ FacingOrientation => _basis.BasisY;
-    public XYZ HandOrientation => _basis.BasisX;
-    public bool FacingFlipped => _facingFlipped;
-    public bool HandFlipped => _handFlipped;
-    public bool Mirrored => _mirrored;
-    public bool CanFlipFacing => true;
-    public bool CanFlipHand => true;
-
-    public bool flipFacing()
-    {
-        Orient(new Transform(_basis) { BasisY = _basis.BasisY.Negate() });
-        SetFlag(ref _facingFlipped, v => _facingFlipped = v);
-        return true;
-    }
-
-    public bool flipHand()
-    {
-        Orient(new Transform(_basis) { BasisX = _basis.BasisX.Negate() });
-        SetFlag(ref _handFlipped, v => _handFlipped = v);
-        return true;
-    }
-
     public Transform GetTransform()
     {
         var t = new Transform(_basis) { Origin = _location?.Point ?? XYZ.Zero };
         return t;
     }
-
-    public Transform GetTotalTransform() => GetTransform();
 
     internal ElementId HostId { get; set; } = ElementId.InvalidElementId;
     internal ElementId SuperComponentId { get; set; } = ElementId.InvalidElementId;
@@ -423,20 +366,10 @@ public partial class FamilyInstance : Element
         _basis = new Transform(basis) { Origin = XYZ.Zero };
     }
 
-    private void SetFlag(ref bool flag, Action<bool> set)
-    {
-        var old = flag;
-        Modify(() => set(old));
-        set(!old);
-    }
-
     internal void Mirror(Transform reflection)
     {
         Orient(new Transform(reflection.Multiply(_basis)) { Origin = XYZ.Zero });
         _location!.Set(reflection.OfPoint(_location.Point), _location.Rotation);
-        var old = _mirrored;
-        Modify(() => _mirrored = old);
-        _mirrored = !old;
     }
 
     internal override void OnRotated(Transform transform) =>

@@ -20,12 +20,6 @@ public partial class Document
     public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, StructuralType structuralType) =>
         Place(symbol, location, Transform.Identity, LevelOf(host), host?.Id ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("host"), structuralType);
 
-    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, Element host, Level level, StructuralType structuralType) =>
-        Place(symbol, location, Transform.Identity, level.Id, host.Id, structuralType);
-
-    public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, XYZ referenceDirection, Element host, StructuralType structuralType) =>
-        Place(symbol, location, Basis(referenceDirection, XYZ.BasisZ), LevelOf(host), host.Id, structuralType);
-
     /// <summary>Face-based placement: only work-plane-based families can be placed on a reference.</summary>
     public FamilyInstance NewFamilyInstance(Reference reference, XYZ location, XYZ referenceDirection, FamilySymbol symbol)
     {
@@ -35,9 +29,6 @@ public partial class Document
             ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The reference is not in the document.");
         return Place(symbol, location, Basis(referenceDirection, XYZ.BasisZ), LevelOf(host), host.Id, StructuralType.NonStructural);
     }
-
-    public FamilyInstance NewFamilyInstance(Line line, FamilySymbol symbol, Level level, StructuralType structuralType) =>
-        Place(symbol, line.GetEndPoint(0), Basis(line.Direction, XYZ.BasisZ), level.Id, ElementId.InvalidElementId, structuralType);
 
     /// <summary>Joins two curve ends with the union fitting of the first curve's type.</summary>
     public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)

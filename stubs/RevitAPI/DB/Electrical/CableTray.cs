@@ -50,8 +50,6 @@ public partial class CableTraySizes : Element
 
     public static CableTraySizes GetCableTraySizes(Document document) => document.Elements.Values.OfType<CableTraySizes>().First();
 
-    public int Count => _sizes.Count;
-
     public void AddSize(MEPSize size)
     {
         if (_sizes.Any(s => Math.Abs(s.NominalDiameter - size.NominalDiameter) < 1e-9))
@@ -61,15 +59,6 @@ public partial class CableTraySizes : Element
         _sizes.Add(size);
         _sizes.Sort((a, b) => a.NominalDiameter.CompareTo(b.NominalDiameter));
     }
-
-    public void RemoveSize(double nominalDiameter)
-    {
-        var old = _sizes.ToList();
-        Modify(() => _sizes = old);
-        _sizes.RemoveAll(s => Math.Abs(s.NominalDiameter - nominalDiameter) < 1e-9);
-    }
-
-    public bool Contains(MEPSize size) => _sizes.Any(s => Math.Abs(s.NominalDiameter - size.NominalDiameter) < 1e-9);
 
     public CableTraySizeIterator GetCableTraySizesIterator() => new(_sizes.ToList());
 

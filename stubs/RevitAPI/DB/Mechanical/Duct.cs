@@ -3,8 +3,6 @@ namespace Autodesk.Revit.DB.Mechanical;
 
 public partial class DuctType : MEPCurveType { }
 
-public partial class MechanicalSystemType : ElementType { }
-
 public partial class Duct : MEPCurve
 {
     public static Duct Create(Document document, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint)
@@ -31,5 +29,4 @@ public partial class Duct : MEPCurve
 public partial class MechanicalFitting : MEPModel
 {
     internal MechanicalFitting(FamilyInstance owner) : base(owner) { }
-    public PartType PartType => Owner.Symbol.Family.PartType;
 }

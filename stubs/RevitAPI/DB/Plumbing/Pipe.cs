@@ -3,8 +3,6 @@ namespace Autodesk.Revit.DB.Plumbing;
 
 public partial class PipeType : MEPCurveType { }
 
-public partial class PipingSystemType : ElementType { }
-
 public partial class Pipe : MEPCurve
 {
     public static Pipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint)
