@@ -38,7 +38,6 @@ public partial class Document : IDisposable
     public bool IsFamilyDocument { get; }
     public bool IsValidObject { get; private set; } = true;
     public bool IsModifiable => OpenScopes.OfType<Transaction>().Any();
-    public bool IsReadOnly => false;
     public Creation.Document Create { get; }
     public View? ActiveView { get; internal set; }
     public ProjectInfo? ProjectInformation { get; private set; }
@@ -59,8 +58,6 @@ public partial class Document : IDisposable
         contents?.Build(family);
         return true;
     }
-
-    public bool LoadFamily(string filename) => LoadFamily(filename, out _);
 
     // What the user interface keeps per document: the selection and the queued answers to picks.
     internal readonly List<ElementId> SelectedIds = new();
@@ -91,8 +88,6 @@ public partial class Document : IDisposable
     }
 
     public void Regenerate() { }
-
-    public bool Close() => Close(true);
 
     public bool Close(bool saveModified)
     {
@@ -163,7 +158,7 @@ public partial class Document : IDisposable
         Journal.RemoveRange(fromIndex, Journal.Count - fromIndex);
     }
 
-    internal void RaiseChanged(List<Change> changes, string transactionName)
+    internal void RaiseChanged(List<Change> changes)
     {
         var added = changes.Where(c => c.Kind == ChangeKind.Added).Select(c => c.Id).Distinct().ToList();
         var deleted = changes.Where(c => c.Kind == ChangeKind.Deleted).Select(c => c.Id).Distinct().ToList();
@@ -175,7 +170,7 @@ public partial class Document : IDisposable
             .Where(id => !added.Contains(id) && !deleted.Contains(id) && !both.Contains(id)).Distinct().ToList();
         if (added.Count + deleted.Count + modified.Count == 0)
             return;
-        Application.RaiseDocumentChanged(new DocumentChangedEventArgs(this, added, modified, deleted, transactionName));
+        Application.RaiseDocumentChanged(new DocumentChangedEventArgs(this, added, modified, deleted));
     }
 
     /// <summary>Stand-in setup API: a level at that elevation (feet).</summary>

@@ -7,20 +7,17 @@ public partial class DocumentChangedEventArgs : RevitAPIEventArgs
 {
     private readonly Document _document;
     private readonly List<ElementId> _added, _modified, _deleted;
-    private readonly string _transactionName;
 
-    internal DocumentChangedEventArgs(Document document, List<ElementId> added, List<ElementId> modified, List<ElementId> deleted, string transactionName)
+    internal DocumentChangedEventArgs(Document document, List<ElementId> added, List<ElementId> modified, List<ElementId> deleted)
     {
         _document = document;
         _added = added;
         _modified = modified;
         _deleted = deleted;
-        _transactionName = transactionName;
     }
 
     public Document GetDocument() => _document;
     public ICollection<ElementId> GetAddedElementIds() => _added.ToList();
     public ICollection<ElementId> GetModifiedElementIds() => _modified.ToList();
     public ICollection<ElementId> GetDeletedElementIds() => _deleted.ToList();
-    public IList<string> GetTransactionNames() => [_transactionName];
 }
