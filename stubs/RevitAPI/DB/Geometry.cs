@@ -14,7 +14,6 @@ public partial class XYZ
     public double X { get; }
     public double Y { get; }
     public double Z { get; }
-    public double this[int index] => index switch { 0 => X, 1 => Y, 2 => Z, _ => throw new ArgumentOutOfRangeException(nameof(index)) };
 
     public XYZ Add(XYZ source) => new(X + source.X, Y + source.Y, Z + source.Z);
     public XYZ Subtract(XYZ source) => new(X - source.X, Y - source.Y, Z - source.Z);
@@ -27,7 +26,6 @@ public partial class XYZ
     public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
     public double DistanceTo(XYZ source) => Subtract(source).GetLength();
     public bool IsZeroLength() => GetLength() < 1e-9;
-    public bool IsUnitLength() => Math.Abs(GetLength() - 1) < 1e-9;
 
     public XYZ Normalize()
     {
@@ -60,40 +58,22 @@ public partial class XYZ
     public static XYZ operator -(XYZ a, XYZ b) => a.Subtract(b);
     public static XYZ operator -(XYZ a) => a.Negate();
     public static XYZ operator *(XYZ a, double value) => a.Multiply(value);
-    public static XYZ operator *(double value, XYZ a) => a.Multiply(value);
-    public static XYZ operator /(XYZ a, double value) => a.Divide(value);
 
     public override string ToString() => FormattableString.Invariant($"({X:0.000000000}, {Y:0.000000000}, {Z:0.000000000})");
 }
 
-public partial class UV
-{
-    public UV(double u, double v) { U = u; V = v; }
-    public double U { get; }
-    public double V { get; }
-}
-
-public abstract partial class GeometryObject
-{
-    public bool IsElementGeometry => false;
-}
+public abstract partial class GeometryObject { }
 
 public abstract partial class Curve : GeometryObject
 {
     public abstract bool IsBound { get; }
     public abstract double Length { get; }
-    public double ApproximateLength => Length;
     public abstract XYZ GetEndPoint(int index);
     public abstract double GetEndParameter(int index);
     public abstract XYZ Evaluate(double parameter, bool normalized);
     public abstract IntersectionResult Project(XYZ point);
     public abstract Transform ComputeDerivatives(double parameter, bool normalized);
     public abstract Curve CreateTransformed(Transform transform);
-    public abstract Curve CreateReversed();
-    public abstract Curve Clone();
-    public abstract IList<XYZ> Tessellate();
-
-    public double Distance(XYZ point) => Project(point).Distance;
 }
 
 public partial class Line : Curve
@@ -174,41 +154,7 @@ public partial class Line : Curve
             return CreateUnbound(transform.OfPoint(_origin), transform.OfVector(_direction));
         return CreateBound(transform.OfPoint(GetEndPoint(0)), transform.OfPoint(GetEndPoint(1)));
     }
-
-    public override Curve CreateReversed() => _bound ? CreateBound(GetEndPoint(1), GetEndPoint(0)) : CreateUnbound(_origin, _direction.Negate());
-    public override Curve Clone() => new Line(_origin, _direction, _start, _end, _bound);
-    public override IList<XYZ> Tessellate() => _bound ? [GetEndPoint(0), GetEndPoint(1)] : [];
-
-    public SetComparisonResult Intersect(Curve curve, out IntersectionResultArray? resultArray)
-    {
-        resultArray = null;
-        if (curve is not Line other) return SetComparisonResult.Disjoint;
-        var p = Origin; var r = _direction; var q = other.Origin; var s = other.Direction;
-        var rxs = r.CrossProduct(s);
-        var denominator = rxs.DotProduct(rxs);
-        if (denominator < 1e-18)
-            return other.Distance(p) < 1e-9 || Distance(other.GetEndPointOrOrigin()) < 1e-9 ? SetComparisonResult.Overlap : SetComparisonResult.Disjoint;
-        var qp = q.Subtract(p);
-        var t = qp.CrossProduct(s).DotProduct(rxs) / denominator;
-        var u = qp.CrossProduct(r).DotProduct(rxs) / denominator;
-        var a = p.Add(r.Multiply(t));
-        var b = q.Add(s.Multiply(u));
-        if (a.DistanceTo(b) > 1e-9) return SetComparisonResult.Disjoint;
-        var ta = t + _start; // parameters relative to each line's own origin
-        if (IsBound && (ta < _start - 1e-9 || ta > _end + 1e-9)) return SetComparisonResult.Disjoint;
-        var ub = u + other._start;
-        if (other.IsBound && (ub < other._start - 1e-9 || ub > other._end + 1e-9)) return SetComparisonResult.Disjoint;
-        resultArray = new IntersectionResultArray();
-        resultArray.Append(new IntersectionResult(a, ta, 0));
-        return SetComparisonResult.Overlap;
-    }
-
-    public SetComparisonResult Intersect(Curve curve) => Intersect(curve, out _);
-
-    private XYZ GetEndPointOrOrigin() => _bound ? GetEndPoint(0) : _origin;
 }
-
-public enum SetComparisonResult { Overlap = 4, Disjoint = 8, Subset = 16, Superset = 32, Equal = 64 }
 
 public partial class IntersectionResult
 {
@@ -224,16 +170,6 @@ public partial class IntersectionResult
     public double Distance { get; }
 }
 
-public partial class IntersectionResultArray : System.Collections.IEnumerable
-{
-    private readonly List<IntersectionResult> _items = new();
-    public int Size => _items.Count;
-    public bool IsEmpty => _items.Count == 0;
-    public IntersectionResult this[int index] => _items[index];
-    public void Append(IntersectionResult item) => _items.Add(item);
-    public System.Collections.IEnumerator GetEnumerator() => _items.GetEnumerator();
-}
-
 public partial class Transform
 {
     private Transform(XYZ origin, XYZ x, XYZ y, XYZ z) { Origin = origin; BasisX = x; BasisY = y; BasisZ = z; }
@@ -245,10 +181,7 @@ public partial class Transform
     public XYZ BasisX { get; set; }
     public XYZ BasisY { get; set; }
     public XYZ BasisZ { get; set; }
-    public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-    public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
     public double Determinant => BasisX.TripleProduct(BasisY, BasisZ);
-    public bool HasReflection => Determinant < 0;
 
     public static Transform CreateTranslation(XYZ vector) => new(vector, XYZ.BasisX, XYZ.BasisY, XYZ.BasisZ);
 
@@ -278,8 +211,6 @@ public partial class Transform
 
     public Transform Multiply(Transform right) =>
         new(OfPoint(right.Origin), OfVector(right.BasisX), OfVector(right.BasisY), OfVector(right.BasisZ));
-
-    public static Transform operator *(Transform left, Transform right) => left.Multiply(right);
 
     public Transform Inverse
     {
@@ -315,8 +246,6 @@ public partial class Plane : GeometryObject
     }
 
     public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin) => new(normal, origin);
-    public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3) =>
-        new(point2.Subtract(point1).CrossProduct(point3.Subtract(point1)), point1);
 
     public XYZ Normal { get; }
     public XYZ Origin { get; }
