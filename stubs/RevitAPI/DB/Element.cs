@@ -46,12 +46,8 @@ public partial class Element : IDisposable
     internal ElementId TypeId { get => _typeId; set => _typeId = value; }
 
     public Parameter? LookupParameter(string name) => OwnParameters.FirstOrDefault(p => p.Definition.Name == name);
-    public IList<Parameter> GetParameters(string name) => OwnParameters.Where(p => p.Definition.Name == name).ToList();
     public Parameter? get_Parameter(BuiltInParameter parameterId) => OwnParameters.FirstOrDefault(p => p.BuiltIn == parameterId);
-    public Parameter? get_Parameter(Guid guid) => OwnParameters.FirstOrDefault(p => p.GUID == guid);
-    public Parameter? get_Parameter(Definition definition) => OwnParameters.FirstOrDefault(p => p.Definition.Name == definition.Name);
     public ParameterSet Parameters => new(OwnParameters);
-    public IList<Parameter> GetOrderedParameters() => OwnParameters.ToList();
 
     /// <summary>Whether the element is hidden in the view (View.HideElements).</summary>
     public bool IsHidden(View view) => view.HiddenIds.Contains(Id);
@@ -131,13 +127,4 @@ public partial class Element : IDisposable
 public partial class ElementType : Element
 {
     public virtual string FamilyName => get_Parameter(BuiltInParameter.ALL_MODEL_FAMILY_NAME)?.AsString() ?? "";
-
-    public virtual ElementType Duplicate(string name)
-    {
-        if (Document.Elements.Values.OfType<ElementType>().Any(t => t.GetType() == GetType() && t.FamilyName == FamilyName && t.Name == name))
-            throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use for this element type.");
-        var copy = (ElementType)CloneInto(Document);
-        copy.Name = name;
-        return copy;
-    }
 }

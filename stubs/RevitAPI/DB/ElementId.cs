@@ -15,11 +15,8 @@ public partial class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     public override bool Equals(object? obj) => obj is ElementId other && Equals(other);
     public override int GetHashCode() => Value.GetHashCode();
     public int CompareTo(ElementId? other) => other is null ? 1 : Value.CompareTo(other.Value);
-    public int Compare(ElementId id) => CompareTo(id);
     public override string ToString() => Value.ToString();
 
     public static bool operator ==(ElementId? a, ElementId? b) => a is null ? b is null : a.Equals(b);
     public static bool operator !=(ElementId? a, ElementId? b) => !(a == b);
-    public static bool operator <(ElementId a, ElementId b) => a.CompareTo(b) < 0;
-    public static bool operator >(ElementId a, ElementId b) => a.CompareTo(b) > 0;
 }

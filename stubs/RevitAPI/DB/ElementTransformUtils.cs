@@ -10,17 +10,14 @@ public interface IDuplicateTypeNamesHandler
 
 public partial class DuplicateTypeNamesHandlerArgs
 {
-    internal DuplicateTypeNamesHandlerArgs(Document document, IList<ElementId> typeIds) { Document = document; _typeIds = typeIds; }
-    private readonly IList<ElementId> _typeIds;
+    internal DuplicateTypeNamesHandlerArgs(Document document) { Document = document; }
     public Document Document { get; }
-    public ICollection<ElementId> GetTypeIds() => _typeIds.ToList();
 }
 
 public partial class CopyPasteOptions
 {
     internal IDuplicateTypeNamesHandler? Handler;
     public void SetDuplicateTypeNamesHandler(IDuplicateTypeNamesHandler handler) => Handler = handler;
-    public IDuplicateTypeNamesHandler? GetDuplicateTypeNamesHandler() => Handler;
 }
 
 public static partial class ElementTransformUtils
@@ -67,7 +64,7 @@ public static partial class ElementTransformUtils
             }
         }
         if (duplicates.Count > 0 && options?.Handler is { } handler
-            && handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(destinationDocument, duplicates)) == DuplicateTypeAction.Abort)
+            && handler.OnDuplicateTypeNamesFound(new DuplicateTypeNamesHandlerArgs(destinationDocument)) == DuplicateTypeAction.Abort)
             throw new Autodesk.Revit.Exceptions.OperationCanceledException("Copying was cancelled on duplicate type names.");
 
         foreach (var type in sources.Select(e => sourceDocument.GetElement(e.GetTypeId())).OfType<ElementType>().Distinct())
@@ -100,12 +97,6 @@ public static partial class ElementTransformUtils
             ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element is not in the document.");
         if (element.Location is null || !element.Location.Move(translation))
             throw new Autodesk.Revit.Exceptions.InvalidOperationException("The element cannot be moved.");
-    }
-
-    public static void MoveElements(Document document, ICollection<ElementId> elementsToMove, XYZ translation)
-    {
-        foreach (var id in elementsToMove)
-            MoveElement(document, id, translation);
     }
 
     /// <summary>Mirrors the elements about the plane; with <paramref name="mirrorCopies"/> the originals stay and

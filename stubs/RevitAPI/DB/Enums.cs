@@ -20,12 +20,7 @@ public enum BuiltInParameter
 {
     INVALID = -1,
     CURVE_ELEM_LENGTH = -1004005,
-    SYMBOL_NAME_PARAM = -1002001,
-    ALL_MODEL_TYPE_NAME = -1002002,
     ALL_MODEL_FAMILY_NAME = -1002003,
-    ELEM_TYPE_PARAM = -1002050,
-    ELEM_FAMILY_PARAM = -1002051,
-    ELEM_FAMILY_AND_TYPE_PARAM = -1002052,
     FAMILY_LEVEL_PARAM = -1001352,
     INSTANCE_ELEVATION_PARAM = -1001360,
     RBS_START_LEVEL_PARAM = -1140126,
@@ -74,9 +69,6 @@ public partial class Category
     public BuiltInCategory BuiltInCategory { get; }
     public CategoryType CategoryType => CategoryType.Model;
 
-    public static Category GetCategory(Document document, BuiltInCategory categoryId) => Of(categoryId);
-    public static Category GetCategory(Document document, ElementId categoryId) => Of((BuiltInCategory)categoryId.Value);
-
     internal static Category Of(BuiltInCategory builtInCategory)
     {
         lock (Known)
@@ -91,4 +83,4 @@ public partial class Category
     public override int GetHashCode() => Id.GetHashCode();
 }
 
-public enum CategoryType { Invalid = 0, Model = 1, Annotation = 2, Internal = 3, AnalyticalModel = 4 }
+public enum CategoryType { Model = 1 }

@@ -1,13 +1,11 @@
 // Stands in for the host's API (Family, FamilySymbol, ReferencePoint): not the host's own code.
 namespace Autodesk.Revit.DB;
 
-public enum PartType { Undefined = 0, Normal = 1, Elbow = 5, Tee = 6, Transition = 7, Cross = 8, Cap = 9, Union = 11, MultiPort = 20, EndCap = 32 }
+public enum PartType { Normal = 1, Elbow = 5, Union = 11 }
 
 public partial class Family : Element
 {
     public Category? FamilyCategory => BuiltInCategory == BuiltInCategory.INVALID ? null : Category.Of(BuiltInCategory);
-    public bool IsEditable => true;
-    public bool IsInPlace => false;
     public FamilyPlacementType FamilyPlacementType { get; internal set; } = FamilyPlacementType.OneLevelBased;
 
     public ISet<ElementId> GetFamilySymbolIds() =>
@@ -58,15 +56,6 @@ public partial class FamilySymbol : ElementType
         if (_isActive) return;
         Modify(() => _isActive = false);
         _isActive = true;
-    }
-
-    public override ElementType Duplicate(string name)
-    {
-        if (Document.Elements.Values.OfType<FamilySymbol>().Any(s => s.FamilyId == FamilyId && s.Name == name))
-            throw new Autodesk.Revit.Exceptions.ArgumentException("The name is already in use for this family.");
-        var copy = (FamilySymbol)CloneInto(Document);
-        copy.Name = name;
-        return copy;
     }
 
     /// <summary>Stand-in setup API: a connector at <paramref name="origin"/> facing <paramref name="direction"/> (outwards),
@@ -123,8 +112,6 @@ public partial class ReferencePoint : Element
 
 public static partial class AdaptiveComponentInstanceUtils
 {
-    public static bool IsAdaptiveFamilySymbol(FamilySymbol familySymbol) => familySymbol.AdaptivePointCount > 0;
-
     public static FamilyInstance CreateAdaptiveComponentInstance(Document document, FamilySymbol familySymbol)
     {
         if (familySymbol.AdaptivePointCount == 0)

@@ -1,13 +1,12 @@
 // Stands in for the host's API (ModelPath, ModelPathUtils, OpenOptions): not the host's own code.
 namespace Autodesk.Revit.DB;
 
-public enum DetachFromCentralOption { DoNotDetach = 0, DetachAndPreserveWorksets = 1, DetachAndDiscardWorksets = 2, ClearTransmittedSaveAsNewCentral = 3 }
+public enum DetachFromCentralOption { DoNotDetach = 0 }
 
 public partial class ModelPath
 {
     internal ModelPath(string userVisiblePath) { UserVisiblePath = userVisiblePath; }
     internal string UserVisiblePath { get; }
-    public bool Empty => UserVisiblePath.Length == 0;
 }
 
 public partial class FilePath : ModelPath
@@ -25,5 +24,4 @@ public partial class OpenOptions
 {
     public bool Audit { get; set; }
     public DetachFromCentralOption DetachFromCentralOption { get; set; }
-    public bool AllowOpeningLocalByWrongUser { get; set; }
 }

@@ -45,9 +45,7 @@ public partial class Parameter
     public StorageType StorageType { get; }
     public bool IsReadOnly { get; }
     public ElementId Id { get; }
-    public bool IsShared => GUID != Guid.Empty;
     public Guid GUID { get; internal set; }
-    public bool UserModifiable => !IsReadOnly;
     public bool HasValue => Value is not null;
     internal BuiltInParameter BuiltIn => ((InternalDefinition)Definition).BuiltInParameter;
 
@@ -134,31 +132,14 @@ public partial class Parameter
 public partial class ParameterSet : IEnumerable
 {
     private readonly List<Parameter> _items;
-    public ParameterSet() { _items = new(); }
     internal ParameterSet(IEnumerable<Parameter> items) { _items = items.ToList(); }
-    public int Size => _items.Count;
-    public bool IsEmpty => _items.Count == 0;
-    public bool Insert(Parameter item) { _items.Add(item); return true; }
     public IEnumerator GetEnumerator() => _items.GetEnumerator();
-    public ParameterSetIterator ForwardIterator() => new(_items);
-}
-
-public partial class ParameterSetIterator : IEnumerator
-{
-    private readonly List<Parameter> _items;
-    private int _index = -1;
-    internal ParameterSetIterator(List<Parameter> items) { _items = items; }
-    public object Current => _items[_index];
-    public bool MoveNext() => ++_index < _items.Count;
-    public void Reset() => _index = -1;
 }
 
 public partial class ForgeTypeId : IEquatable<ForgeTypeId>
 {
-    public ForgeTypeId() : this("") { }
     public ForgeTypeId(string typeId) { TypeId = typeId; }
     public string TypeId { get; }
-    public bool Empty() => TypeId.Length == 0;
     public bool Equals(ForgeTypeId? other) => other is not null && other.TypeId == TypeId;
     public override bool Equals(object? obj) => obj is ForgeTypeId other && Equals(other);
     public override int GetHashCode() => TypeId.GetHashCode();
@@ -170,9 +151,6 @@ public partial class ForgeTypeId : IEquatable<ForgeTypeId>
 public static partial class SpecTypeId
 {
     public static ForgeTypeId Length { get; } = new("autodesk.spec.aec:length-2.0.0");
-    public static ForgeTypeId Number { get; } = new("autodesk.spec:spec.double-2.0.0");
-    public static ForgeTypeId Int { get; } = new("autodesk.spec:spec.int64-2.0.0");
-    public static ForgeTypeId Angle { get; } = new("autodesk.spec.aec:angle-2.0.0");
 
     public static partial class String
     {

@@ -1,14 +1,13 @@
 // Stands in for the host's API (schedules, project information, revisions): schedule cells are computed from the model.
 namespace Autodesk.Revit.DB;
 
-public enum SectionType { None = -1, Header = 0, Body = 1, Summary = 2, Footer = 3 }
+public enum SectionType { Header = 0, Body = 1 }
 
 public partial class ScheduleDefinition
 {
     internal ScheduleDefinition(ElementId categoryId, IList<string> fields) { CategoryId = categoryId; Fields = fields.ToList(); }
     public ElementId CategoryId { get; internal set; }
     public bool ShowHeaders { get; set; } = true;
-    public int GetFieldCount() => Fields.Count;
     internal List<string> Fields { get; set; }
 }
 
@@ -80,7 +79,6 @@ public partial class TableSectionData
 
     public int NumberOfRows => _section == SectionType.Body ? _schedule.Rows().Count : _section == SectionType.Header ? 1 : 0;
     public int NumberOfColumns => _section == SectionType.Body ? _schedule.Definition.Fields.Count : _section == SectionType.Header ? 1 : 0;
-    public string GetCellText(int row, int column) => _schedule.GetCellText(_section, row, column);
 }
 
 public partial class ProjectInfo : Element
@@ -98,6 +96,4 @@ public partial class Revision : Element
 {
     public static IList<ElementId> GetAllRevisionIds(Document document) =>
         document.Elements.Values.OfType<Revision>().Select(r => r.Id).ToList();
-
-    public static Revision Create(Document document) => document.Add(new Revision());
 }
