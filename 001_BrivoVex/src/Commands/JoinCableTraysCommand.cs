@@ -144,8 +144,11 @@ namespace BrivoVex.Commands
 
                 // The order matters. The neighbours are captured and the first piece copied while the
                 // pieces still exist, so they are deleted last.
-                List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = CaptureBoundaryConnections(run);
-                CableTray joinedCableTray = CreateJoinedCableTray(rDoc, cableTray, run, boundaries);
+                // The pieces are lines joined end to end, so the run has two outer ends.
+                MountCommon.TryGetGroupStartEnd(run, out XYZ start, out XYZ end, out _);
+                Line runLine = Line.CreateBound(start, end);
+                List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = CaptureBoundaryConnections(run, runLine);
+                CableTray joinedCableTray = CreateJoinedCableTray(rDoc, cableTray, runLine, boundaries);
                 new TrsManager(rDoc).RemoveElementsTrs(
                     innerUnions.Select(union => union.Id).Concat(run.Select(piece => piece.Id)).ToList(),
                     "Удаление объединённых лотков");
@@ -285,15 +288,9 @@ namespace BrivoVex.Commands
         /// connector of another element joined to it, captured by CableTrayFittingInsertionService
         /// along the run's line. Ends with no neighbour are left out.
         /// </summary>
-        private List<CableTrayFittingInsertionService.BoundaryConnection> CaptureBoundaryConnections(List<CableTray> run)
+        private List<CableTrayFittingInsertionService.BoundaryConnection> CaptureBoundaryConnections(List<CableTray> run, Line runLine)
         {
             List<CableTrayFittingInsertionService.BoundaryConnection> boundaries = new List<CableTrayFittingInsertionService.BoundaryConnection>();
-            if (!MountCommon.TryGetGroupStartEnd(run, out XYZ start, out XYZ end, out _))
-            {
-                return boundaries;
-            }
-
-            Line runLine = Line.CreateBound(start, end);
             foreach (CableTray piece in run)
             {
                 foreach (bool isStartBoundary in new[] { true, false })
@@ -315,10 +312,11 @@ namespace BrivoVex.Commands
         /// the run's outer start to its outer end in the first piece's direction; each outer
         /// neighbour leaves its piece and joins the new tray's connector at the same end.
         /// </summary>
-        private CableTray CreateJoinedCableTray(Document rDoc, CableTray cableTray, List<CableTray> run,
+        private CableTray CreateJoinedCableTray(Document rDoc, CableTray cableTray, Line runLine,
             List<CableTrayFittingInsertionService.BoundaryConnection> boundaries)
         {
-            MountCommon.TryGetGroupStartEnd(run, out XYZ start, out XYZ end, out _);
+            XYZ start = runLine.GetEndPoint(0);
+            XYZ end = runLine.GetEndPoint(1);
 
             Line firstLine = (cableTray.Location as LocationCurve).Curve as Line;
             if ((end - start).DotProduct(firstLine.Direction) < 0)

@@ -10,7 +10,7 @@ namespace EvleTra.Utils.Services;
 /// </summary>
 public sealed class GetRevitWindowService
 {
-    private readonly UIApplication? _uiApplication;
+    private readonly UIApplication _uiApplication;
 
     public GetRevitWindowService(ExternalCommandData commandData)
     {
@@ -22,7 +22,7 @@ public sealed class GetRevitWindowService
     /// </summary>
     public Window? Get()
     {
-        IntPtr mainWindowHandle = _uiApplication?.MainWindowHandle ?? IntPtr.Zero;
+        IntPtr mainWindowHandle = _uiApplication.MainWindowHandle;
         if (mainWindowHandle == IntPtr.Zero)
         {
             return null;
