@@ -34,7 +34,7 @@ public class CreateTrayTests
 
     /// <summary>A project with two levels, a plan view of the first, the level and note parameters on trays and
     /// fittings, and (when given) a tray type with its elbow; the command data the tray command stores.</summary>
-    private static Model NewModel(string? trayType)
+    private static Model NewModel(string? trayType, bool levelParameter = true)
     {
         var session = new RevitApplication();
         Document document = session.NewProjectDocument("Проект");
@@ -42,7 +42,7 @@ public class CreateTrayTests
         Level level2 = document.StandInAddLevel("Уровень 2", 3000 / MmPerFoot);
         document.StandInAddActiveView("Уровень 1", level1);
         session.StandInActivate(document);
-        foreach (string name in new[] { "SYNONIX_Уровень", "ADSK_Примечание" })
+        foreach (string name in levelParameter ? new[] { "SYNONIX_Уровень", "ADSK_Примечание" } : ["ADSK_Примечание"])
             document.StandInBindParameter(name, StorageType.String, true, SpecTypeId.String.Text,
                 BuiltInCategory.OST_CableTray, BuiltInCategory.OST_CableTrayFitting);
         FamilySymbol elbow = null!;
@@ -129,10 +129,12 @@ public class CreateTrayTests
         Assert.Single(Trays(model.Document));
     }
 
-    [Fact]
-    public void After_create_similar_the_template_goes_and_the_new_trays_get_level_and_route_their_fittings_the_route()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)] // a project without the level parameter loaded: the trays still get the route
+    public void After_create_similar_the_template_goes_and_the_new_trays_get_level_and_route_their_fittings_the_route(bool levelParameter)
     {
-        Model model = NewModel(TrayType);
+        Model model = NewModel(TrayType, levelParameter);
         Document document = model.Document;
         RevitTray earlier = null!;
         document.StandInSetup(() => earlier = RevitTray.Create(document,
@@ -169,7 +171,7 @@ public class CreateTrayTests
         Assert.Equal([earlier.Id, first.Id, second.Id], Trays(document).Select(tray => tray.Id).Order());
         foreach (RevitTray tray in new[] { first, second })
         {
-            Assert.Equal("Уровень 2", tray.LookupParameter("SYNONIX_Уровень").AsString());
+            Assert.Equal(levelParameter ? "Уровень 2" : null, tray.LookupParameter("SYNONIX_Уровень")?.AsString());
             Assert.Equal("Трасса 1", tray.LookupParameter("ADSK_Примечание").AsString());
         }
         Assert.Null(earlier.LookupParameter("ADSK_Примечание").AsString());

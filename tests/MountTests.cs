@@ -196,6 +196,13 @@ public class MountTests
             Assert.Equal(LengthMm(before, "Высота до потолка"), LengthMm(mount, "Высота до потолка"));
             Assert.Equal(((LocationPoint)before.Location!).Rotation, ((LocationPoint)mount.Location!).Rotation, 9);
         }
+
+        // A decimal comma, as the window's users type it, is the decimal point.
+        saved.StepOfMount = "600,5";
+        saved.OffsetFromLevel = "12,5";
+        mapper.DoMap(saved);
+        var mapped = (MountOnRvtModel)mapper.MapResult;
+        Assert.Equal((600.5, 12.5), (mapped.Step, mapped.OffsetFromLevel));
     }
 
     [Fact]

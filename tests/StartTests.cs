@@ -29,7 +29,13 @@ public class StartTests
             var addIn = new CALVOVIA.Application();
 
             Exception? thrown = Record.Exception(() => addIn.OnStartup(host));
+            // A closed month's queue file waits for upload: the first shutdown plans it.
+            string lastMonth = Path.Combine(Directory.GetDirectories(root, "queue", SearchOption.AllDirectories).Single(),
+                $"telemetry-{DateTime.UtcNow.AddMonths(-1):yyyyMM}.jsonl");
+            File.WriteAllText(lastMonth, "{}\n");
             Assert.Equal(Result.Succeeded, addIn.OnShutdown(host));
+            string plan = File.ReadAllText(Directory.GetFiles(root, "upload-plan-*.json", SearchOption.AllDirectories).Single());
+            Assert.Contains(Path.GetFileName(lastMonth), plan);
 
             // Here the first button's icon needs WPF, which does not load.
             Assert.IsType<FileNotFoundException>(thrown);
@@ -60,6 +66,32 @@ public class StartTests
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", previous);
             Directory.Delete(root, true);
+        }
+    }
+
+    private sealed class SubscribingAddIn : EvleTra.External.ExternalApplication
+    {
+        public static readonly List<string> Asked = [];
+        protected override void OnStartup() => AppDomain.CurrentDomain.AssemblyResolve += Ask;
+        public static Assembly? Ask(object? sender, ResolveEventArgs args)
+        {
+            Asked.Add(new AssemblyName(args.Name).Name!);
+            return null;
+        }
+    }
+
+    [Fact]
+    public void A_resolve_handler_another_part_adds_during_start_up_stays_after_the_scope_ends()
+    {
+        new SubscribingAddIn().OnStartup(new UIControlledApplication(new Autodesk.Revit.ApplicationServices.Application()));
+        try
+        {
+            Assert.Throws<FileNotFoundException>(() => Assembly.Load("No.Such.Assembly"));
+            Assert.Contains("No.Such.Assembly", SubscribingAddIn.Asked);
+        }
+        finally
+        {
+            AppDomain.CurrentDomain.AssemblyResolve -= SubscribingAddIn.Ask;
         }
     }
 

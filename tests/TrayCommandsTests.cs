@@ -157,6 +157,12 @@ public class TrayCommandsTests
         var joins = unions.Select(u => Ends(u.MEPModel!.ConnectorManager!.Connectors.Cast<Connector>()
             .SelectMany(c => c.AllRefs.Cast<Connector>()).Select(c => (c.Owner, c.Id)).ToArray())).Order();
         Assert.Equal(new[] { Ends((pieces[0], 1), (pieces[1], 0)), Ends((pieces[1], 1), (pieces[2], 0)) }.Order(), joins);
+
+        // A remainder too short for a line (0.5 mm) is dropped; no uncut copy of the tray is left behind.
+        CableTray longer = AddTray(p, 0, 6000.5, 1000);
+        Assert.Equal(Result.Succeeded, Run(new DivideCableTraysCommand(), p, longer.Id));
+        Assert.Equal([3000.0, 3000.0], Instances<CableTray>(p.Doc, BuiltInCategory.OST_CableTray).Except(pieces)
+            .Select(t => Math.Round(((LocationCurve)t.Location!).Curve.Length * MmPerFoot, 6)));
     }
 
     [Fact]
@@ -235,11 +241,11 @@ public class TrayCommandsTests
     }
 
     [Fact]
-    public void Delete_all_trace_elements_resets_both_flags_and_removes_the_mark_on_the_tray()
+    public void Delete_all_trace_elements_resets_both_flags_and_removes_the_marks_on_the_tray()
     {
         Project p = NewProject();
         CableTray tray = AddTray(p, 0, 3000);
-        FamilyInstance onTray = null!, aside = null!;
+        FamilyInstance onTray = null!, alsoOnTray = null!, aside = null!;
         p.Doc.StandInSetup(() =>
         {
             tray.LookupParameter("SYNONIX_Крышка")!.Set(1);
@@ -247,12 +253,14 @@ public class TrayCommandsTests
             FamilySymbol mark = p.Doc.StandInAddFamily("Марка трассы", BuiltInCategory.OST_GenericModel).StandInAddSymbol("Марка");
             mark.Activate();
             onTray = p.Doc.Create.NewFamilyInstance(((LocationCurve)tray.Location!).Curve.Evaluate(0.5, true), mark, p.Level, StructuralType.NonStructural);
+            alsoOnTray = p.Doc.Create.NewFamilyInstance(((LocationCurve)tray.Location!).Curve.Evaluate(0.25, true), mark, p.Level, StructuralType.NonStructural);
             aside = p.Doc.Create.NewFamilyInstance(new XYZ(0, 5, 3000 / MmPerFoot), mark, p.Level, StructuralType.NonStructural);
         });
 
         RunToNotification(new DeleteAllTraceElementsCommand(), p, tray.Id);
 
         Assert.False(onTray.IsValidObject);
+        Assert.False(alsoOnTray.IsValidObject);
         Assert.True(aside.IsValidObject);
         Assert.True(tray.IsValidObject);
         Assert.Equal(0, Flag(tray, "SYNONIX_Крышка"));

@@ -141,13 +141,12 @@ namespace BrivoVex.Commands
                 foreach (var trayId in newTraysIds)
                 {
                     Element trayEl = rDoc.GetElement(trayId);
-                    // There is no null check, so a new tray without this parameter throws and the
-                    // transaction is rolled back on dispose. When no level was chosen, an empty
-                    // string is written.
-                    trayEl.LookupParameter(Settings.StaticAppSettings.SYNONIX_PREFICS + "Уровень").Set(levelName);
+                    // A new tray without this parameter (a project without it loaded) is skipped,
+                    // as fittings are below. When no level was chosen, an empty string is written.
+                    trayEl.LookupParameter(Settings.StaticAppSettings.SYNONIX_PREFICS + "Уровень")?.Set(levelName);
                     if (!string.IsNullOrEmpty(routeNameNote))
                     {
-                        trayEl.LookupParameter(Settings.StaticAppSettings.ADSK_NOTE_PARAM).Set(routeNameNote);
+                        trayEl.LookupParameter(Settings.StaticAppSettings.ADSK_NOTE_PARAM)?.Set(routeNameNote);
                     }
                 }
 
@@ -174,8 +173,7 @@ namespace BrivoVex.Commands
                                     (int)BuiltInCategory.OST_CableTrayFitting &&
                                     updatedFittings.Add(familyInstance.Id))
                                 {
-                                    // Unlike trays, fittings that lack the note parameter are
-                                    // skipped silently.
+                                    // Fittings that lack the note parameter are skipped silently.
                                     familyInstance.LookupParameter(Settings.StaticAppSettings.ADSK_NOTE_PARAM)?.Set(routeNameNote);
                                 }
                             }

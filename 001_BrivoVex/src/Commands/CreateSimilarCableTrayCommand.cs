@@ -217,7 +217,7 @@ namespace BrivoVex.Commands
 				foreach (var paramItem in removedObj)
 				{
 					var tray = rDoc.GetElement(paramItem);
-					tray.LookupParameter(StaticAppSettings.ADSK_NOTE_PARAM).Set(routeNameNote);
+					tray.LookupParameter(StaticAppSettings.ADSK_NOTE_PARAM)?.Set(routeNameNote);
 				}
 				t.Commit();
 

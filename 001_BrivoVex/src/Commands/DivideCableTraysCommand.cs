@@ -319,9 +319,9 @@ namespace BrivoVex.Commands
                         endPtCurve = curve.GetEndPoint(1);
                     }
 
-                    // This skips a near-zero last piece, which can appear when the length ratio
-                    // lands just above a whole number.
-                    if (!startPtCurve.IsAlmostEqualTo(endPtCurve))
+                    // This skips a last piece too short for a line, which can appear when the
+                    // length ratio lands just above a whole number.
+                    if (!startPtCurve.IsAlmostEqualTo(endPtCurve, rDoc.Application.ShortCurveTolerance))
                     {
                         try
                         {
@@ -342,11 +342,10 @@ namespace BrivoVex.Commands
                         }
                         catch (Exception)
                         {
-                            //если нет соответствующего типоразмера, то убираем лоток из теста
-                            //это не должно происходить ввиду загрузки только необходимых типоразмеров
+                            // A piece that cannot be made (no such size, say) ends the division: the
+                            // transaction is rolled back, the original tray stays and the error is shown.
+                            throw;
                         }
-                        // This advances even when the copy failed, so a failed piece leaves a gap
-                        // and the next piece still starts at its end point.
                         startPtCurve = endPtCurve;
                     }
                 }

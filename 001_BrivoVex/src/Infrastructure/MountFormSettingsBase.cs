@@ -34,8 +34,8 @@ namespace BrivoVex.Infrastructure
                 TrayLevelUniqueId = source.LevelOfHostModelSelected.UniqueId,
                 LevelOfSetMountUniqueId = source.LevelOfHostModelSelected.UniqueId,
 
-                // Инвариантный парсинг строки в double
-                Step = double.Parse(source.StepOfMount, NumberStyles.Any, CultureInfo.InvariantCulture),
+                // Инвариантный парсинг строки в double; запятая читается как десятичный разделитель
+                Step = double.Parse(source.StepOfMount.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture),
                 Note = source.NoteForMount ?? string.Empty,
 
                 // Метаданные по умолчанию (переназначаются унифицированным маппером)
@@ -62,8 +62,8 @@ namespace BrivoVex.Infrastructure
     internal class CeilingMountsMapSettings : BaseSettingsMapper<CeilingMountFormSettings>
     {
         /// <summary>
-        /// The offset is set only when it parses. Otherwise it keeps the default from
-        /// MountOnRvtModel.
+        /// The offset is set only when it parses, with a comma read as the decimal point. Otherwise
+        /// it keeps the default from MountOnRvtModel.
         /// </summary>
         protected override void MapSpecifics(CeilingMountFormSettings fs, MountOnRvtModel res)
         {
@@ -72,7 +72,7 @@ namespace BrivoVex.Infrastructure
             res.IsLeft = fs.IsLeftMountSet;
 
             if (!string.IsNullOrWhiteSpace(fs.OffsetFromLevel) &&
-                double.TryParse(fs.OffsetFromLevel, NumberStyles.Any, CultureInfo.InvariantCulture, out double offset))
+                double.TryParse(fs.OffsetFromLevel.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double offset))
             {
                 res.OffsetFromLevel = offset;
             }

@@ -22,7 +22,7 @@ namespace BrivoVex.Infrastructure
             {
                 FamilyUniqueId = vm.TypeOfMountSelected.UniqueId,
                 TrayLevelUniqueId = vm.LevelOfHostModelSelected.UniqueId,
-                Step = double.Parse(vm.StepOfMount, NumberStyles.Any, CultureInfo.InvariantCulture),
+                Step = double.Parse(vm.StepOfMount.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture),
                 Note = vm.NoteForMount ?? string.Empty,
 
                 // --- Критично: прокидываем метаданные ---
@@ -36,7 +36,7 @@ namespace BrivoVex.Infrastructure
                 res.LevelOfSetMountUniqueId = vm.LevelSetMountSelected.UniqueId;
                 res.IsLeft = vm.IsLeftMountSet;
                 if (!string.IsNullOrWhiteSpace(vm.OffsetFromLevel) &&
-                    double.TryParse(vm.OffsetFromLevel, NumberStyles.Any, CultureInfo.InvariantCulture, out double offset))
+                    double.TryParse(vm.OffsetFromLevel.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out double offset))
                 {
                     res.OffsetFromLevel = offset;
                 }

@@ -186,8 +186,8 @@ public class CableTray
                                                          Autodesk.Revit.DB.Electrical.CableTray tray,
                                                          IEnumerable<Element> utilTraceElements)
     {
-        // Stops at the first match, so the list holds at most one id. Every element must be a
-        // FamilyInstance with a point location, or the cast or the Location access throws.
+        // Every element must be a FamilyInstance with a point location, or the cast or the
+        // Location access throws.
         var connectedElementsId = new List<ElementId>();
 
         foreach (FamilyInstance elem in utilTraceElements)
@@ -201,7 +201,6 @@ public class CableTray
             if (Math.Round(distance, 1) == 0)
             {
                 connectedElementsId.Add(elem.Id);
-                break;
             }
         }
 

@@ -170,6 +170,19 @@ namespace BrivoVex.ViewModels
             ThicknessCableTrayView = CollectionViewSource.GetDefaultView(ThicknessCableTrayDefaultView);
             ThicknessCableTrayView.Filter = ThicknessCableTrayValuesFilter;
 
+            // The option lists follow the trays shown, so each refresh of the tray list (any
+            // filter change) re-filters them.
+            CableTraysView.CollectionChanged += (sender, e) =>
+            {
+                ConstructionTrayTypesView.Refresh();
+                PerforationTrayTypesView.Refresh();
+                CoatingTrayTypesView.Refresh();
+                WidthCableTrayView.Refresh();
+                HeightCableTrayView.Refresh();
+                LengthCableTrayView.Refresh();
+                ThicknessCableTrayView.Refresh();
+            };
+
             UploadFamilyToModelCommand = new RelayCommand(OnUploadFamilyToModelExecuted, CanUploadFamilyToModelExecute);
             SetAsFavoriteOrNotCommand = new RelayCommand(OnSetAsFavoriteOrNotExecuted, CanSetAsFavoriteOrNotExecute);
             ViewFavoritesOnlyCommand = new RelayCommand(OnDoViewFavoritesOnlyExecuted, CanDoViewFavoritesOnlyExecute);
@@ -549,7 +562,9 @@ namespace BrivoVex.ViewModels
             var uploadedCableTrayTypeNames = new HashSet<string>(
                 filter.GetElementsOnHost(BuiltInCategory.OST_CableTray, true).Select(element => element.Name),
                 StringComparer.InvariantCultureIgnoreCase);
-            foreach (var item in CableTraysView.Cast<CableTrayVM>())
+            // Every catalogue tray, including those a filter hides now, so its flag is right once
+            // the filter is cleared.
+            foreach (var item in CableTraysVM)
             {
                 item.IsUploadedType = uploadedCableTrayTypeNames.Contains(item.RevitName);
             }

@@ -406,8 +406,8 @@ namespace BrivoVex.ViewModels
             if (dto.TypeOfMountSelected != null)
             {
                 // Matching uses Equals against the current list. If the cached family is not
-                // found, the previous selection stays rather than becoming null.
-                TypeOfMountSelected = TypesOfMount?.FirstOrDefault(t => t.Equals(dto.TypeOfMountSelected)) ?? TypeOfMountSelected;
+                // found, the selection is cleared, so another location's family is not kept.
+                TypeOfMountSelected = TypesOfMount?.FirstOrDefault(t => t.Equals(dto.TypeOfMountSelected));
             }
             else
             {
@@ -452,9 +452,9 @@ namespace BrivoVex.ViewModels
         {
             if (TypeOfMountSelected == null) { SetError("Укажите семейство для крепления!"); return false; }
             if (LevelOfHostModelSelected == null) { SetError("Выберите уровень!"); return false; }
-            // Invariant culture means '.' is the decimal point. NumberStyles.Any also accepts ','
-            // as a group separator. "0" and negative values are rejected.
-            if (!double.TryParse(StepOfMount, NumberStyles.Any, CultureInfo.InvariantCulture, out var step) || step <= 0)
+            // A comma is read as the decimal point, as the mappers read it, so "1,5" is 1.5.
+            // "0" and negative values are rejected.
+            if (!double.TryParse(StepOfMount?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out var step) || step <= 0)
             {
                 SetError("Укажите корректный шаг крепления!"); return false;
             }
@@ -468,7 +468,7 @@ namespace BrivoVex.ViewModels
                     SetError("Потолочное крепление находится в уровне пола или ниже него!"); return false;
                 }
                 // An empty offset is allowed. Only non-blank text has to parse.
-                if (!string.IsNullOrWhiteSpace(OffsetFromLevel) && !double.TryParse(OffsetFromLevel, NumberStyles.Any, CultureInfo.InvariantCulture, out _))
+                if (!string.IsNullOrWhiteSpace(OffsetFromLevel) && !double.TryParse(OffsetFromLevel.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
                 {
                     SetError("Ошибка во введенном отступе от уровня!"); return false;
                 }

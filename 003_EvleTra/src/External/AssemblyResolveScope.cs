@@ -149,9 +149,10 @@ namespace EvleTra.External
 
             if (_resolverReordered)
             {
-                // Writing the saved chain back replaces the whole field, which drops
-                // ResolveAssembly as well.
-                RestoreExistingResolvers(_previousResolvers);
+                // The current chain is written back without ResolveAssembly, so a handler another
+                // component added while a scope was open stays subscribed.
+                RestoreExistingResolvers((ResolveEventHandler?)Delegate.Remove(
+                    RuntimeAccessors.GetAssemblyResolveHandlers(null!), (ResolveEventHandler)ResolveAssembly));
             }
             else
             {

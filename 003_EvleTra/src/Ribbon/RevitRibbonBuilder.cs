@@ -473,8 +473,9 @@ public sealed class RevitRibbonBuilder
 
             Directory.CreateDirectory(cacheDirectory);
 
-            // Only the file name part is kept, so the path always stays inside the cache folder.
-            var targetPath = Path.Combine(cacheDirectory, Path.GetFileName(videoFileName));
+            // Only the file name part is kept, so the path always stays inside the cache folder. A
+            // stem gets the resource's extension, so the player recognises the file.
+            var targetPath = Path.Combine(cacheDirectory, Path.ChangeExtension(Path.GetFileName(videoFileName), Path.GetExtension(resourceName)));
 
             using var stream = assembly.GetManifestResourceStream(resourceName);
             if (stream is null)

@@ -335,14 +335,19 @@ namespace EvleTra.Telemetry
                 return;
             }
 
-            _isShutdown = true;
+            // Set under the I/O lock, so a heartbeat already in flight either has saved before it
+            // or sees it and writes nothing.
+            lock (_ioLock)
+            {
+                _isShutdown = true;
+            }
 
             _application.ControlledApplication.DocumentChanged -= OnDocumentChanged;
             AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException;
             TaskScheduler.UnobservedTaskException -= OnUnobservedTaskException;
-            // Timers are disposed before the session is closed, so a late heartbeat is unlikely to
-            // rewrite the active file after it is deleted. UpdateHeartbeat also checks _isShutdown
-            // for callbacks already in flight.
+            // Timers are disposed before the session is closed. A heartbeat callback already in
+            // flight checks _isShutdown under the I/O lock, so it cannot rewrite the active file
+            // after it is deleted.
             _uploadTimer.Dispose();
             _heartbeatTimer.Dispose();
 
@@ -616,13 +621,16 @@ namespace EvleTra.Telemetry
 
         private void UpdateHeartbeat()
         {
-            if (_isShutdown)
+            lock (_ioLock)
             {
-                return;
-            }
+                if (_isShutdown)
+                {
+                    return;
+                }
 
-            _sessionState.LastHeartbeatUtc = DateTime.UtcNow;
-            SaveJson(_sessionStatePath, _sessionState);
+                _sessionState.LastHeartbeatUtc = DateTime.UtcNow;
+                SaveJson(_sessionStatePath, _sessionState);
+            }
         }
 
         private void PrepareUploadPlan(string trigger)

@@ -111,7 +111,7 @@ internal sealed class TelemetryUploadPlanner
         }
 
         // A plan is blocked until the last plan time plus the minimum interval, moved to this
-        // install's fixed offset. With no earlier plan, the current time is used as the base.
+        // install's fixed offset. With no earlier plan, one may be prepared at once.
         var earliestEligibleUtc = GetNextEligiblePreparationTime(utcNow, installState, uploadState);
         if (utcNow < earliestEligibleUtc)
         {
@@ -248,11 +248,12 @@ internal sealed class TelemetryUploadPlanner
     private DateTime GetNextEligiblePreparationTime(DateTime utcNow, TelemetryInstallState installState, TelemetryUploadState uploadState)
     {
         var interval = GetMinimumPreparationInterval();
-        var baseTime = uploadState.LastPlanCreatedAtUtc.HasValue
-            ? uploadState.LastPlanCreatedAtUtc.Value + interval
-            : utcNow;
+        if (!uploadState.LastPlanCreatedAtUtc.HasValue)
+        {
+            return utcNow;
+        }
 
-        return GetStablePlanningTime(baseTime, installState.InstallationId);
+        return GetStablePlanningTime(uploadState.LastPlanCreatedAtUtc.Value + interval, installState.InstallationId);
     }
 
     private DateTime GetStablePlanningTime(DateTime earliestUtc, string installId)

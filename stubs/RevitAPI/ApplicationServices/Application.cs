@@ -10,6 +10,7 @@ public partial class Application
     public Application(string versionNumber = "2025") { VersionNumber = versionNumber; }
 
     public string VersionNumber { get; }
+    public double ShortCurveTolerance => Line.ShortCurveTolerance;
     public DocumentSet Documents { get; } = new();
 
     public event EventHandler<DocumentChangedEventArgs>? DocumentChanged;

@@ -106,9 +106,16 @@ public partial class NotificationWindow
     {
         if (!string.IsNullOrEmpty(MessageText.Text))
         {
-            // The clipboard can be held by another process, and the resulting exception is not
-            // caught here.
-            System.Windows.Clipboard.SetText(MessageText.Text);
+            // The clipboard can be held by another process for a moment. Then nothing is copied
+            // and no hint is shown, instead of the error reaching the dispatcher.
+            try
+            {
+                System.Windows.Clipboard.SetText(MessageText.Text);
+            }
+            catch (System.Runtime.InteropServices.ExternalException)
+            {
+                return;
+            }
             // Показываем подсказку о копировании
             var tt = new System.Windows.Controls.ToolTip
             {

@@ -24,7 +24,7 @@ internal sealed class CableTrayFittingInsertionService
     private const double ConnectorAxisToleranceMm = 10;
     /// <summary>
     /// Each remaining tray segment must be at least 5 mm (about 0.0164 ft) long. CreateTraySegment
-    /// rejects segments of exactly this length.
+    /// accepts a segment of exactly this length, as the checks before it do.
     /// </summary>
     private const double MinimumSegmentLengthMm = 5;
     /// <summary>
@@ -638,8 +638,9 @@ internal sealed class CableTrayFittingInsertionService
     }
 
     /// <summary>
-    /// Through and PointBridge use the primary connector at the start end and the secondary one at
-    /// the end end. SingleSided always uses its only connector.
+    /// Through and PointBridge join the tray's start end with their secondary (later, tray-facing)
+    /// connector and its end end with the primary one, so the fitting extends outward from the tray.
+    /// SingleSided always uses its only connector.
     /// </summary>
     private static Connector ResolveBoundaryFittingConnector(FittingTopologyResolution resolution, bool useStartBoundary)
     {
@@ -648,8 +649,8 @@ internal sealed class CableTrayFittingInsertionService
 
         return resolution.Kind switch
         {
-            FittingInsertionKind.Through => useStartBoundary ? resolution.PrimaryConnector : resolution.SecondaryConnector,
-            FittingInsertionKind.PointBridge => useStartBoundary ? resolution.PrimaryConnector : resolution.SecondaryConnector,
+            FittingInsertionKind.Through => useStartBoundary ? resolution.SecondaryConnector : resolution.PrimaryConnector,
+            FittingInsertionKind.PointBridge => useStartBoundary ? resolution.SecondaryConnector : resolution.PrimaryConnector,
             FittingInsertionKind.SingleSided => resolution.PrimaryConnector,
             _ => null,
         };
@@ -826,7 +827,7 @@ internal sealed class CableTrayFittingInsertionService
         if (sourceTray == null || startPoint == null || endPoint == null)
             return null;
 
-        if (startPoint.DistanceTo(endPoint) <= MeasureUnit.MmToFeet(MinimumSegmentLengthMm))
+        if (startPoint.DistanceTo(endPoint) < MeasureUnit.MmToFeet(MinimumSegmentLengthMm) - 1e-9)
             return null;
 
         // Copying in place keeps the source type, size and other properties. Only the curve is

@@ -617,7 +617,7 @@ internal static class FittingPlacementSupport
             targetDirection);
         // The mirror is kept only if it scored strictly better. Otherwise the second mirror across
         // the same plane puts the instance back where it was.
-        if (mirroredScore >= currentScore)
+        if (mirroredScore > currentScore)
         {
             return;
         }
