@@ -153,6 +153,61 @@ public class FittingsTests
         Assert.Equal($"{pieces[0].Id};{pieces[1].Id}", fitting.LookupParameter("SYNONIX_ID_CableTray")!.AsString());
     }
 
+    /// <summary>A fitting row of the catalogue's family, placed into the run from the family the project holds: its
+    /// connectors (position in feet from the insertion point, direction) as given.</summary>
+    private static TrayPlacementCatalogItem FittingItem(Project p, string family, params (XYZ Origin, XYZ Direction)[] connectors)
+    {
+        p.Doc.StandInSetup(() =>
+        {
+            FamilySymbol symbol = p.Doc.StandInAddFamily(family, BuiltInCategory.OST_CableTrayFitting).StandInAddSymbol("ESCA_HDZ");
+            foreach (var (origin, direction) in connectors)
+                symbol.StandInAddConnector(origin, direction);
+        });
+        return new TrayPlacementCatalogItem
+        {
+            Kind = TrayPlacementKind.Fitting, PlacementMode = TrayPlacementMode.PointBased, GroupName = "Фиттинг", SeriesKey = "esca",
+            SeriesName = "Листовой", FamilySearchName = family, FamilyFileName = family, DisplayName = family, CatalogKey = $"fitting:{family}"
+        };
+    }
+
+    private static List<XYZ> ConnectorPoints(Element element) =>
+        (element is CableTray tray ? tray.ConnectorManager : ((FamilyInstance)element).MEPModel!.ConnectorManager!)
+            .Connectors.Cast<Connector>().Select(c => c.Origin.Multiply(MmPerFoot)).ToList();
+
+    [Fact]
+    public void Fitting_picked_near_a_free_tray_end_is_joined_there_pointing_away_from_the_tray()
+    {
+        Project p = NewProject();
+        TrayPlacementCatalogItem item = FittingItem(p, Union, (new XYZ(-0.1, 0, 0), XYZ.BasisX.Negate()), (new XYZ(0.1, 0, 0), XYZ.BasisX));
+
+        // 40 mm from the end, both connectors on the tray.
+        TrayPlacementExecutionResult result = Place(p, item, Mm(2960, 0, 2500));
+
+        Assert.Equal(TrayPlacementExecutionStatus.Succeeded, result.Status);
+        var fitting = (FamilyInstance)p.Doc.GetElement(result.CreatedElementId)!;
+        Assert.Equal([3000.0, 3060.96], ConnectorPoints(fitting).Select(point => Math.Round(point.X, 6)).Order());
+        Connector trayEnd = p.Tray.ConnectorManager.Connectors.Cast<Connector>().Single(c => c.Origin.IsAlmostEqualTo(Mm(3000, 0, 2500)));
+        Assert.Equal(fitting.Id, trayEnd.AllRefs.Cast<Connector>().Single().Owner.Id);
+    }
+
+    [Fact]
+    public void Single_sided_fitting_near_the_far_end_leaves_the_shortest_far_piece()
+    {
+        Project p = NewProject();
+        TrayPlacementCatalogItem item = FittingItem(p, Bend, (XYZ.Zero, XYZ.BasisX.Negate()), (new XYZ(0.3, 0.3, 0), XYZ.BasisY));
+
+        TrayPlacementExecutionResult result = Place(p, item, Mm(2920, 0, 2500));
+
+        Assert.Equal(TrayPlacementExecutionStatus.Succeeded, result.Status);
+        // The 100 mm gap is cut short on the far side, so 5 mm of tray stays there.
+        List<CableTray> pieces = new FilteredElementCollector(p.Doc).OfClass(typeof(CableTray)).Cast<CableTray>()
+            .OrderBy(t => ((LocationCurve)t.Location!).Curve.GetEndPoint(0).X).ToList();
+        Assert.Equal([(0.0, 2920.0), (2995.0, 3000.0)], pieces.Select(t => ConnectorPoints(t).Select(point => Math.Round(point.X, 6)).ToArray())
+            .Select(x => (x.Min(), x.Max())));
+        Connector inner = pieces[0].ConnectorManager.Connectors.Cast<Connector>().Single(c => c.Origin.IsAlmostEqualTo(Mm(2920, 0, 2500)));
+        Assert.Equal(result.CreatedElementId, inner.AllRefs.Cast<Connector>().Single().Owner.Id);
+    }
+
     [Fact]
     public void Mount_is_hosted_on_the_tray_at_the_picked_axis_point()
     {
