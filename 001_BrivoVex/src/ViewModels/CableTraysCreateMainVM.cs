@@ -774,7 +774,7 @@ namespace BrivoVex.ViewModels
                 AppStateInfoTextColor = DisableTextColorBrush;
                 return false;
             }
-            else if (!double.TryParse(HeightFromLevel, NumberStyles.Any, CultureInfo.InvariantCulture, out _))
+            else if (!double.TryParse(HeightFromLevel?.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture, out _))
             {
                 AppStateInfo = "Укажите высоту размещения лотка от уровня!";
                 AppStateInfoTextColor = DisableTextColorBrush;
@@ -1187,7 +1187,7 @@ namespace BrivoVex.ViewModels
             {
                 CableTray = new CableTray(CableTrayVMSelected),
                 LevelForDraw = LevelForDrawSelected,
-                HeightFromLevel = double.Parse(HeightFromLevel, NumberStyles.Any, CultureInfo.InvariantCulture),
+                HeightFromLevel = double.Parse(HeightFromLevel.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture),
                 RouteName = RouteName,
             };
 
