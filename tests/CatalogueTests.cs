@@ -7,7 +7,7 @@ using CatalogueTray = BrivoVex.Models.CableTray;
 namespace Tests;
 
 /// <summary>
-/// Reads the catalogue database shipped with 001_BrivoVex (Database/SYNONIX_Products.db, made from
+/// Reads the catalogue database shipped with BrivoVex (Database/SYNONIX_Products.db, made from
 /// Database/catalogue.sql), which the module copies beside its assembly.
 /// </summary>
 public class CatalogueTests
