@@ -323,8 +323,7 @@ public sealed class RevitRibbonBuilder
 
     private static ImageSource LoadEmbeddedImage(Assembly assembly, string resourceName)
     {
-        var imageSource = new ResourceBitmapImage(assembly, resourceName);
-        return imageSource.Image;
+        return new ResourceBitmapImage(assembly, resourceName).Image;
     }
 
     private static string? FindTooltipImageResource(Assembly assembly, string nameOrStem)

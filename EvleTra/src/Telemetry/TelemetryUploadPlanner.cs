@@ -55,7 +55,7 @@ internal sealed class TelemetryUploadPlanner
         var clientShard = BuildClientShard(installState.InstallationId, _options.UploadSecurityPolicy.PrefixShardCount);
         // The not-before time is shifted by an offset from the install id, so installs spread
         // across the interval instead of all dispatching at once.
-        var preparedAtUtc = GetStablePlanningTime(nowUtc, installState.InstallationId);
+        var scheduledNotBeforeUtc = GetStablePlanningTime(nowUtc, installState.InstallationId);
         var targetPrefix = BuildClientObjectPrefix(
             BuildTargetPrefix(_options.UploadTarget.ObjectPrefix, clientShard, queuePeriodStartUtc),
             installState.InstallationId);
@@ -75,7 +75,7 @@ internal sealed class TelemetryUploadPlanner
         {
             RequestId = Guid.NewGuid().ToString("N"),
             CreatedAtUtc = nowUtc,
-            ScheduledNotBeforeUtc = preparedAtUtc,
+            ScheduledNotBeforeUtc = scheduledNotBeforeUtc,
             Trigger = trigger,
             TransportEnabled = false,
             TransportMode = "aws-s3-presigned-put-disabled",
@@ -290,17 +290,17 @@ internal sealed class TelemetryUploadPlanner
             : _options.UploadPreparationInterval;
     }
 
-    private static DateTime AlignDownToInterval(DateTime utcNow, TimeSpan interval)
+    private static DateTime AlignDownToInterval(DateTime utcTime, TimeSpan interval)
     {
         if (interval <= TimeSpan.Zero)
         {
-            return utcNow;
+            return utcTime;
         }
 
         var intervalTicks = interval.Ticks;
         // Floors to a multiple of the interval counted from DateTime ticks zero. For a 60-minute
         // interval, 10:47 becomes 10:00.
-        return new DateTime(utcNow.Ticks - (utcNow.Ticks % intervalTicks), DateTimeKind.Utc);
+        return new DateTime(utcTime.Ticks - (utcTime.Ticks % intervalTicks), DateTimeKind.Utc);
     }
 
     private static DateTime GetHourWindowStartUtc(DateTime utcNow)
@@ -352,11 +352,11 @@ internal sealed class TelemetryUploadPlanner
     private static string BuildClientShard(string installId, int shardCount)
     {
         var safeShardCount = Math.Max(1, shardCount);
-        var bucketNumber = GetStableNumber(installId, safeShardCount);
+        var shardNumber = GetStableNumber(installId, safeShardCount);
         // Pads the shard to at least two digits, and wider when the count needs it: 100 shards
         // give "00" to "99", and 1000 give "000" to "999".
         var width = Math.Max(2, (safeShardCount - 1).ToString(CultureInfo.InvariantCulture).Length);
-        return bucketNumber.ToString($"D{width}", CultureInfo.InvariantCulture);
+        return shardNumber.ToString($"D{width}", CultureInfo.InvariantCulture);
     }
 
     private static int GetStableNumber(string seed, int modulo)
