@@ -13,8 +13,7 @@ public class ProjectOpener
     /// </summary>
     public static Document OpenRvtProject(UIApplication uiApp, string relativeFileName)
     {
-        var revitVersion = uiApp.Application.VersionNumber;
-        var appData = @Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+        var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
         var fullPath = Path.Combine(appData, "Autodesk", "Revit", "Addins", "Common", "SYNONIX", "Resources", "Assets", "Projects", relativeFileName);
 
@@ -35,8 +34,7 @@ public class ProjectOpener
             DetachFromCentralOption = DetachFromCentralOption.DoNotDetach
         };
 
-        Document doc;
-        doc = uiApp.Application.OpenDocumentFile(path, openOptions);
+        Document doc = uiApp.Application.OpenDocumentFile(path, openOptions);
         if (doc != null )
         {
             // The same path is opened again through the UI, because the document returned by

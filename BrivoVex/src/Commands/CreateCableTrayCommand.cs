@@ -68,7 +68,6 @@ namespace BrivoVex.Commands
 
                 // Keys are positions in UtilityElements. UniqueIds are stored instead of elements
                 // so the handler can look them up after this command has returned.
-                // RemoveTemplateTrays casts Args back to this exact dictionary type.
                 var newCableTraysIds = new Dictionary<int, object>();
                 for (int i = 0; i < mainVm.UtilityElements.Count; i++)
                     newCableTraysIds.Add(i, mainVm.UtilityElements[i].UniqueId);
@@ -107,7 +106,7 @@ namespace BrivoVex.Commands
             {
                 transaction.Start();
 
-                var dicTrayIds = (Dictionary<int, object>)e.Args;
+                var dicTrayIds = e.Args;
                 foreach (var id in dicTrayIds.Values)
                 {
                     // An element that is already gone resolves to null and is skipped, so it does

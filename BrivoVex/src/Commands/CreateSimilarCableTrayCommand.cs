@@ -108,7 +108,7 @@ namespace BrivoVex.Commands
 			}
 
 			// Получаем ширину и высоту кабельного лотка
-			var selectedCableTray = selectTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).AsDouble();
+			var selectedCableTrayWidth = selectTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).AsDouble();
 			var selectedCableTrayHeight = selectTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).AsDouble();
 			var selectedTrayOffset = selectTray.get_Parameter(BuiltInParameter.RBS_OFFSET_FROM_LEVEL).AsDouble();
 			CableTray cableTray = null;
@@ -119,12 +119,12 @@ namespace BrivoVex.Commands
 				{
 					t.Start();
 					// Создаем кабельный лоток
-					ElementId ElementIdC = selectTray.GetTypeId();
+					ElementId trayTypeId = selectTray.GetTypeId();
 
 					// This is the helper tray: 0.1 ft long at the origin, on the active view's
 					// level, using the picked tray's type. It is hidden in the view and removed
 					// once Create Similar ends.
-					cableTray = CableTray.Create(revitDoc, ElementIdC, new XYZ(0, 0, 0), new XYZ(0.1, 0, 0), activedView.LevelId);
+					cableTray = CableTray.Create(revitDoc, trayTypeId, new XYZ(0, 0, 0), new XYZ(0.1, 0, 0), activedView.LevelId);
 
 					View cView = revitDoc.ActiveView;
 
@@ -135,7 +135,7 @@ namespace BrivoVex.Commands
 
 					// Width, height and offset are copied in internal units, exactly as AsDouble
 					// read them.
-					cableTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).Set(selectedCableTray);
+					cableTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).Set(selectedCableTrayWidth);
 					cableTray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).Set(selectedCableTrayHeight);
 					cableTray.LevelOffset = selectedTrayOffset;
 					
@@ -186,12 +186,12 @@ namespace BrivoVex.Commands
 			using (Transaction t = new Transaction(rDoc, "Удаление макета крепления"))
 			{
 				t.Start();
-				foreach (var argDict in e.Args.Values)
+				foreach (var templateUniqueId in e.Args.Values)
 				{
-					ElementId cableTrauWorkplaneId = rDoc.GetElement(argDict.ToString()).Id;
-					if (cableTrauWorkplaneId != null)
+					ElementId templateTrayId = rDoc.GetElement(templateUniqueId.ToString()).Id;
+					if (templateTrayId != null)
 					{
-						rDoc.Delete(cableTrauWorkplaneId);
+						rDoc.Delete(templateTrayId);
 					}
 
 				}
@@ -213,10 +213,10 @@ namespace BrivoVex.Commands
 				.Select(el => el.Id).ToList();
 				// These are trays created after the snapshot, which is the helper's deletion plus
 				// the Create Similar results.
-				var removedObj = eListAll.Except(cableTraysExistingIds).ToList();
-				foreach (var paramItem in removedObj)
+				var newTrayIds = eListAll.Except(cableTraysExistingIds).ToList();
+				foreach (var trayId in newTrayIds)
 				{
-					var tray = rDoc.GetElement(paramItem);
+					var tray = rDoc.GetElement(trayId);
 					tray.LookupParameter(StaticAppSettings.ADSK_NOTE_PARAM)?.Set(routeNameNote);
 				}
 				t.Commit();

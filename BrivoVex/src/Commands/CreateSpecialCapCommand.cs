@@ -55,10 +55,10 @@ namespace BrivoVex.Commands
 
             var capFamilyName = StaticAppSettings.CABLE_TRAY_CAP_NAME;
             IFindFamilyOnModel findFamilyOnModelService = new FindOnModelService(rDoc);
-            bool isContainFamilyPipeCap = findFamilyOnModelService.IsFamilyOnModelByFullName(capFamilyName);
+            bool isCapFamilyOnModel = findFamilyOnModelService.IsFamilyOnModelByFullName(capFamilyName);
 
             Family? trayCapFamily = null;
-            if (!isContainFamilyPipeCap)
+            if (!isCapFamilyOnModel)
             {
                 NotificationManager.Show("Крышки", "Семейство не найдено в текущем проекте. Выполняется загрузка.", NotificationType.Warning);
                 UtilFilesUploadService uploadServices = new UtilFilesUploadService(rDoc);
@@ -70,7 +70,7 @@ namespace BrivoVex.Commands
             }
 
             Dictionary<Element, FamilySymbol> pairs = new();
-            List<Element> trays = new();
+            List<Element> fittings = new();
 
             foreach (Reference reference in trayReferences)
             {
@@ -84,38 +84,38 @@ namespace BrivoVex.Commands
 
                         // Every check here runs before any cover is created, so a failed tray
                         // aborts the command with the model unchanged.
-                        var typeIdTrs = element.GetTypeId();
-                        if (typeIdTrs == ElementId.InvalidElementId)
+                        var trayTypeId = element.GetTypeId();
+                        if (trayTypeId == ElementId.InvalidElementId)
                         {
                             TaskDialog.Show("Ошибка", "Не удалось получить TypeId лотка.");
                             return Result.Failed;
                         }
 
-                        Element? trayType = rDoc.GetElement(typeIdTrs);
+                        Element? trayType = rDoc.GetElement(trayTypeId);
                         if (trayType == null)
                         {
                             TaskDialog.Show("Ошибка", "Типоразмер лотка не найден в документе.");
                             return Result.Failed;
                         }
 
-                        string pntNameLenTarlo = "SYNONIX_Длина лотка";
-                        string pntNameThickTarlo = "SYNONIX_Толщина лотка";
-                        Parameter? pntLenTarlo = trayType.LookupParameter(pntNameLenTarlo);
-                        Parameter? pntThickTarlo = trayType.LookupParameter(pntNameThickTarlo);
+                        string trayLengthParamName = "SYNONIX_Длина лотка";
+                        string trayThicknessParamName = "SYNONIX_Толщина лотка";
+                        Parameter? trayLengthParam = trayType.LookupParameter(trayLengthParamName);
+                        Parameter? trayThicknessParam = trayType.LookupParameter(trayThicknessParamName);
 
-                        if (pntLenTarlo == null || pntThickTarlo == null)
+                        if (trayLengthParam == null || trayThicknessParam == null)
                         {
                             TaskDialog.Show("Не найдено", $"Параметры типа лотка не найдены в типе {trayType.Name}.");
                             return Result.Failed;
                         }
 
-                        var length = pntLenTarlo.AsDouble();
+                        var length = trayLengthParam.AsDouble();
                         // Raw parameter values, no unit conversion. Example: length 3000 and
                         // thickness 1.5 give "L3000" and "t1.5", thickness 2 gives "t2.0", and the
                         // exact type name becomes "<coating>_L3000_t1.5".
                         string lengthString = "L" + length.ToString("F0", System.Globalization.CultureInfo.InvariantCulture);
 
-                        var thickness = pntThickTarlo.AsDouble();
+                        var thickness = trayThicknessParam.AsDouble();
                         string thicknessString = "t" + thickness.ToString("0.0#", System.Globalization.CultureInfo.InvariantCulture);
 
                         var exactTypeName = $"{coatingName}_{lengthString}_{thicknessString}";
@@ -143,11 +143,11 @@ namespace BrivoVex.Commands
                         pairs.Add(element, capType);
                     }
                 }
-                else if (element is FamilyInstance && element.Category.Id.Value == -2008126)
+                else if (element is FamilyInstance && element.Category.Id.Value == (long)BuiltInCategory.OST_CableTrayFitting)
                 {
                     // Elements of this category are only collected for the flag below and get no
                     // cover.
-                    trays.Add(element);
+                    fittings.Add(element);
                 }
             }
 
@@ -160,10 +160,10 @@ namespace BrivoVex.Commands
                     DoCreateCap(rDoc, pair.Value, (CableTray)pair.Key);
                 }
 
-                var addingElements = pairs.Keys.Concat(trays);
+                var addingElements = pairs.Keys.Concat(fittings);
                 TrsManager trsManager = new TrsManager(rDoc);
-                var brendParams = new List<string> { StaticAppSettings.CABLE_TRAY_PARAM_CAP_NAME };
-                trsManager.SetBoolParamersTrs(addingElements, brendParams, "Добавление параметра к элементам трассы");
+                var capParamNames = new List<string> { StaticAppSettings.CABLE_TRAY_PARAM_CAP_NAME };
+                trsManager.SetBoolParamersTrs(addingElements, capParamNames, "Добавление параметра к элементам трассы");
 
                 // With no qualifying trays the command still succeeds, just without a notice.
                 if (pairs.Count > 0)
@@ -192,8 +192,8 @@ namespace BrivoVex.Commands
                 throw new InvalidOperationException("Не удалось получить геометрию кабельного лотка.");
             }
 
-            XYZ center = location.Curve.GetEndPoint(0);
-            XYZ center2 = location.Curve.GetEndPoint(1);
+            XYZ trayStart = location.Curve.GetEndPoint(0);
+            XYZ trayEnd = location.Curve.GetEndPoint(1);
 
             using (Transaction transaction = new Transaction(rDoc, "Создание крышки кабельного лотка"))
             {
@@ -213,13 +213,13 @@ namespace BrivoVex.Commands
                 ReferencePoint referencePoint2 = rDoc.GetElement(placementPointIds.Last()) as ReferencePoint
                     ?? throw new InvalidOperationException("Не удалось получить вторую адаптивную точку крышки.");
 
-                if (IsVerticalTraySegment(center, center2))
+                if (IsVerticalTraySegment(trayStart, trayEnd))
                 {
                     // The first adaptive point always goes to the lower end, so the cover's local
                     // axis points up whatever way the tray was drawn. The rotation axis below
                     // relies on that.
-                    XYZ lowerEnd = center.Z <= center2.Z ? center : center2;
-                    XYZ upperEnd = center.Z <= center2.Z ? center2 : center;
+                    XYZ lowerEnd = trayStart.Z <= trayEnd.Z ? trayStart : trayEnd;
+                    XYZ upperEnd = trayStart.Z <= trayEnd.Z ? trayEnd : trayStart;
                     XYZ axisDirection = (upperEnd - lowerEnd).Normalize();
 
                     referencePoint.Position = lowerEnd;
@@ -230,8 +230,8 @@ namespace BrivoVex.Commands
                 }
                 else
                 {
-                    referencePoint.Position = center;
-                    referencePoint2.Position = center2;
+                    referencePoint.Position = trayStart;
+                    referencePoint2.Position = trayEnd;
                 }
 
                 // Size and tray id are set inside the same transaction, so each cover and its data

@@ -22,7 +22,6 @@ namespace BrivoVex.Commands
         {
             UIDocument uidoc = commandData.Application.ActiveUIDocument;
             rDoc = uidoc.Document;
-            var trayCollector = new EvleTra.Utils.Filters.FilterCollector(rDoc);
             try
             {
                 CableTrayParamUpdater.UpdateCableTrayAndFittingParameters(rDoc);

@@ -76,10 +76,10 @@ namespace BrivoVex.Commands
             }
 
             //Все крышки в модели
-            List<Element> collectorCableTrayFittingsAndCaps = new FilteredElementCollector(rDoc)
+            List<Element> capsInModel = new FilteredElementCollector(rDoc)
                 .OfCategory(BuiltInCategory.OST_SpecialityEquipment)
                 .WhereElementIsNotElementType()
-                .Where(el => (el as FamilyInstance) is FamilyInstance fs && fs.Symbol.FamilyName == StaticAppSettings.CABLE_TRAY_CAP_NAME)
+                .Where(el => el is FamilyInstance fs && fs.Symbol.FamilyName == StaticAppSettings.CABLE_TRAY_CAP_NAME)
                 .ToList();
 
 
@@ -90,7 +90,7 @@ namespace BrivoVex.Commands
                 // exactly; caps without that parameter never match.
                 string cableTrayId = cableTray.Id.ToString();
 
-                foreach (Element el in collectorCableTrayFittingsAndCaps)
+                foreach (Element el in capsInModel)
                 {
                     Parameter par = el.LookupParameter(StaticAppSettings.SYNONIX_ID_CableTray);
                     if (par != null && par.AsString() == cableTrayId)

@@ -79,7 +79,7 @@ namespace BrivoVex.Commands
             List<Element> collectorCableTrayPartition = new FilteredElementCollector(rDoc)
                 .OfCategory(BuiltInCategory.OST_SpecialityEquipment)
                 .WhereElementIsNotElementType()
-                .Where(el => (el as FamilyInstance) is FamilyInstance fs && fs.Symbol.FamilyName == StaticAppSettings.CABLE_TRAY_PARTITION_NAME)
+                .Where(el => el is FamilyInstance fs && fs.Symbol.FamilyName == StaticAppSettings.CABLE_TRAY_PARTITION_NAME)
                 .ToList();
 
 

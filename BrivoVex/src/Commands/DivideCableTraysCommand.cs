@@ -219,8 +219,7 @@ namespace BrivoVex.Commands
         /// </summary>
         private Connector TryFindExtremeConnector(List<Connector> connectors, Curve cableCurve, bool isStartConnSearch)
         {
-            XYZ ptForCheck = new XYZ();
-            ptForCheck = isStartConnSearch ? cableCurve.GetEndPoint(0) : cableCurve.GetEndPoint(1);
+            XYZ ptForCheck = isStartConnSearch ? cableCurve.GetEndPoint(0) : cableCurve.GetEndPoint(1);
 
             Connector extConn = null;
             foreach (Connector cn in connectors)
@@ -253,19 +252,16 @@ namespace BrivoVex.Commands
         {
             Curve curve = (cableTray.Location as LocationCurve).Curve;
 
-            XYZ ptForCheck = new XYZ();
-            ptForCheck = isStartConnSearch ? curve.GetEndPoint(0) : curve.GetEndPoint(1);
+            XYZ ptForCheck = isStartConnSearch ? curve.GetEndPoint(0) : curve.GetEndPoint(1);
 
             List<Connector> connectors = cableTray.ConnectorManager.Connectors.Cast<Connector>().ToList();
 
-            Connector extConn = connectors
+            return connectors
                 .Where(cn =>
                 {
                     return cn.Origin.IsAlmostEqualTo(ptForCheck);
                 })
                 .First();
-
-            return extConn;
         }
 
         /// <summary>
