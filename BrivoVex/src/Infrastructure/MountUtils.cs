@@ -22,8 +22,7 @@ namespace BrivoVex.Infrastructure
             double dir_angle = direction.AngleOnPlaneTo(XYZ.BasisX, XYZ.BasisZ);
 
             //Получить угол доворота
-            double rotate_angle = !isRotate ? (Math.PI * 2 - dir_angle) : (Math.PI - dir_angle);
-            return rotate_angle;
+            return !isRotate ? (Math.PI * 2 - dir_angle) : (Math.PI - dir_angle);
         }
 
         /// <summary>

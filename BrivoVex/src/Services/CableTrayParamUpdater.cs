@@ -39,23 +39,23 @@ namespace BrivoVex.Services
 
             foreach (var group in cableTraysRevitGroups)
             {
-                CableTrayModel mathType = FindMathType(group);
+                CableTrayModel matchType = FindMatchType(group);
                 CableTray first = group.First();
 
                 // Only the group's first tray is kept in the relevant map, which is expanded back
                 // to all trays with the same key; the unmatched list takes the whole group.
-                if (mathType != null)
-                    relevantTrayMap.Add(first, mathType);
+                if (matchType != null)
+                    relevantTrayMap.Add(first, matchType);
                 else
                     nonRelevant.AddRange(group);
             }
 
             SetParamsToRelevantTrays(doc, relevantTrayMap, cableTraysRevit);
             SetParamsToRelevantFittings(doc, fittingsRevit);
-            SetParamsParamsToNonTrays(doc, nonRelevant);
+            SetParamsToNonRelevantTrays(doc, nonRelevant);
         }
 
-        private static CableTrayModel FindMathType(IGrouping<object, CableTray> group)
+        private static CableTrayModel FindMatchType(IGrouping<object, CableTray> group)
         {
             var api = new DbRequestsManager();
 
@@ -188,7 +188,7 @@ namespace BrivoVex.Services
         }
 
 
-        private static void SetParamsParamsToNonTrays(Document doc, IEnumerable<CableTray> nonRelevant)
+        private static void SetParamsToNonRelevantTrays(Document doc, IEnumerable<CableTray> nonRelevant)
         {
             if (!nonRelevant.Any()) return;
 

@@ -59,8 +59,7 @@ namespace BrivoVex.Services
                 // For a single tray the end point is taken from the length parameter along the
                 // line direction, not from the curve's second end point.
                 double len0 = refTray.get_Parameter(BuiltInParameter.RBS_CURVE_LENGTH_PARAM).AsDouble();
-                XYZ localTrayEnd = trayStart + trayDir * len0;
-                trayEnd = localTrayEnd;
+                trayEnd = trayStart + trayDir * len0;
                 trayIdsStr = refTray.Id.ToString();
             }
 

@@ -159,7 +159,7 @@ internal class MountExternalEventHandler : IExternalEventHandler
         if (!ValidateFamilySymbols(doc, uidoc, family))
             return;
 
-        var result = createCommand.Execute(lamda);
+        var result = createCommand.Execute(MapMountParams);
 
         if (result == Result.Succeeded)
         {
@@ -180,7 +180,7 @@ internal class MountExternalEventHandler : IExternalEventHandler
         else if (result == Result.Cancelled)
             _currentVm.AppStateInfo = "Отменено.";
 
-        MountOnRvtModel lamda()
+        MountOnRvtModel MapMountParams()
         {
             var mapper = GetMapperByVm(_currentVm);
             mapper.DoMap(_currentVm);
@@ -271,7 +271,7 @@ internal class MountExternalEventHandler : IExternalEventHandler
             IsSucceeded = true,
             SettingsType = settingsType
         };
-        var settingsManager = new JsonSettingsManager<CommonCommandSettings>("CommonCommandConfig", currentSettings);
+        var settingsManager = new JsonSettingsManager<CommonCommandSettings>(CommonCommandSettings.CONFIG_NAME, currentSettings);
         settingsManager.Serialize();
     }
 }

@@ -27,7 +27,7 @@ internal class RepeatLastMountCommand : TelemetryExternalCommandBase
         var selection = uidoc.Selection;
 
         // 1. Читаем пользовательский settings файл
-        var generalSettings = new JsonSettingsManager<CommonCommandSettings>("CommonCommandConfig");
+        var generalSettings = new JsonSettingsManager<CommonCommandSettings>(CommonCommandSettings.CONFIG_NAME);
         generalSettings.Deserialize();
         // Without a successfully finished placement there is nothing to repeat, so the command is
         // cancelled rather than failed.

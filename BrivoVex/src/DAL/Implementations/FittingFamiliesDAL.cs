@@ -79,10 +79,9 @@ namespace BrivoVex.DAL.Implementations {
             };
 
             // A family with no matrix row never matches; each family row appears at most once.
-            var result = allFamilies
+            return allFamilies
                 .Where(f => matchedFamilyIds.Contains(f.Id))
                 .ToList();
-            return result;
         }
 
         private static bool HasCompatibleType(IEnumerable<string> typeNames, string coatingName) {
