@@ -708,10 +708,10 @@ namespace BrivoVex.ViewModels
         private void OnDoCreateTrayOnModelExecuted(object obj)
         {
             var window = (Window)obj;
-            // SetUserChoice sits outside the try block and parses HeightFromLevel without a
+            // GetUserChoice sits outside the try block and parses HeightFromLevel without a
             // fallback. It relies on CanDoCreateTrayOnModelExecute having already required a
             // selected tray, a selected level and a parsable height.
-            var setts = SetUserChoice();
+            var setts = GetUserChoice();
             var worker = new BimModelCoreWorker(AppStateManager.RDoc);
 
             try
@@ -825,27 +825,27 @@ namespace BrivoVex.ViewModels
             }
 
             // Фильтр по типу конструкции
-            bool isCTypeCorrect;
+            bool isConstructionTypeCorrect;
             if (ConstructionTrayTypeSelected != null)
             {
                 // Фильтрация применена
-                isCTypeCorrect = cableTrayVM.ConstructionType.Name == ConstructionTrayTypeSelected.Name;
+                isConstructionTypeCorrect = cableTrayVM.ConstructionType.Name == ConstructionTrayTypeSelected.Name;
             }
             else
             {
-                isCTypeCorrect = true;
+                isConstructionTypeCorrect = true;
             }
 
             // Схема перфорации
-            bool isPFieldTypeCorrect;
+            bool isPerforationTypeCorrect;
             if (PerforationTrayTypeSelected != null)
             {
                 // Фильтрация применена
-                isPFieldTypeCorrect = cableTrayVM.PerforationType.Name == PerforationTrayTypeSelected.Name;
+                isPerforationTypeCorrect = cableTrayVM.PerforationType.Name == PerforationTrayTypeSelected.Name;
             }
             else
             {
-                isPFieldTypeCorrect = true;
+                isPerforationTypeCorrect = true;
             }
 
             // Фильтр по типу покрытия 
@@ -908,21 +908,21 @@ namespace BrivoVex.ViewModels
                 isThicknessCorrect = true;
             }
 
-            bool isFavoriteOnlyСorrect;
+            bool isFavoriteOnlyCorrect;
             if (IsFavoriteOnly && !cableTrayVM.IsFavoriteType)
             {
-                isFavoriteOnlyСorrect = false;
+                isFavoriteOnlyCorrect = false;
             }
             else
             {
-                isFavoriteOnlyСorrect = true;
+                isFavoriteOnlyCorrect = true;
             }
 
             var isSearchTextCorrect = IsSearchTextMatch(cableTrayVM);
 
-            if (isCTypeCorrect && isPFieldTypeCorrect && isTypeCoatingCorrect &&
+            if (isConstructionTypeCorrect && isPerforationTypeCorrect && isTypeCoatingCorrect &&
                 isWidthCorrect && isHeightCorrect && isLengthCorrect && isThicknessCorrect &&
-                isFavoriteOnlyСorrect && isSearchTextCorrect)
+                isFavoriteOnlyCorrect && isSearchTextCorrect)
             {
                 return true;
             }
@@ -1181,17 +1181,15 @@ namespace BrivoVex.ViewModels
             return options;
         }
 
-        private TrayCreateSetts SetUserChoice()
+        private TrayCreateSetts GetUserChoice()
         {
-            var setts = new TrayCreateSetts
+            return new TrayCreateSetts
             {
                 CableTray = new CableTray(CableTrayVMSelected),
                 LevelForDraw = LevelForDrawSelected,
                 HeightFromLevel = double.Parse(HeightFromLevel.Replace(',', '.'), NumberStyles.Float, CultureInfo.InvariantCulture),
                 RouteName = RouteName,
             };
-
-            return setts;
         }
 
         #endregion //Routines

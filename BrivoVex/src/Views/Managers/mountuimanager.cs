@@ -51,9 +51,8 @@ namespace BrivoVex.Views.Managers
                     var selectedTrays = trayCollector.Collect(string.Empty, false, false);
 
                     var foundInfo = trayInfoService.Collect(selectedTrays);
-                    var list_namesEqiupemnt = foundInfo.Articles.ToList();
 
-                    _viewModel.UpdateTrayTypes(list_namesEqiupemnt);
+                    _viewModel.UpdateTrayTypes(foundInfo.Articles.ToList());
                     _viewModel.SelectedMountLocation = initialLocation;
                 }
                 return;
@@ -81,11 +80,10 @@ namespace BrivoVex.Views.Managers
                 );
 
             // A new window starts with the articles of the trays selected right now.
-            var selectedTrays_2 = trayCollector.Collect(string.Empty, false, false);
-            var foundInfo_2 = trayInfoService.Collect(selectedTrays_2);
-            var list_namesEqiupemnt_2 = foundInfo_2.Articles.ToList();
+            var initialTrays = trayCollector.Collect(string.Empty, false, false);
+            var initialTrayInfo = trayInfoService.Collect(initialTrays);
 
-            _viewModel.UpdateTrayTypes(list_namesEqiupemnt_2);
+            _viewModel.UpdateTrayTypes(initialTrayInfo.Articles.ToList());
 
             var revitWindowService = new GetRevitWindowService(commandData);
             var revitWindow = revitWindowService.Get();

@@ -10,7 +10,7 @@ public class CommonAppWindow : Window
     public CommonAppWindow()
     {
         // Для инициализации Behaviors из библиотеки QuaneDex, нужно вызывать конструктор.
-        var init_UI_lib = new InitUILib();
+        new InitUILib();
 
         // The instance is discarded; only constructing it matters.
         new DefaultTriggerAttribute(typeof(Trigger), typeof(Microsoft.Xaml.Behaviors.TriggerBase), null);
