@@ -306,29 +306,29 @@ public sealed class AddFittings_Model
 
         TraySelectionInfo selectionInfo = _traySelectionInfoService.Collect(GetSelectedTrayElements());
 
-        List<string> compatibleIds;
+        List<string> compatibleFamilyNames;
         // Articles take priority. Mark/coating pairs are used only when there are no articles or
         // the articles match nothing. With neither, no filter is applied even though the tray
         // filter is active.
         if (selectionInfo.Articles.Count > 0)
         {
-            compatibleIds = _fittingService.GetCompatibleFamilyNamesForTrayArticles(selectionInfo.Articles);
+            compatibleFamilyNames = _fittingService.GetCompatibleFamilyNamesForTrayArticles(selectionInfo.Articles);
 
-            if (compatibleIds.Count == 0 && selectionInfo.MarkCoatingPairs.Count > 0)
+            if (compatibleFamilyNames.Count == 0 && selectionInfo.MarkCoatingPairs.Count > 0)
             {
-                compatibleIds = _fittingService.GetCompatibleFamilyNamesForMarkCoatingPairs(selectionInfo.MarkCoatingPairs);
+                compatibleFamilyNames = _fittingService.GetCompatibleFamilyNamesForMarkCoatingPairs(selectionInfo.MarkCoatingPairs);
             }
         }
         else if (selectionInfo.MarkCoatingPairs.Count > 0)
         {
-            compatibleIds = _fittingService.GetCompatibleFamilyNamesForMarkCoatingPairs(selectionInfo.MarkCoatingPairs);
+            compatibleFamilyNames = _fittingService.GetCompatibleFamilyNamesForMarkCoatingPairs(selectionInfo.MarkCoatingPairs);
         }
         else
         {
             return null;
         }
 
-        return new HashSet<string>(compatibleIds, StringComparer.CurrentCultureIgnoreCase);
+        return new HashSet<string>(compatibleFamilyNames, StringComparer.CurrentCultureIgnoreCase);
     }
 
     private static IReadOnlyList<AddFittingsCatalogItem> OrderCatalogItems(IEnumerable<AddFittingsCatalogItem> items)

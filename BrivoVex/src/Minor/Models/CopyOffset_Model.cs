@@ -165,10 +165,10 @@ namespace BrivoVex.Minor.Models
                     ? $" Авто-построено уток: {totalAutoRoutedGaps}."
                     : string.Empty;
 
-                string sign = direction == CopyOffsetDirection.Up ? "вверх" : "вниз";
+                string directionText = direction == CopyOffsetDirection.Up ? "вверх" : "вниз";
 
                 return CopyOffsetResult.Success(
-                    $"Скопировано элементов: {copiedCount}. Копий: {copyCount}. Смещение: {Math.Abs(offsetMm):0.##} мм, направление: {sign}.{adjustmentMessage}{autoRoutingMessage}");
+                    $"Скопировано элементов: {copiedCount}. Копий: {copyCount}. Смещение: {Math.Abs(offsetMm):0.##} мм, направление: {directionText}.{adjustmentMessage}{autoRoutingMessage}");
             }
             catch (Autodesk.Revit.Exceptions.OperationCanceledException)
             {
@@ -237,7 +237,7 @@ namespace BrivoVex.Minor.Models
         {
             autoRoutedGaps = 0;
             List<MEPCurve> copiedCurves = copiedIds
-                .Select(id => (Element)_document.GetElement(id))
+                .Select(id => _document.GetElement(id))
                 .OfType<MEPCurve>()
                 .Where(curve => TryGetLineEndpoints(curve, out _, out _))
                 .ToList();
@@ -249,7 +249,7 @@ namespace BrivoVex.Minor.Models
 
             // Получаем скопированные фитинги
             List<FamilyInstance> copiedFittings = copiedIds
-                .Select(id => (Element)_document.GetElement(id))
+                .Select(id => _document.GetElement(id))
                 .OfType<FamilyInstance>()
                 .Where(fitting => fitting.MEPModel?.ConnectorManager != null)
                 .ToList();
@@ -289,8 +289,8 @@ namespace BrivoVex.Minor.Models
 
             foreach (MEPCurve curve in curves)
             {
-                if ((curve.Location as LocationCurve) is not LocationCurve locationCurve ||
-                    (locationCurve.Curve as Line) is not Line originalLine)
+                if (curve.Location is not LocationCurve locationCurve ||
+                    locationCurve.Curve is not Line originalLine)
                 {
                     continue;
                 }
@@ -1039,25 +1039,25 @@ namespace BrivoVex.Minor.Models
                 }
             }
 
-            double bottomSum_dir = bottomCount > 0 ? bottomSum / bottomCount : 0.0;
-            double topSum_dir = topCount > 0 ? topSum / topCount : 0.0;
+            double bottomMeanSense = bottomCount > 0 ? bottomSum / bottomCount : 0.0;
+            double topMeanSense = topCount > 0 ? topSum / topCount : 0.0;
 
             // 1. Если есть вершина и низ
-            if (bottomCount > 0 && topCount > 0 && Math.Abs(topSum_dir - bottomSum_dir) > SenseThreshold)
+            if (bottomCount > 0 && topCount > 0 && Math.Abs(topMeanSense - bottomMeanSense) > SenseThreshold)
             {
-                return topSum_dir > bottomSum_dir ? 1 : -1;
+                return topMeanSense > bottomMeanSense ? 1 : -1;
             }
 
             // 2. Если ровный горизонтальный пучок
-            if (bottomCount > 0 && Math.Abs(bottomSum_dir) > SenseThreshold)
+            if (bottomCount > 0 && Math.Abs(bottomMeanSense) > SenseThreshold)
             {
-                return bottomSum_dir < 0.0 ? 1 : -1;
+                return bottomMeanSense < 0.0 ? 1 : -1;
             }
 
             // 3. Запасной вариант для случаев, когда одиночный стояк прикручен к горизонтали
-            if (topCount > 0 && Math.Abs(topSum_dir) > SenseThreshold)
+            if (topCount > 0 && Math.Abs(topMeanSense) > SenseThreshold)
             {
-                return topSum_dir > 0.0 ? 1 : -1;
+                return topMeanSense > 0.0 ? 1 : -1;
             }
 
             return 1;
@@ -1189,11 +1189,11 @@ namespace BrivoVex.Minor.Models
         private static Connector GetLinkedConnector(Connector c)
         {
             if (c == null || !c.IsConnected) return null;
-            foreach (Connector est in c.AllRefs)
+            foreach (Connector refConnector in c.AllRefs)
             {
-                if (est.Owner.Id != c.Owner.Id && est.ConnectorType != ConnectorType.Logical)
+                if (refConnector.Owner.Id != c.Owner.Id && refConnector.ConnectorType != ConnectorType.Logical)
                 {
-                    return est;
+                    return refConnector;
                 }
             }
             return null;

@@ -410,8 +410,8 @@ namespace BrivoVex.Minor.ViewModels
         private string SelectExportFilePath(IReadOnlyCollection<ScheduleExportItem> selectedItems)
         {
             var info = _model.GetProjectInfo();
-            var code = info.Item1;
-            var rev = info.Item2;
+            var code = info.Code;
+            var rev = info.Revision;
 
             string scheduleName = selectedItems.Count == 1
                 ? selectedItems.First().Name
