@@ -103,18 +103,18 @@ internal static class FittingPlacementClassifier
 
         // The side direction is normal × axis, with Z and then Y tried when the first pair is
         // parallel. For example, axis +X with normal +Z gives +Y as the primary side.
-        var fallbackRight =
+        var sideDirection =
             NormalizeOrNull(normalizedCurveNormal.CrossProduct(normalizedAxis)) ??
             NormalizeOrNull(XYZ.BasisZ.CrossProduct(normalizedAxis)) ??
             NormalizeOrNull(XYZ.BasisY.CrossProduct(normalizedAxis));
-        if (fallbackRight == null)
+        if (sideDirection == null)
         {
             return null;
         }
 
         return directionPreference == FittingDirectionPreference.Primary
-            ? fallbackRight
-            : fallbackRight.Negate();
+            ? sideDirection
+            : sideDirection.Negate();
     }
 
     private static XYZ NormalizeOrNull(XYZ vector)

@@ -435,14 +435,14 @@ internal sealed class CableTrayFittingInsertionService
             .Where(connector => connector != null && connector.ConnectorType != ConnectorType.Logical)
             .ToList();
 
-        var pipeDuctConnectors = allConnectors
+        var endConnectors = allConnectors
             .Where(connector => connector.ConnectorType == ConnectorType.End)
             .ToList();
 
         // End connectors are preferred when there are at least two of them. Otherwise all
         // non-logical connectors are kept.
-        if (pipeDuctConnectors.Count >= 2)
-            allConnectors = pipeDuctConnectors;
+        if (endConnectors.Count >= 2)
+            allConnectors = endConnectors;
 
         if (allConnectors.Count < 2)
         {
@@ -703,12 +703,12 @@ internal sealed class CableTrayFittingInsertionService
             .Where(connector => connector != null && connector.ConnectorType != ConnectorType.Logical)
             .ToList();
 
-        var pipeDuctConnectors = allConnectors
+        var endConnectors = allConnectors
             .Where(connector => connector.ConnectorType == ConnectorType.End)
             .ToList();
 
-        if (pipeDuctConnectors.Count >= 2)
-            allConnectors = pipeDuctConnectors;
+        if (endConnectors.Count >= 2)
+            allConnectors = endConnectors;
 
         if (allConnectors.Count < 2)
         {

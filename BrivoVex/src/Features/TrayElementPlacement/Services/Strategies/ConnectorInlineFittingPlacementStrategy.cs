@@ -26,9 +26,9 @@ namespace BrivoVex.Features.TrayElementPlacement.Services.Strategies
         {
             try
             {
-                string loadError;
-                if (!FittingPlacementSupport.ValidateCatalogCompatibilitySafe(document, request.CatalogItem, pickResult.Tray, out loadError))
-                    return TrayPlacementExecutionResult.Failed(loadError);
+                string compatibilityMessage;
+                if (!FittingPlacementSupport.ValidateCatalogCompatibilitySafe(document, request.CatalogItem, pickResult.Tray, out compatibilityMessage))
+                    return TrayPlacementExecutionResult.Failed(compatibilityMessage);
 
                 // Passing false lets the symbol come back null. The union path does not need it,
                 // so the null check waits until after that branch.
@@ -36,7 +36,7 @@ namespace BrivoVex.Features.TrayElementPlacement.Services.Strategies
                 // This is the absolute elevation, not the section height: level elevation 10.0
                 // plus offset 2.5 gives 12.5, in internal units. A missing reference level or
                 // offset parameter throws, and the catch turns that into a failed result.
-                double trayHeight = pickResult.Tray.ReferenceLevel.Elevation
+                double trayElevation = pickResult.Tray.ReferenceLevel.Elevation
                     + pickResult.Tray.get_Parameter(BuiltInParameter.RBS_OFFSET_PARAM).AsDouble();
                 double trayWidth = pickResult.Tray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).AsDouble();
                 double trayHeightValue = pickResult.Tray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).AsDouble();
@@ -87,7 +87,7 @@ namespace BrivoVex.Features.TrayElementPlacement.Services.Strategies
                         FittingPlacementSupport.ApplyMetadataParameters(
                             fittingInstance,
                             insertionResult.TrayReferenceValue,
-                            trayHeight,
+                            trayElevation,
                             levelName,
                             noteText);
                         document.Regenerate();

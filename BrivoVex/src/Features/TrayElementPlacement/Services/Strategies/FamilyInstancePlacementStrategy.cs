@@ -20,9 +20,9 @@ namespace BrivoVex.Features.TrayElementPlacement.Services.Strategies
 
         public TrayPlacementExecutionResult Place(Document document, Family family, TrayPlacementRequest request, TrayAxisPickResult pickResult)
         {
-            string loadError;
-            if (!FittingPlacementSupport.ValidateCatalogCompatibilitySafe(document, request.CatalogItem, pickResult.Tray, out loadError))
-                return TrayPlacementExecutionResult.Failed(loadError);
+            string compatibilityMessage;
+            if (!FittingPlacementSupport.ValidateCatalogCompatibilitySafe(document, request.CatalogItem, pickResult.Tray, out compatibilityMessage))
+                return TrayPlacementExecutionResult.Failed(compatibilityMessage);
             // Passing true here means a symbol is required. A null result fails before any
             // transaction is opened.
             FamilySymbol symbol = FittingPlacementSupport.ResolveSymbol(document, family, pickResult.Tray, true);
@@ -36,7 +36,7 @@ namespace BrivoVex.Features.TrayElementPlacement.Services.Strategies
             {
                 // Absolute elevation of the tray: level elevation plus offset. trayHeightValue
                 // below is the section height.
-                double trayHeight = pickResult.Tray.ReferenceLevel.Elevation
+                double trayElevation = pickResult.Tray.ReferenceLevel.Elevation
                     + pickResult.Tray.get_Parameter(BuiltInParameter.RBS_OFFSET_PARAM).AsDouble();
                 double trayWidth = pickResult.Tray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_WIDTH_PARAM).AsDouble();
                 double trayHeightValue = pickResult.Tray.get_Parameter(BuiltInParameter.RBS_CABLETRAY_HEIGHT_PARAM).AsDouble();
@@ -74,7 +74,7 @@ namespace BrivoVex.Features.TrayElementPlacement.Services.Strategies
                     FittingPlacementSupport.ApplyMetadataParameters(
                         fittingInstance,
                         pickResult.Tray.Id.ToString(),
-                        trayHeight,
+                        trayElevation,
                         levelName,
                         noteText);
 

@@ -674,8 +674,7 @@ internal static class FittingPlacementSupport
         FamilyInstance instance,
         TrayAxisPickResult pickResult)
     {
-        XYZ connectorOrigin = ResolveSingleAxialConnectorOrigin(instance, pickResult.AxisDirection);
-        return connectorOrigin ?? pickResult.AxisPoint;
+        return ResolveSingleAxialConnectorOrigin(instance, pickResult.AxisDirection) ?? pickResult.AxisPoint;
     }
 
     /// <summary>
