@@ -24,7 +24,7 @@ namespace BrivoVex.DTO {
             return csv.Split(new[] { ',' }, System.StringSplitOptions.RemoveEmptyEntries)
                       .Select(item => item.Trim())
                       .Where(item => !string.IsNullOrWhiteSpace(item))
-                      .ToList(); ;
+                      .ToList();
         }
 
         public List<string> GetEscaTypes() {
